@@ -15,7 +15,6 @@ namespace PELTELOR.ElreVia.AlarmConfigurationEditors
 
 	#region ImagePoolItemTreeTableViewEditor
 
-    [TypeGuid("{A9848E75-E58C-4755-84B1-F669BAE221D1}")]
 	sealed class ImagePoolItemTreeTableViewEditor : TextBoxTreeTableViewEditor, IImagePoolItemTreeTableViewEditor
     {
 		private static readonly Guid IMAGE_POOL_SEARCHER = new Guid( "{9FA073FA-1519-4c3e-9695-624712FC4C88}" );
@@ -71,7 +70,7 @@ namespace PELTELOR.ElreVia.AlarmConfigurationEditors
 							// A failure to get the object for editing goes to
 							// ExceptionDuringEditing subscribers and is otherwise swallowed, so
 							// the edit still returns the typed text.
-							globalPool = SystemInstances.ObjectMgr.GetObjectToModify(_iSearchingProject, globalImagePoolObjectStub.ObjectGuid);
+							globalPool = APEnvironment.ObjectMgr.GetObjectToModify(_iSearchingProject, globalImagePoolObjectStub.ObjectGuid);
                         }
                         catch (Exception ex)
                         {
@@ -93,7 +92,7 @@ namespace PELTELOR.ElreVia.AlarmConfigurationEditors
                             {
                                 // Runs even if adding the item throws, so the object taken for
                                 // modification is always handed back to the object manager.
-                                SystemInstances.ObjectMgr.SetObject(globalPool);
+                                APEnvironment.ObjectMgr.SetObject(globalPool);
                             }
                         }
                     }
@@ -127,11 +126,10 @@ namespace PELTELOR.ElreVia.AlarmConfigurationEditors
 
 	#region ImagePoolItemTreeTableViewRenderer
 
-    [TypeGuid("{6513193D-388D-4581-8DAC-35AE89FDDDE9}")]
 	sealed class ImagePoolItemTreeTableViewRenderer : LabelTreeTableViewRenderer, IImagePoolItemTreeTableViewRenderer
 	{
 		private static readonly Guid IMAGE_POOL_SEARCHER = new Guid("{9FA073FA-1519-4c3e-9695-624712FC4C88}");
-		private static readonly Bitmap PROBLEM_BITMAP = SystemInstances.Engine.ResourceManager.GetBitmap(typeof(ImagePoolItemTreeTableViewRenderer),
+		private static readonly Bitmap PROBLEM_BITMAP = APEnvironment.Engine.ResourceManager.GetBitmap(typeof(ImagePoolItemTreeTableViewRenderer),
 			"PELTELOR.ElreVia.ImagePool.Resources.Problem.png");
 		private static readonly int PROBLEM_BITMAP_WIDTH = PROBLEM_BITMAP.Size.Width;
 

@@ -52,7 +52,7 @@ namespace PELTELOR.ElreVia.ImagePool
 		{
 			get
 			{
-				return (SystemInstances.Engine.Projects.PrimaryProject != null);
+				return (APEnvironment.Engine.Projects.PrimaryProject != null);
 			}
 		}
 
@@ -62,7 +62,7 @@ namespace PELTELOR.ElreVia.ImagePool
 				throw new ArgumentNullException("arguments");
 			if (arguments.Length > 0)
 				throw new BatchTooManyArgumentsException(BatchCommand, arguments.Length, 0);
-			if (SystemInstances.Engine.Frame == null) // Batch mode and not running in the context of a component frame.
+			if (APEnvironment.Engine.Frame == null) // Batch mode and not running in the context of a component frame.
 				throw new BatchInteractiveException(BatchCommand);
 
 			// With pool objects unavailable the command ends quietly; IsVisible hides it in that
@@ -71,14 +71,14 @@ namespace PELTELOR.ElreVia.ImagePool
 				return;
 
 			// -1 marks a missing primary project; Enabled keeps the command unavailable then.
-			int hProj = SystemInstances.Engine.Projects.PrimaryProject != null ? SystemInstances.Engine.Projects.PrimaryProject.Handle : -1;
+			int hProj = APEnvironment.Engine.Projects.PrimaryProject != null ? APEnvironment.Engine.Projects.PrimaryProject.Handle : -1;
 			System.Diagnostics.Debug.Assert(hProj >= 0);
-			Guid[] guidObjects = SystemInstances.ObjectMgr.GetAllObjects(hProj);
+			Guid[] guidObjects = APEnvironment.ObjectMgr.GetAllObjects(hProj);
 			if (guidObjects != null)
 			{
 				foreach (Guid guidObj in guidObjects)
 				{
-					IMetaObjectStub objStub = SystemInstances.ObjectMgr.GetMetaObjectStub(hProj, guidObj);
+					IMetaObjectStub objStub = APEnvironment.ObjectMgr.GetMetaObjectStub(hProj, guidObj);
 					// Only top-level objects count, matching the Guid.Empty parent used when
 					// adding below, so an existing global pool stops a second one being created.
 					if (objStub.ParentObjectGuid == Guid.Empty)
@@ -99,12 +99,12 @@ namespace PELTELOR.ElreVia.ImagePool
 			{
 				imagePool 
 					= (IGlobalImagePoolObject)ComponentManager.Singleton.CreateInstance(GUID_GLOBALIMAGEPOOLOBJECTTYPE);
-				SystemInstances.ObjectMgr.AddObject(hProj, Guid.Empty, GUID_GLOBALIMAGEPOOLOBJECT, imagePool, "GlobalImagePool", -1);
+				APEnvironment.ObjectMgr.AddObject(hProj, Guid.Empty, GUID_GLOBALIMAGEPOOLOBJECT, imagePool, "GlobalImagePool", -1);
 			}
 			catch
 			{
 				string message = Strings.GlobalImagePoolNotAvailable;
-				SystemInstances.MessageService.Error(message, "ImagePool_CreateGlobalImagePoolCommand_Failed");
+				APEnvironment.MessageService.Error(message, "ImagePool_CreateGlobalImagePoolCommand_Failed");
 			}
 		}
 
@@ -116,7 +116,7 @@ namespace PELTELOR.ElreVia.ImagePool
 		{
 			get
 			{
-				return SystemInstances.Engine.ResourceManager.GetIcon(
+				return APEnvironment.Engine.ResourceManager.GetIcon(
 					GetType(),
 					"PELTELOR.ElreVia.ImagePool.Resources.GlobalImagePoolSmall.ico");
 			}

@@ -7,7 +7,6 @@ using PELTELOR.ElreVia.Core.Options;
 using PELTELOR.ElreVia.Core.TargetSettings;
 using PELTELOR.ElreVia.LibManObject;
 using PELTELOR.ElreVia.Utilities;
-using PELTELOR.ElreVia.Utilities.Win;
 
 using PELTELOR.ElreVia.Core.LanguageModel;
 

@@ -4,10 +4,8 @@ using System.Drawing;
 
 using PELTELOR.ElreVia.Controls;
 using PELTELOR.ElreVia.Controls.Controls;
-using PELTELOR.ElreVia.ImagePool.Options;
 using PELTELOR.ElreVia.Core.Objects;
 using PELTELOR.ElreVia.Core.External;
-using PELTELOR.ElreVia.TargetSettings;
 using PELTELOR.ElreVia.Core;
 
 namespace PELTELOR.ElreVia.ImagePool
@@ -191,12 +189,12 @@ namespace PELTELOR.ElreVia.ImagePool
 						
 						if (file != null)
 						{
-							// Embed implies frozen; only NoReference leaves the file unfrozen.
-							bool bFrozen = dlg.ReferenceMode != ReferenceMode.NoReference;
-							bool bEmbedd = dlg.ReferenceMode == ReferenceMode.Embed;
+							// Link leaves the file linked, Link and embed embeds it, Embed embeds and freezes it.
+							bool bFrozen = dlg.Frozen;
+							bool bEmbedd = dlg.Embedded;
 							// Create a new ChangeImagePoolItemLinkTypeAction ...
 							IUndoableAction changeImageLinkTypeAction = new ChangeImagePoolItemLinkTypeAction(
-								_editor, data.Node.Index, file, bEmbedd, bFrozen);
+								_editor, data.Node.Index, file, bFrozen, bEmbedd);
 							// ... perform it with the help of the editor
 							_editor.PerformUndoActions(new IUndoableAction[1]{changeImageLinkTypeAction}, true);
 							

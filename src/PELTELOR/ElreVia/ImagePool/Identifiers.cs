@@ -2,9 +2,7 @@ using System;
 using Microsoft.Win32;
 using System.Drawing.Imaging;
 
-using PELTELOR.ElreVia.ObjectCommands;
 
-using CmdIdentifiers = PELTELOR.ElreVia.ObjectCommands.Identifiers;
 
 namespace PELTELOR.ElreVia.ImagePool
 {

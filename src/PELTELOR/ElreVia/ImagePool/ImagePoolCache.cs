@@ -3,7 +3,6 @@ using PELTELOR.ElreVia.Core.Components;
 using System.Collections.Generic;
 using PELTELOR.ElreVia.Core.Objects;
 using PELTELOR.ElreVia.Core;
-using PELTELOR.ElreVia.Core.ObjectsWin;
 
 namespace PELTELOR.ElreVia.ImagePool
 {

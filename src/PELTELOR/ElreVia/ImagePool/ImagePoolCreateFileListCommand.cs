@@ -86,7 +86,7 @@ namespace PELTELOR.ElreVia.ImagePool
 		{
 			get
 			{
-				return SystemInstances.Engine.ResourceManager.GetIcon(
+				return APEnvironment.Engine.ResourceManager.GetIcon(
 					GetType(),
 					"PELTELOR.ElreVia.ImagePool.Resources.ImagePoolSmall.ico");
 			}

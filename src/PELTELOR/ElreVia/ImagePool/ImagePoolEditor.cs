@@ -23,7 +23,6 @@ namespace PELTELOR.ElreVia.ImagePool
     using PELTELOR.ElreVia.Controls.Collections;
     using PELTELOR.ElreVia.Controls.Controls;
     using PELTELOR.ElreVia.Utilities;
-    using PELTELOR.Tg.RevisionControlSystemHooks;
     #endregion
 
     [TypeGuid("{65C6F69D-E8AF-445d-8450-066E0F2574B7}")]
@@ -209,8 +208,8 @@ namespace PELTELOR.ElreVia.ImagePool
         }
 
         /// <summary>
-        /// Writes "&lt;object name&gt;.cfg" into the part of the project path before its last
-        /// backslash, one "ID=FILE" line per row that has both an ID and a FileID. Only the text
+        /// Writes "&lt;object name&gt;.cfg" into the project's folder, one "ID=FILE" line per row
+        /// that has both an ID and a FileID. Only the text
         /// after the last '|' of the FileID is written, and both sides are upper-cased. For
         /// example, ID "logo" with FileID "a|b.png" gives "LOGO=B.PNG". Write errors go only to
         /// debug output.
@@ -219,8 +218,7 @@ namespace PELTELOR.ElreVia.ImagePool
         {
             string stFileName = _metaObject.Name + ".cfg";
             string stProjectPath = APEnvironment.Engine.Projects.PrimaryProject.Path;
-            int nIndex = stProjectPath.LastIndexOf("\\");
-            string stFilePath = Path.Combine(stProjectPath.Substring(0, nIndex), stFileName);
+            string stFilePath = Path.Combine(Path.GetDirectoryName(stProjectPath), stFileName);
             try
             {
                 using (AuthFileStream stream = new AuthFileStream(stFilePath, FileMode.Create))

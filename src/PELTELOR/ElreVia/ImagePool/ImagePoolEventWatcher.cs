@@ -8,7 +8,6 @@ using PELTELOR.ElreVia.Core;
 using PELTELOR.ElreVia.Core.Components;
 using PELTELOR.ElreVia.Core.Objects;
 using PELTELOR.ElreVia.Utilities;
-using PELTELOR.ElreVia.Core.UndoManager;
 using PELTELOR.ElreVia.Core.External;
 
 namespace PELTELOR.ElreVia.ImagePool

@@ -1,6 +1,5 @@
 using PELTELOR.ElreVia.Core.Messages;
 using System.Drawing;
-using PELTELOR.ElreVia.Compiler;
 using PELTELOR.ElreVia.ImagePool;
 using PELTELOR.ElreVia.Core.Components;
 

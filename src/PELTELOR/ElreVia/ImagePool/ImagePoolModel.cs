@@ -10,8 +10,6 @@ namespace PELTELOR.ElreVia.ImagePool
 	using PELTELOR.ElreVia.Controls.Controls;
 	using PELTELOR.ElreVia.Core.Objects;
     using PELTELOR.ElreVia.Core.External;
-	using PELTELOR.ElreVia.ImagePool.Options;
-    using PELTELOR.ElreVia.TargetSettings;
 
 	/// <summary>
 	/// Summary description for ImagePoolNode.
@@ -289,7 +287,7 @@ namespace PELTELOR.ElreVia.ImagePool
 		/// Check if one of our two nodes is an empty node; jump out if so.
 		/// </summary>
 		/// <returns>True if one of our two nodes is an empty node. False else.</returns>
-		private bool IsEmptyNode(ImagePoolNode tln1, ImagePoolNode tln2, out int nResult)
+		internal static bool IsEmptyNode(ImagePoolNode tln1, ImagePoolNode tln2, out int nResult)
 		{
 			bool bIsEmptyNode = false;
 			if ( tln1.IsEmpty && !tln2.IsEmpty )

@@ -1,15 +1,10 @@
 using PELTELOR.ElreVia.ApplicationObject;
 using PELTELOR.ElreVia.Controls;
 using PELTELOR.ElreVia.Core;
-using PELTELOR.ElreVia.Core.Compiler;
 using PELTELOR.ElreVia.Core.Components;
 using PELTELOR.ElreVia.Core.Objects;
-using PELTELOR.ElreVia.Core.OCS;
-using PELTELOR.ElreVia.Core.PlugIns;
-using PELTELOR.ElreVia.Core.VersionMgmt;
 using PELTELOR.ElreVia.DeviceObject;
 using PELTELOR.ElreVia.LibManObject;
-using PELTELOR.ElreVia.MessageService;
 using PELTELOR.ElreVia.Utilities;
 using System;
 using System.Collections.Generic;

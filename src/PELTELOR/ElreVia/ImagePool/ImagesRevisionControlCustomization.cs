@@ -5,7 +5,6 @@ namespace PELTELOR.ElreVia.ImagePool
   using System.Diagnostics;
   using System.Linq;
 
-  using PELTELOR.ElreVia.Core.Application;
   using PELTELOR.ElreVia.Core.Components;
   using PELTELOR.ElreVia.Core.External;
   using PELTELOR.ElreVia.RevisionControlHooks;

@@ -5,8 +5,6 @@ using PELTELOR.ElreVia.Controls.Controls;
 using PELTELOR.ElreVia.Core;
 using PELTELOR.ElreVia.Core.External;
 using PELTELOR.ElreVia.Core.Commands;
-using PELTELOR.ElreVia.Core.UndoManager;
-using PELTELOR.ElreVia.Core.Utilities;
 
 namespace PELTELOR.ElreVia.ImagePool 
 {

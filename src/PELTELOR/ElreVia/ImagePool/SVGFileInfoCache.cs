@@ -7,6 +7,7 @@ using PELTELOR.ElreVia.Core.Components;
 using PELTELOR.ElreVia.Core.External;
 using PELTELOR.ElreVia.Core.Objects;
 using PELTELOR.ElreVia.Utilities;
+using PELTELOR.ElreVia.Rendering;
 
 namespace PELTELOR.ElreVia.ImagePool
 {

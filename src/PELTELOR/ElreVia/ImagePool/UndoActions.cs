@@ -6,9 +6,7 @@ using System.Collections.Generic;
 using PELTELOR.ElreVia.Core;
 using PELTELOR.ElreVia.Core.Objects;
 using PELTELOR.ElreVia.Core.External;
-using PELTELOR.ElreVia.Core.TextStorage;
 using PELTELOR.ElreVia.Utilities;
-using PELTELOR.ElreVia.Helpers.ErrorPass;
 using PELTELOR.ElreVia.Controls.Controls;
 
 namespace PELTELOR.ElreVia.ImagePool

@@ -9,7 +9,6 @@ using System.Runtime.InteropServices;
 using PELTELOR.ElreVia;
 using PELTELOR.ElreVia.Core;
 using PELTELOR.ElreVia.Core.Components;
-using PELTELOR.ElreVia.Core.Plugin;
 using PELTELOR.ElreVia.DeviceObject;
 using PELTELOR.ElreVia.SVGRendererCommon;
 using PELTELOR.ElreVia.Utilities;
@@ -366,7 +365,7 @@ namespace PELTELOR.ElreVia.ImagePool.SVG
                 // other result gives Size.Empty and nothing more is read from the reply.
                 SVGErrorCodes result = ReadResult();
                 if (checkResult)
-                    PInvokeSVGRenderer.CheckResult(result);
+                    PInvokeSVGRenderer.CheckResult((int)result);
                 else if (result != SVGErrorCodes.Ok)
                     return Size.Empty;
                 uint width = _connection.Reader.ReadUInt32();
@@ -415,7 +414,7 @@ namespace PELTELOR.ElreVia.ImagePool.SVG
 
             private void CheckResult()
             {
-                PInvokeSVGRenderer.CheckResult(ReadResult());
+                PInvokeSVGRenderer.CheckResult((int)ReadResult());
             }
 
             private void IgnoreResult()

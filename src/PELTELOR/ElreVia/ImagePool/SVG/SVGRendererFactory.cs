@@ -2,8 +2,6 @@ namespace PELTELOR.ElreVia.ImagePool.SVG
 {
   using System.IO;
 
-  using PELTELOR.ElreVia.Core.Engine;
-  using PELTELOR.ElreVia.Core.Helpers;
 
   /// <summary>
   /// The factory for ISVGRendererWrapper implementation.

@@ -1,9 +1,9 @@
 using System;
-using _3S.ElreVia.Core;
-using _3S.ElreVia.Core.Options;
-using _3S.ElreVia.Core.External;
+using PELTELOR.ElreVia.Core;
+using PELTELOR.ElreVia.Core.Options;
+using PELTELOR.ElreVia.Core.External;
 
-namespace _3S.ElreVia.ImagePool
+namespace PELTELOR.ElreVia.ImagePool
 {
 	/// <summary>
 	/// Static access to the image pool options under one fixed sub key, in either the project root

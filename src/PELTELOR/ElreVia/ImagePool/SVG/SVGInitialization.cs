@@ -1,16 +1,16 @@
 using System;
 using System.Runtime.InteropServices;
 using System.IO;
-using _3S.ElreVia.Core;
-using _3S.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core;
+using PELTELOR.ElreVia.Core.Components;
 
 
 
 
-namespace _3S.ElreVia.ImagePool.SVG
+namespace PELTELOR.ElreVia.ImagePool.SVG
 {
 	[TypeGuid("{04E25B46-80FE-4B71-A03F-26CFA519B033}")]
-	[SystemInterface("_3S.ElreVia.ImagePool.SVG.SVGInitialization")]
+	[SystemInterface("PELTELOR.ElreVia.ImagePool.SVG.SVGInitialization")]
 	public class SVGInitialization : ISystemInstanceRequiresInitialization
 	{
 		static SVGInitialization	s_singleton;

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace _3S.ElreVia.ImagePool.SVG
+namespace PELTELOR.ElreVia.ImagePool.SVG
 {
 	/// <summary>
 	/// Snapshot of the native renderer's counters, read once at construction. The values do not

@@ -1,14 +1,13 @@
-using _3S.ElreVia.Core;
-using _3S.ElreVia.Core.Components;
-using _3S.ElreVia.Core.Objects;
-using _3S.ElreVia.Core.Options;
+using PELTELOR.ElreVia.Core;
+using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.Core.Options;
 using System.Resources;
 using System.Windows.Forms;
-using _3S.ElreVia.Utilities;
-using _3S.ElreVia.Compiler;
-using _3S.ElreVia.ApplicationObject;
+using PELTELOR.ElreVia.Utilities;
+using PELTELOR.ElreVia.ApplicationObject;
 
-namespace _3S.ElreVia.ImagePool
+namespace PELTELOR.ElreVia.ImagePool
 {
 	/// <summary>
 	/// Hidden variant, created by the factory for batch argument "2"; the type guid identifies the

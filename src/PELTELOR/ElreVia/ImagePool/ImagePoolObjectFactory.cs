@@ -1,19 +1,17 @@
-using _3S.ElreVia.ApplicationObject;
-using _3S.ElreVia.Core;
-using _3S.ElreVia.Core.Components;
-using _3S.ElreVia.Core.Objects;
-using _3S.ElreVia.Core.Options;
-using _3S.ElreVia.ImagePool;
-using _3S.ElreVia.LibraryManagement;
-using _3S.ElreVia.LibraryManagement.LibraryInfo;
-using _3S.ElreVia.Utilities;
+using PELTELOR.ElreVia.ApplicationObject;
+using PELTELOR.ElreVia.Core;
+using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.Core.Options;
+using PELTELOR.ElreVia.ImagePool;
+using PELTELOR.ElreVia.Utilities;
 using System;
 using System.Collections;
 using System.Drawing;
 using System.Resources;
 using System.Windows.Forms;
 
-namespace _3S.ElreVia.ImagePool
+namespace PELTELOR.ElreVia.ImagePool
 {
 	[TypeGuid("{394FA7D9-6F2F-4cd0-8FC5-6C3F0BBF1344}")]
 	public class ImagePoolObjectFactory : IObjectFactory
@@ -34,11 +32,11 @@ namespace _3S.ElreVia.ImagePool
 		}
 		public Icon SmallIcon
 		{
-			get { return ((IEngine)APEnvironment.Engine).ResourceManager.GetIcon(GetType(), "_3S.ElreVia.ImagePool.Resources.ImagePoolSmall.ico"); }
+			get { return ((IEngine)APEnvironment.Engine).ResourceManager.GetIcon(GetType(), "PELTELOR.ElreVia.ImagePool.Resources.ImagePoolSmall.ico"); }
 		}
 		public Icon LargeIcon
 		{
-			get { return ((IEngine)APEnvironment.Engine).ResourceManager.GetIcon(GetType(), "_3S.ElreVia.ImagePool.Resources.ImagePoolLarge.ico"); }
+			get { return ((IEngine)APEnvironment.Engine).ResourceManager.GetIcon(GetType(), "PELTELOR.ElreVia.ImagePool.Resources.ImagePoolLarge.ico"); }
 		}
 		public Control WizardPage
 		{

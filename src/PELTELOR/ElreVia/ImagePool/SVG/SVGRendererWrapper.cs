@@ -5,13 +5,13 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Windows.Forms;
-using _3S.ElreVia.Core;
-using _3S.ElreVia.Utilities;
+using PELTELOR.ElreVia.Core;
+using PELTELOR.ElreVia.Utilities;
 
 
 
 
-namespace _3S.ElreVia.ImagePool.SVG
+namespace PELTELOR.ElreVia.ImagePool.SVG
 {
 	/// <summary>
 	/// Owns one native renderer handle. Dispose destroys it on the calling thread, while the

@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 
-namespace _3S.ElreVia.ImagePool.SVG
+namespace PELTELOR.ElreVia.ImagePool.SVG
 {
 	/// <summary>
 	/// Wrapper for external bitmap handling functions

@@ -1,0 +1,251 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using PELTELOR.ElreVia.Core;
+using PELTELOR.ElreVia.Core.Components;
+using PELTELOR.ElreVia.Core.External;
+using PELTELOR.ElreVia.Core.Objects;
+
+namespace PELTELOR.ElreVia.ImagePool
+{
+	/// <summary>
+	/// An image pool: a project object listing images, each an <see cref="ImagePoolItem"/> with an
+	/// ID, a FileID naming its file reference and an ItemId that is unique in the pool.
+	/// </summary>
+	[TypeGuid("{2F6E0C7A-5B3D-4E19-9C8A-7D41B2E65F03}")]
+	[StorageVersion("3.3.0.0")]
+	public class ImagePoolObject : GenericObject2, IImagePoolObject5
+	{
+		/// <summary>
+		/// The namespace in which image pools name themselves.
+		/// </summary>
+		public static readonly Guid NamespaceGuid = new Guid("{8C0F2D6B-3A71-4B5E-9E24-61D7A90C4F18}");
+
+		[DefaultSerialization("ImagePool")]
+		[StorageVersion("3.3.0.0")]
+		[DefaultDuplication(DuplicationMethod.Deep)]
+		private ArrayList _items = new ArrayList();
+
+		protected IMetaObject _metaObject;
+
+		public ImagePoolObject()
+		{
+		}
+
+		/// <summary>
+		/// Setting the meta object also tells every item which pool it belongs to.
+		/// </summary>
+		public IMetaObject MetaObject
+		{
+			get { return _metaObject; }
+			set
+			{
+				_metaObject = value;
+				UpdateGuids();
+			}
+		}
+
+		public int Count
+		{
+			get { return _items.Count; }
+		}
+
+		public IImagePoolItem this[int nIndex]
+		{
+			get { return GetImagePoolItem(nIndex); }
+		}
+
+		public IImagePoolItem GetImagePoolItem(int nIndex)
+		{
+			return (IImagePoolItem)_items[nIndex];
+		}
+
+		public IImagePoolItem GetImagePoolItemFromID(string stID)
+		{
+			int nIndex;
+			return ContainsID(stID, out nIndex) ? GetImagePoolItem(nIndex) : null;
+		}
+
+		public IImagePoolItem2 GetImagePoolItemFromItemId(int nItemId)
+		{
+			foreach (ImagePoolItem item in _items)
+			{
+				if (item.ItemId == nItemId)
+					return item;
+			}
+			return null;
+		}
+
+		public IImagePoolItem GetImagePoolItemFromFileID(string stFileID)
+		{
+			int nIndex;
+			return ContainsFileID(stFileID, out nIndex) ? GetImagePoolItem(nIndex) : null;
+		}
+
+		/// <summary>
+		/// IDs are compared ignoring case, as identifiers are; the index is -1 when none matches.
+		/// </summary>
+		public bool ContainsID(string stID, out int nIndex)
+		{
+			for (nIndex = 0; nIndex < _items.Count; nIndex++)
+			{
+				if (string.Equals(GetImagePoolItem(nIndex).ID, stID, StringComparison.OrdinalIgnoreCase))
+					return true;
+			}
+			nIndex = -1;
+			return false;
+		}
+
+		public bool ContainsFileID(string stFileID, out int nIndex)
+		{
+			for (nIndex = 0; nIndex < _items.Count; nIndex++)
+			{
+				if (string.Equals(GetImagePoolItem(nIndex).FileID, stFileID, StringComparison.OrdinalIgnoreCase))
+					return true;
+			}
+			nIndex = -1;
+			return false;
+		}
+
+		public Image GetImageFromID(string stID)
+		{
+			IImagePoolItem item = GetImagePoolItemFromID(stID);
+			return item != null ? item.Image : null;
+		}
+
+		/// <summary>
+		/// A new, empty item of this pool with an ItemId no item of the pool has; it is not added.
+		/// </summary>
+		public IImagePoolItem2 CreateItem()
+		{
+			ImagePoolItem item = new ImagePoolItem(NextItemId());
+			item.ContainingMetaObject = _metaObject;
+			return item;
+		}
+
+		/// <summary>
+		/// An item without an ItemId, or with one that another item has, gets a new one.
+		/// </summary>
+		public void Insert(int nIndex, IImagePoolItem item)
+		{
+			ImagePoolItem poolItem = (ImagePoolItem)item;
+			if (poolItem.ItemId < 0 || GetImagePoolItemFromItemId(poolItem.ItemId) != null)
+				poolItem.ItemId = NextItemId();
+			poolItem.ContainingMetaObject = _metaObject;
+			_items.Insert(nIndex, poolItem);
+		}
+
+		public void Add(IImagePoolItem item)
+		{
+			Insert(_items.Count, item);
+		}
+
+		public void Remove(IImagePoolItem item)
+		{
+			_items.Remove(item);
+		}
+
+		/// <summary>
+		/// Removes every item, and the embedded file objects of their file references.
+		/// </summary>
+		public void RemoveAll()
+		{
+			if (_metaObject != null)
+			{
+				foreach (ImagePoolItem item in _items)
+				{
+					IFileReference fileReference = ImagePoolUtilities.GetFileReferenceById(item.FileID, _metaObject.ProjectHandle, _metaObject.ObjectGuid);
+					if (fileReference != null && fileReference.Embedded)
+						fileReference.Embedded = false;
+				}
+			}
+			_items.Clear();
+		}
+
+		/// <summary>
+		/// Tells every item the pool's current meta object, e.g. after the pool was pasted and
+		/// got a new object guid.
+		/// </summary>
+		public void UpdateGuids()
+		{
+			foreach (ImagePoolItem item in _items)
+				item.ContainingMetaObject = _metaObject;
+		}
+
+		/// <summary>
+		/// Items stored before ItemIds existed load with -1 and get unique ones.
+		/// </summary>
+		public override void AfterDeserialize()
+		{
+			base.AfterDeserialize();
+			foreach (ImagePoolItem item in _items)
+			{
+				if (item.ItemId < 0)
+					item.ItemId = NextItemId();
+			}
+			UpdateGuids();
+		}
+
+		private int NextItemId()
+		{
+			int nMax = 0;
+			foreach (ImagePoolItem item in _items)
+				nMax = Math.Max(nMax, item.ItemId);
+			return nMax + 1;
+		}
+
+		#region Language model
+		/// <summary>
+		/// The language model of the pool, named after the pool.
+		/// </summary>
+		public virtual string GetLanguageModel()
+		{
+			if (_metaObject == null)
+				throw new InvalidOperationException("This object does not belong to a meta object.");
+			return GenerateLanguageModel(_metaObject.Name);
+		}
+
+		protected string GenerateLanguageModel(string stName)
+		{
+			return stName;
+		}
+		#endregion
+
+		#region IStandaloneObject, IManagedObject
+		Guid IStandaloneObject.Namespace
+		{
+			get { return NamespaceGuid; }
+		}
+
+		bool IStandaloneObject.CheckName(string stName)
+		{
+			return Utilities.CheckIdentifier(stName);
+		}
+
+		IUniqueIdGenerator IStandaloneObject.UniqueIdGenerator
+		{
+			get { return null; }
+		}
+
+		bool IManagedObject.AcceptsTopLevel(int nProjectHandle)
+		{
+			return true;
+		}
+
+		bool IManagedObject.AcceptsParentObject(IObject parentObject)
+		{
+			return Relationships.AcceptsParentObject(parentObject);
+		}
+
+		bool IManagedObject.AcceptsChildObject(Type childObjectType)
+		{
+			return Relationships.AcceptsChildObject(childObjectType);
+		}
+
+		int IManagedObject.CheckRelationships(IObject parentObject, IObject[] childObjects)
+		{
+			return Relationships.CheckRelationships(parentObject, childObjects);
+		}
+		#endregion
+	}
+}

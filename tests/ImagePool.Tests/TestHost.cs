@@ -1,3 +1,7 @@
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 using System;
 using System.IO;
 using System.Linq;

@@ -132,7 +132,19 @@ namespace PELTELOR.ElreVia.Host
             }
         }
 
-        partial void ListItems(IMetaObject mo);
+        /// <summary>Each item of a pool: ID, FileID, how its file is linked, and whether the file is found.</summary>
+        private static void ListItems(IMetaObject mo)
+        {
+            var pool = mo.Object as IImagePoolObject;
+            for (int i = 0; pool != null && i < pool.Count; i++)
+            {
+                IImagePoolItem item = pool[i];
+                Core.External.IFileReference fileReference = HostServices.Engine.FileReferenceManager.GetExternalFile(item.FileID, mo.ProjectHandle, false);
+                string stLink = fileReference == null ? "no reference" : !fileReference.Embedded ? "linked" : fileReference.Frozen ? "embedded and frozen" : "embedded";
+                bool bFound = fileReference != null && (fileReference.Embedded || fileReference.GetAbsolutePath(true) != null);
+                HostServices.Out("    " + item.ID + " | " + item.FileID + " | " + stLink + " | " + (bFound ? "found" : "not found"));
+            }
+        }
 
         [HostAction("batch")]
         void Batch(string[] args)

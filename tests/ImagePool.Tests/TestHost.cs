@@ -1,12 +1,11 @@
-using Xunit;
-
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 using System;
 using System.IO;
 using System.Linq;
 using PELTELOR.ElreVia.Host;
 using PELTELOR.ElreVia.ImagePool;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ImagePool.Tests
 {

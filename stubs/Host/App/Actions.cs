@@ -183,7 +183,7 @@ namespace PELTELOR.ElreVia.Host
                 throw new InvalidOperationException(stName + " cannot be created there.");
             if (obj is IStandaloneObject standalone && !standalone.CheckName(stName))
                 throw new InvalidOperationException("'" + stName + "' is not a valid name for " + factory.Name + ".");
-            Guid guid = HostServices.ObjectManager.AddObject(project.Handle, parentGuid, Guid.NewGuid(), obj, stName, -1);
+            Guid guid = HostServices.ObjectManager.AddObject(project.Handle, parentGuid, obj is ProjectInfoObject ? ProjectInfoObject.ObjectGuid : Guid.NewGuid(), obj, stName, -1);
             factory.ObjectCreated(project.Handle, guid);
             HostServices.Out("added " + HostServices.ObjectManager.GetFullName(project.Handle, guid) + " : " + obj.GetType().Name);
         }

@@ -185,12 +185,7 @@ namespace PELTELOR.ElreVia.Host
             IProject project = HostServices.ObjectManager.PrimaryProject;
             if (project == null || Selected == null)
                 return;
-            Guid guid = Actions.FindObject(Selected);
-            IMetaObjectStub mos = HostServices.ObjectManager.GetMetaObjectStub(project.Handle, guid);
-            var editor = new ObjectEditor(project.Handle, guid);
-            var views = ComponentManager.Singleton.CreateAll<IPropertiesEditorViewFactory>()
-                .Where(f => f.AcceptsObjectType(mos.ObjectType, new Type[0])).Select(f => f.Create(mos)).ToList();
-            using (var dialog = new PropertiesDialog(editor, views))
+            using (var dialog = new PropertiesDialog(project.Handle, Actions.FindObject(Selected)))
                 dialog.ShowDialog(this);
         }
 
@@ -225,30 +220,40 @@ namespace PELTELOR.ElreVia.Host
     /// <summary>The properties pages of one object with OK and Cancel; OK saves the pages and the object with commit.</summary>
     class PropertiesDialog : Form
     {
-        public PropertiesDialog(ObjectEditor editor, List<IPropertiesEditorView> views)
+        private readonly ObjectEditor _editor;
+        internal readonly TabControl Tabs = new TabControl { Dock = DockStyle.Fill };
+
+        /// <summary>A page from each properties-view factory that accepts the object's type, titled with the factory's name.</summary>
+        public PropertiesDialog(int nProjectHandle, Guid objectGuid)
         {
             Text = "Properties";
             Size = new Size(520, 420);
-            var tabs = new TabControl { Dock = DockStyle.Fill };
-            foreach (IPropertiesEditorView view in views)
+            _editor = new ObjectEditor(nProjectHandle, objectGuid);
+            IMetaObjectStub mos = HostServices.ObjectManager.GetMetaObjectStub(nProjectHandle, objectGuid);
+            foreach (IPropertiesEditorViewFactory factory in ComponentManager.Singleton.CreateAll<IPropertiesEditorViewFactory>()
+                .Where(f => f.AcceptsObjectType(mos.ObjectType, new Type[0])))
             {
-                view.Initialize(editor);
+                IPropertiesEditorView view = factory.Create(mos);
+                view.Initialize(_editor);
                 view.Reload();
-                var page = new TabPage(view.Control.Text);
+                var page = new TabPage(factory.Name) { Tag = view };
                 view.Control.Dock = DockStyle.Fill;
                 page.Controls.Add(view.Control);
-                tabs.TabPages.Add(page);
+                Tabs.TabPages.Add(page);
             }
             var ok = new Button { Text = "OK", DialogResult = DialogResult.OK, Dock = DockStyle.Bottom };
-            ok.Click += (s, e) =>
-            {
-                foreach (IPropertiesEditorView view in views)
-                    view.Save(true);
-                editor.Save(true);
-            };
-            Controls.Add(tabs);
+            ok.Click += (s, e) => Accept();
+            Controls.Add(Tabs);
             Controls.Add(ok);
             AcceptButton = ok;
+        }
+
+        /// <summary>OK: each page saves with commit, then the editor stores the object.</summary>
+        internal void Accept()
+        {
+            foreach (TabPage page in Tabs.TabPages)
+                ((IPropertiesEditorView)page.Tag).Save(true);
+            _editor.Save(true);
         }
     }
 

@@ -25,7 +25,8 @@ namespace PELTELOR.ElreVia.Core.Components
 
         public string CommonFolder
         {
-            get { return Path.GetDirectoryName(typeof(ComponentManager).Assembly.Location); }
+            // CodeBase is where Host.exe was loaded from, also when a test runner shadow-copies it.
+            get { return Path.GetDirectoryName(new Uri(typeof(ComponentManager).Assembly.CodeBase).LocalPath); }
         }
 
         public string Common32Folder

@@ -14,7 +14,7 @@ namespace PELTELOR.ElreVia.ImagePool
 	/// </summary>
 	[TypeGuid("{2F6E0C7A-5B3D-4E19-9C8A-7D41B2E65F03}")]
 	[StorageVersion("3.3.0.0")]
-	public class ImagePoolObject : GenericObject2, IImagePoolObject5
+	public class ImagePoolObject : GenericObject2, IImagePoolObject5, Core.LanguageModel.ILanguageModelProvider
 	{
 		/// <summary>
 		/// The namespace in which image pools name themselves.
@@ -205,9 +205,61 @@ namespace PELTELOR.ElreVia.ImagePool
 			return GenerateLanguageModel(_metaObject.Name);
 		}
 
+		/// <summary>
+		/// A function block named stName with one STRING per image, named by the image's ID, that
+		/// FB_Init sets to the image's name in the CmpBitmapPool library, "Pool.ID". No model when
+		/// the pool's images are not downloaded by the visualization. The empty entry row is skipped;
+		/// an item whose ID is no identifier is reported at its row and left out.
+		/// </summary>
 		protected string GenerateLanguageModel(string stName)
 		{
-			return stName;
+			ImagePoolPropertiesObject property = _metaObject.GetProperty(ImagePoolPropertiesObject.TypeGuid) as ImagePoolPropertiesObject;
+			if (property != null && !property.DownloadByVisu)
+				return null;
+			ILibraryIdentifiers identifiers = LibraryIdentifiersFactory.CreateLibraryIdentifiers(_metaObject);
+			LibraryIdentifiersFactory.LibraryIdentifersChanged += OnLibraryIdentifiersChanged;
+			System.Text.StringBuilder sbVars = new System.Text.StringBuilder();
+			System.Text.StringBuilder sbInit = new System.Text.StringBuilder();
+			foreach (ImagePoolItem item in _items)
+			{
+				if (item.ID.Length == 0 && item.FileID.Length == 0)
+					continue;
+				if (!IsIdentifier(item.ID))
+				{
+					ImagePosition position = new ImagePosition();
+					position.ItemId = item.ItemId;
+					position.Column = 0;
+					APEnvironment.MessageStorage.AddMessage(ImagePoolMessageCategory.Singleton, new ImagePoolMessage(
+						string.Format(Strings.ImageIDNoIdentifier, item.ID), _metaObject.ProjectHandle, _metaObject.ObjectGuid,
+						PositionHelper.CombinePosition(position.PositionId, 0), Core.Messages.Severity.Error));
+					continue;
+				}
+				sbVars.AppendFormat("\t{0} : STRING;\n", item.ID);
+				sbInit.AppendFormat("\t{0} := {1}('{2}.', '{0}');\n", item.ID, identifiers.StandardConcat, _metaObject.Name);
+			}
+			return "FUNCTION_BLOCK " + stName + "\nVAR\n" + sbVars + "END_VAR\nMETHOD " + CompilerMethods.Init
+				+ " : BOOL\nVAR_INPUT\n\tbInitRetains : BOOL;\n\tbInCopyCode : BOOL;\nEND_VAR\n" + sbInit
+				+ "END_METHOD\nEND_FUNCTION_BLOCK\n";
+		}
+
+		/// <summary>
+		/// An ID names its image in IEC code, so the scanner must read all of it as one identifier.
+		/// </summary>
+		private static bool IsIdentifier(string stID)
+		{
+			Core.LanguageModel.IToken token;
+			int nLength = APEnvironment.LanguageModelMgr.CreateScanner(stID, true, true, true, true).Match(Core.LanguageModel.TokenType.Identifier, true, out token);
+			return nLength > 0 && nLength == stID.Length;
+		}
+
+		/// <summary>
+		/// The stored model names the other kind of library identifiers: it is dropped, so the
+		/// compiler asks for a new one.
+		/// </summary>
+		private void OnLibraryIdentifiersChanged(object sender, EventArgs e)
+		{
+			if (_metaObject != null)
+				APEnvironment.LanguageModelMgr.RemoveLanguageModelOfObject(_metaObject.ProjectHandle, _metaObject.ObjectGuid);
 		}
 		#endregion
 

@@ -121,6 +121,11 @@ namespace PELTELOR.ElreVia.ImagePool
 			get { return ResourceManager.GetString("ImageIDNotFound"); }
 		}
 
+		internal static string ImageIDNoIdentifier
+		{
+			get { return ResourceManager.GetString("ImageIDNoIdentifier"); }
+		}
+
 		internal static string ImageLinkInLibrary_ErrorProviderText
 		{
 			get { return ResourceManager.GetString("ImageLinkInLibrary_ErrorProviderText"); }

@@ -75,9 +75,8 @@ namespace ImagePool.Tests
         [Fact]
         public void SavingWithoutDownloadByVisuRemovesTheLanguageModel()
         {
-            _host.Run("new", "add ImagePool P");
+            _host.Run("new", "add ImagePool P", "build");
             var key = Tuple.Create(Actions.Primary.Handle, Pool("P"));
-            HostServices.LanguageModels.Models[key] = "model";
 
             _host.Run("properties P check _cbInternalUsage");
             Assert.True(HostServices.LanguageModels.Models.ContainsKey(key));

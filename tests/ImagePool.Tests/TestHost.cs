@@ -28,6 +28,8 @@ namespace ImagePool.Tests
                     s_bStarted = true;
                 }
             }
+            foreach (var project in HostServices.ObjectManager.Projects)
+                project.Close();
             Folder = Path.Combine(Path.GetTempPath(), "ImagePoolTests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Folder);
             Actions = new Actions(Path.Combine(Folder, "demo.project"));

@@ -203,7 +203,9 @@ namespace PELTELOR.ElreVia.Host
             switch (args[0])
             {
                 case "feature-setting":
-                    HostServices.FeatureSettings.Values[args[1]] = bool.Parse(stValue);
+                    HostServices.FeatureSettings.Set(args[1], bool.Parse(stValue));
+                    if (HostServices.FeatureSettings.Provider(args[1]) != null)
+                        HostServices.Out("feature setting provider: " + HostServices.FeatureSettings.Provider(args[1]).Name);
                     break;
                 case "target-setting":
                     HostServices.TargetSettings.Values[args[1]] = stValue;

@@ -112,7 +112,7 @@ namespace PELTELOR.ElreVia.Host
 
     class DirectoryList : IDirectoryList
     {
-        public string DirectoriesString { get; set; } = ".\\";
+        public string DirectoriesString { get; set; }
     }
 
     class FileReferenceManager : IFileReferenceManager3
@@ -128,7 +128,7 @@ namespace PELTELOR.ElreVia.Host
                 return null;
             DirectoryList list;
             if (!_directoryLists.TryGetValue(systemFolderGuid, out list))
-                _directoryLists[systemFolderGuid] = list = new DirectoryList();
+                _directoryLists[systemFolderGuid] = list = new DirectoryList { DirectoriesString = string.Join(";", HostServices.SystemFolders[systemFolderGuid].DefaultDirectories) };
             return list;
         }
 

@@ -63,6 +63,19 @@ namespace PELTELOR.ElreVia.Core.Objects
     {
         private BinaryWriter _writer;
 
+        /// <summary>The storage version to write as; null writes every field. A field whose [StorageVersion] excludes it is left out.</summary>
+        public Version StorageVersion { get; set; }
+
+        private bool Stores(FieldInfo field)
+        {
+            var attr = (StorageVersionAttribute)Attribute.GetCustomAttribute(field, typeof(StorageVersionAttribute));
+            return StorageVersion == null || attr == null || attr.Versions.Split(';').Any(stRange =>
+            {
+                string[] bounds = stRange.Split('-');
+                return StorageVersion >= new Version(bounds[0]) && (bounds.Length == 1 || StorageVersion <= new Version(bounds[1]));
+            });
+        }
+
         public void Initialize(Stream stream, Encoding encoding)
         {
             _writer = new BinaryWriter(stream, encoding ?? Encoding.Unicode, true);
@@ -91,7 +104,7 @@ namespace PELTELOR.ElreVia.Core.Objects
                         throw new NotSupportedException("No TypeGuid on " + obj.GetType().FullName);
                     var fields = GenericObject2.AllFields(obj.GetType())
                         .Select(f => new { Field = f, Attr = (DefaultSerializationAttribute)Attribute.GetCustomAttribute(f, typeof(DefaultSerializationAttribute)) })
-                        .Where(x => x.Attr != null).ToList();
+                        .Where(x => x.Attr != null && Stores(x.Field)).ToList();
                     _writer.Write((byte)8);
                     _writer.Write(typeGuid.ToByteArray());
                     _writer.Write(fields.Count);

@@ -221,8 +221,10 @@ namespace PELTELOR.ElreVia.Host
             return project;
         }
 
-        internal void SaveProject(ProjectData project, string stPath)
+        /// <summary>Saving under another path first moves the project there (PathChanged), then writes it.</summary>
+        internal void SaveProject(ProjectData project, string stPath, Version storageVersion = null)
         {
+            project.Path = Path.GetFullPath(stPath);
             var objects = new ArrayList();
             foreach (Guid guid in project.Order)
             {
@@ -233,11 +235,10 @@ namespace PELTELOR.ElreVia.Host
             }
             using (FileStream stream = File.Create(stPath))
             {
-                var writer = new BinaryArchiveWriter();
+                var writer = new BinaryArchiveWriter { StorageVersion = storageVersion };
                 writer.Initialize(stream, Encoding.Unicode);
                 writer.Save(objects);
             }
-            project.Path = Path.GetFullPath(stPath);
         }
 
         internal void CloseProject(int nProjectHandle)
@@ -412,13 +413,15 @@ namespace PELTELOR.ElreVia.Host
         /// <summary>
         /// Copies an object of another project into this one, with the objects that the copy
         /// interception adds; pasted objects may be dropped by the paste interception. An object that
-        /// offers a merger is merged into an existing one of the same type instead.
+        /// offers a merger is merged into an existing one of the same type instead (the objects the
+        /// copy interception added are still pasted).
         /// </summary>
         public Guid Import(int nSourceHandle, Guid sourceGuid, int nTargetHandle)
         {
             var toCopy = new List<Guid> { sourceGuid };
             SVNodesCopyingInterception?.Invoke(this, new SVNodesCopyingEventArgs(nSourceHandle, toCopy));
             StoredObject source = Stored(nSourceHandle, sourceGuid);
+            Guid result = Guid.Empty;
             if (source.Object is IMergeableObject)
             {
                 foreach (Guid guid in GetAllObjects(nTargetHandle))
@@ -427,14 +430,15 @@ namespace PELTELOR.ElreVia.Host
                     IObjectMerger merger = target.Object.GetType() == source.Object.GetType() ? ((IMergeableObject)target.Object).CreateMerger((IObject)source.Object) : null;
                     if (merger != null)
                     {
-                        merger.Merge((IObject)source.Object, nTargetHandle, guid);
-                        return guid;
+                        merger.Merge((IObject)((ICloneable)source.Object).Clone(), nTargetHandle, guid);
+                        toCopy.Remove(sourceGuid);
+                        result = guid;
+                        break;
                     }
                 }
             }
             var pasted = new ArrayList(toCopy.Select(g => new PastedObject(g, ((ICloneable)Stored(nSourceHandle, g).Object).Clone())).ToList());
             SVNodesPastingInterception?.Invoke(this, new SVNodesPastingEventArgs(nTargetHandle, pasted));
-            Guid result = Guid.Empty;
             foreach (PastedObject p in pasted)
             {
                 StoredObject so = Stored(nSourceHandle, p.ObjectGuid);

@@ -175,7 +175,24 @@ namespace PELTELOR.ElreVia.Host
         public bool GetFeatureSettingValue(string stGroup, string stId, bool bDefault)
         {
             bool value;
-            return Values.TryGetValue(stGroup + "/" + stId, out value) ? value : bDefault;
+            if (!Values.TryGetValue(stGroup + "/" + stId, out value))
+                value = bDefault;
+            IFeatureSettingProvider provider = Provider(stGroup + "/" + stId);
+            return provider != null ? provider.HookGet(value) : value;
+        }
+
+        /// <summary>The registered provider of a setting "group/id", found by its id.</summary>
+        public IFeatureSettingProvider Provider(string stName)
+        {
+            return Providers.FirstOrDefault(p => p.Id == stName.Substring(stName.IndexOf('/') + 1));
+        }
+
+        /// <summary>Sets a value through its provider's hooks.</summary>
+        public void Set(string stName, bool bValue)
+        {
+            IFeatureSettingProvider provider = Provider(stName);
+            Values[stName] = provider != null ? provider.HookBeforeSet(bValue) : bValue;
+            provider?.HookAfterSet(Values[stName]);
         }
     }
 

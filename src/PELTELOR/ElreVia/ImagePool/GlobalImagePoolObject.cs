@@ -26,7 +26,7 @@ namespace PELTELOR.ElreVia.ImagePool
         /// </summary>
         public GlobalImagePoolObject()
 		{
-			
+			APEnvironment.ObjectMgr.ObjectRemoving += OnObjectRemoving;
 		}
 
         /// <summary>

@@ -57,6 +57,7 @@ namespace PELTELOR.ElreVia.ImagePool
         {
             if (newProject == null)
                 return;
+            OptionHelper.InitUserGlobalVisuImageFilePath();
 
             if (APEnvironment.ObjectMgr is not null)
             {

@@ -185,7 +185,8 @@ namespace PELTELOR.ElreVia.ImagePool
 		{
 			foreach (Guid guid in APEnvironment.ObjectMgr.GetAllObjects(nProjectHandle))
 			{
-				IImagePoolObject pool = APEnvironment.ObjectMgr.GetObjectToRead(nProjectHandle, guid).Object as IImagePoolObject;
+				// Embedding replaces the link objects of the references, so some listed objects are gone.
+				IImagePoolObject pool = APEnvironment.ObjectMgr.ExistsObject(nProjectHandle, guid) ? APEnvironment.ObjectMgr.GetObjectToRead(nProjectHandle, guid).Object as IImagePoolObject : null;
 				if (pool == null)
 					continue;
 				for (int i = 0; i < pool.Count; i++)

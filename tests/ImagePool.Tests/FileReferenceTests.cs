@@ -193,9 +193,10 @@ namespace ImagePool.Tests
         {
             var host = new TestHost();
             string stSource = Path.Combine(host.Folder, "source.project");
+            host.File("blue.png", Pools.Png(Color.Blue));
             host.Run("new", "batch imagepool createglobalimagepool");
             Pools.AddItem("GlobalImagePool", "red", "k1|red.png");
-            Pools.AddItem("GlobalImagePool", "blue", "k2|blue.png");
+            string stBlue = Pools.AddFile("GlobalImagePool", "blue", "blue.png", "embedded");
             host.Run("save " + stSource, "close", "new", "batch imagepool createglobalimagepool");
             Pools.AddItem("GlobalImagePool", "red", "k3|grey.png");
             Pools.AddItem("GlobalImagePool", "green", "k4|green.png");
@@ -204,6 +205,8 @@ namespace ImagePool.Tests
             var pool = (IImagePoolObject)Pools.Read("GlobalImagePool");
             Assert.Equal("green red blue", string.Join(" ", Enumerable.Range(0, pool.Count).Select(i => pool[i].ID)));
             Assert.Equal("k1|red.png", pool.GetImagePoolItemFromID("red").FileID);
+            // the embedded files of the merged items come along
+            Assert.Contains("  " + stBlue + " : EmbeddedFileObject", output);
         }
 
         [Fact]

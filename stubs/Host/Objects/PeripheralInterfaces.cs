@@ -82,6 +82,7 @@ namespace PELTELOR.ElreVia.ProjectArchive
         string Name { get; }
         bool SelectByDefault { get; }
         IEnumerable<string> GetArchiveItemIds(int nProjectHandle);
+        string GetArchiveItemDisplayName(string stArchiveItemId);
         void SaveArchiveItem(int nProjectHandle, string stArchiveItemId, Stream stream);
         bool ExtractArchiveItem(string stProjectFilePath, string stArchiveItemId, Stream stream, IExtractProjectArchiveNotifyHandler notifyHandler);
     }

@@ -43,12 +43,12 @@ namespace ImagePool.Tests
             _host.File("red.png", Png(Color.Red));
             string stLib = Path.Combine(_host.Folder, "lib.library");
             var lib = new Actions(stLib);
-            foreach (string stAction in new[] { "new", "add ImagePool LibPool", "put-image LibPool Img red.png", "put-image LibPool LibOnly red.png", "save", "close" })
+            foreach (string stAction in new[] { "new", "add ImagePool LibPool", "add-image LibPool Img red.png", "add-image LibPool LibOnly red.png", "save", "close" })
                 Assert.True(lib.Run(stAction));
             _host.Run("new", "add Device Dev", "add Application App Dev", "add ImagePool AppPool Dev.App", "add ImagePool Pool1",
                 "batch imagepool createglobalimagepool", "add LibraryManager Lib", "open " + stLib,
-                "put-image GlobalImagePool Img red.png", "put-image Dev.App.AppPool Img red.png", "put-image Dev.App.AppPool AppOnly red.png",
-                "put-image Pool1 Img red.png", "put-image Pool1 Top red.png");
+                "add-image GlobalImagePool Img red.png", "add-image Dev.App.AppPool Img red.png", "add-image Dev.App.AppPool AppOnly red.png",
+                "add-image Pool1 Img red.png", "add-image Pool1 Top red.png");
         }
 
         private string Found(string stAction)
@@ -99,7 +99,7 @@ namespace ImagePool.Tests
         {
             _host.File("logo.png", Png(Color.Blue));
             string output = _host.Run("new", "add Device Dev", "add Application App Dev", "add ImagePool AppPool Dev.App", "add ImagePool Pool1",
-                "global-search pics\\logo.png Pool1", "put-image GlobalImagePool logo logo.png",
+                "global-search pics\\logo.png Pool1", "add-image GlobalImagePool logo logo.png",
                 "global-search pics\\logo.png Dev.App.AppPool", "global-search pics\\logo.small.png Pool1");
             Assert.Contains("global pool GlobalImagePool (project " + _host.Folder + Path.DirectorySeparatorChar + "demo.project): does not exist yet", output);
             Assert.Contains("GlobalImagePool (project " + _host.Folder + Path.DirectorySeparatorChar + "demo.project): exists as logo", output);
@@ -130,7 +130,7 @@ namespace ImagePool.Tests
             _host.File("red.png", Png(Color.Red));
             _host.File("logo.png", Png(Color.Blue));
             string stDir = _host.Folder + Path.DirectorySeparatorChar;
-            string output = _host.Run("new", "add Device Dev", "add Application App Dev", "add ImagePool AppPool Dev.App", "put-image Dev.App.AppPool Img red.png",
+            string output = _host.Run("new", "add Device Dev", "add Application App Dev", "add ImagePool AppPool Dev.App", "add-image Dev.App.AppPool Img red.png",
                 "id-cell Dev.App.AppPool Img " + stDir + "found.png", "id-cell Dev.App.AppPool Nope " + stDir + "missing.png",
                 "id-cell Dev.App.AppPool AppPool.Img " + stDir + "typed.png type", "list");
             Assert.Contains("id cell: accepted AppPool.Img", output);

@@ -1,7 +1,7 @@
 // The stand-in environment's batch actions that find images as other editors do: by ID through
 // the image pool searcher, by file through the global image pool searcher, and in an image ID
-// cell (the cell editor and renderer created by TypeGuid); and the actions that fill pools and
-// library managers for them.
+// cell (the cell editor and renderer created by TypeGuid); and the action that fills library
+// managers for them.
 using System;
 using System.Drawing;
 using System.Linq;
@@ -63,23 +63,6 @@ namespace PELTELOR.ElreVia.Host
             string stId;
             IMetaObjectStub mos = searcher.SearchForImagePool(args[0], out bExists, out stId);
             HostServices.Out("global pool " + Describe(mos) + (bExists ? ": exists as " + stId : ": does not exist yet"));
-        }
-
-        /// <summary>put-image POOL ID FILE: adds an item for the file (linked, relative to the project) to the pool.</summary>
-        [HostAction("put-image")]
-        void PutImage(string[] args)
-        {
-            IMetaObject mo = HostServices.ObjectManager.GetObjectToModify(Primary.Handle, FindObject(args[0]));
-            IFileReference fileReference = HostServices.Engine.FileReferenceManager.CreateExternalFile(args[2], mo.ProjectHandle, mo.ObjectGuid);
-            if (fileReference == null)
-                throw new ArgumentException("No file " + args[2]);
-            var pool = (IImagePoolObject2)mo.Object;
-            IImagePoolItem2 item = pool.CreateItem();
-            item.ID = args[1];
-            item.FileID = fileReference.FileId;
-            pool.Add(item);
-            HostServices.ObjectManager.SetObject(mo, true);
-            HostServices.Out("put " + args[1] + " into " + args[0]);
         }
 
         /// <summary>lib-item LIBMAN NAMESPACE LIBRARY [placeholder]: a library reference; NAMESPACE A.B makes B a dependency of A; LIBRARY is the display name of its resolution, naming a library project by its Id.</summary>

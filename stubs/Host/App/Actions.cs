@@ -52,6 +52,8 @@ namespace PELTELOR.ElreVia.Host
             }
             try
             {
+                if (!s_editorInputActions.Contains(words[0]))
+                    CommitEditors();
                 method.Invoke(this, new object[] { words.Skip(1).ToArray() });
                 return true;
             }
@@ -153,6 +155,8 @@ namespace PELTELOR.ElreVia.Host
                 && c.BatchCommand.SequenceEqual(args.Take(c.BatchCommand.Length), StringComparer.OrdinalIgnoreCase));
             if (command == null)
                 throw new ArgumentException("No command " + string.Join(" ", args));
+            if (!command.Enabled)
+                throw new InvalidOperationException("The command " + command.Name + " is disabled.");
             command.ExecuteBatch(args.Skip(command.BatchCommand.Length).ToArray());
             HostServices.Out("ran " + string.Join(" ", command.BatchCommand));
         }

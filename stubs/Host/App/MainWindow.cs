@@ -161,6 +161,7 @@ namespace PELTELOR.ElreVia.Host
             page.Controls.Add(view.Control);
             _editors.TabPages.Add(page);
             _editors.SelectedTab = page;
+            view.Editor.Reload();
             HostServices.Editors.Views.Add(view);
             HostServices.Editors.ActiveView = view;
             return view;

@@ -70,7 +70,7 @@ namespace PELTELOR.ElreVia.Core.External
         event EventHandler<FileReferenceEventArgs> FileReferenceDataChanged;
         event EventHandler<FileReferenceCancelEventArgs> FileReferencePromptUpdate;
         IFileReference GetExternalFile(string stFileId, int nProjectHandle, bool bCreate);
-        /// <summary>A new linked reference to an existing file (null when the file is not found); a path below the project folder is kept relative.</summary>
+        /// <summary>A linked reference to an existing file (null when the file is not found), the project's own when it has one; a path below the project folder is kept relative.</summary>
         IFileReference CreateExternalFile(string stPath, int nProjectHandle, Guid ownerGuid);
         IDirectoryList GetDirectoryList(Guid systemFolderGuid);
     }
@@ -151,6 +151,12 @@ namespace PELTELOR.ElreVia.Host
                 if (stFull.StartsWith(stDir, StringComparison.Ordinal))
                     stStored = stFull.Substring(stDir.Length);
             }
+            // A file the project already references gives that reference again.
+            string stKnown = !HostServices.ObjectManager.ExistsProject(nProjectHandle) ? null : HostServices.ObjectManager.GetAllObjects(nProjectHandle)
+                .Select(g => HostServices.ObjectManager.Find(nProjectHandle, g)).Where(mo => mo.Object is LinkedFileObject || mo.Object is EmbeddedFileObject)
+                .Select(mo => mo.Name).FirstOrDefault(n => n.Substring(n.IndexOf('|') + 1) == stStored);
+            if (stKnown != null)
+                return new FileReference(this, stKnown, nProjectHandle);
             string stKey = Guid.NewGuid().ToString("N").Substring(0, 8);
             var reference = new FileReference(this, stKey + "|" + stStored, nProjectHandle);
             if (reference.GetAbsolutePath(true, true) == null)
@@ -162,6 +168,9 @@ namespace PELTELOR.ElreVia.Host
         public IFileReference CreateEmbeddedExternalFile(string stFileId, int nProjectHandle, Guid ownerGuid, Stream data)
         {
             var reference = new FileReference(this, stFileId, nProjectHandle);
+            // A FileID the project already has gets a new key: the new reference is a copy of its own.
+            if (reference.Known)
+                reference = new FileReference(this, Guid.NewGuid().ToString("N").Substring(0, 8) + stFileId.Substring(stFileId.IndexOf('|')), nProjectHandle);
             var bytes = new MemoryStream();
             data.CopyTo(bytes);
             reference.Embed(bytes.ToArray());

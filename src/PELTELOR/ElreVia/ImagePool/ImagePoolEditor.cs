@@ -919,8 +919,9 @@ namespace PELTELOR.ElreVia.ImagePool
                 }
                 writer.Save(list);
                 stream.Close();
-                // Stored as a plain byte[], which is the format CanPaste and Paste look for.
-                Clipboard.SetDataObject(stream.GetBuffer());
+                // Stored as a plain byte[], which is the format CanPaste and Paste look for. It is
+                // wrapped in a DataObject, because Mono drops a bare byte[] from the clipboard.
+                Clipboard.SetDataObject(new DataObject(stream.GetBuffer()));
             }
             catch (Exception ex)
             {

@@ -14,7 +14,7 @@ namespace PELTELOR.ElreVia.ImagePool
 	/// </summary>
 	[TypeGuid("{2F6E0C7A-5B3D-4E19-9C8A-7D41B2E65F03}")]
 	[StorageVersion("3.3.0.0")]
-	public class ImagePoolObject : GenericObject2, IImagePoolObject5
+	public class ImagePoolObject : GenericObject2, IImagePoolObject5, IFindReplaceObject
 	{
 		/// <summary>
 		/// The namespace in which image pools name themselves.
@@ -208,6 +208,68 @@ namespace PELTELOR.ElreVia.ImagePool
 		protected string GenerateLanguageModel(string stName)
 		{
 			return stName;
+		}
+		#endregion
+
+		#region Find and replace
+		/// <summary>
+		/// The texts that find and replace go through, one per call, in item order: the ID
+		/// (column 0) and the FileID (column 1, from after its '|' as the editor replaces it) of each
+		/// item; empty texts are skipped. nPosition 0 starts at the first text, a position inside a
+		/// text goes on after it. nPosition and nLength are set to the text returned; null after the
+		/// last one.
+		/// </summary>
+		public string GetContentString(ref long nPosition, ref int nLength, bool bWord)
+		{
+			long nPositionId;
+			short nOffset;
+			PositionHelper.SplitPosition(nPosition, out nPositionId, out nOffset);
+			ImagePosition current = new ImagePosition(nPositionId);
+			bool bStarted = nPosition == 0;
+			foreach (ImagePoolItem item in _items)
+			{
+				for (int nColumn = 0; nColumn < 2; nColumn++)
+				{
+					if (!bStarted)
+					{
+						bStarted = item.ItemId == current.ItemId && nColumn == current.Column;
+						if (!bStarted || nOffset > 0)
+							continue;
+					}
+					string stText = GetPositionContent(item, nColumn);
+					if (stText.Length == 0)
+						continue;
+					ImagePosition position = new ImagePosition();
+					position.ItemId = item.ItemId;
+					position.Column = nColumn;
+					nPosition = PositionHelper.CombinePosition(position.PositionId, 0);
+					nLength = stText.Length;
+					return stText;
+				}
+			}
+			return null;
+		}
+
+		/// <summary>
+		/// Names the item and the column of a position, e.g. "Image 'logo', ID"; null when the item
+		/// is gone.
+		/// </summary>
+		public string GetPositionText(long nPosition)
+		{
+			long nPositionId;
+			short nOffset;
+			PositionHelper.SplitPosition(nPosition, out nPositionId, out nOffset);
+			ImagePosition position = new ImagePosition(nPositionId);
+			IImagePoolItem item = GetImagePoolItemFromItemId(position.ItemId);
+			return item == null ? null : string.Format("{0} '{1}', {2}", Strings.Image, item.ID, position.Column == 0 ? Strings.ID : Strings.File_Name);
+		}
+
+		private static string GetPositionContent(IImagePoolItem item, int nColumn)
+		{
+			if (nColumn == 0)
+				return item.ID;
+			int nPipeIndex = item.FileID.IndexOf('|');
+			return nPipeIndex > 0 ? item.FileID.Substring(nPipeIndex + 1) : item.FileID;
 		}
 		#endregion
 

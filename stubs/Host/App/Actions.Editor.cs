@@ -1,7 +1,7 @@
 // The stand-in environment's batch actions on editors, for what a user does in an open editor:
 // open an object's editor (in a window of its own), select rows, edit cells, send the standard
-// commands, click a column header, drop files, answer the next modal dialog, find and replace,
-// tell the editors that a linked file changed, and take a screenshot.
+// commands, click a column header, drop files, answer the next modal dialog, close the editors,
+// find and replace, tell the editors that a linked file changed, and take a screenshot.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
@@ -21,8 +21,8 @@ namespace PELTELOR.ElreVia.Host
 {
     public partial class Actions
     {
-        /// <summary>What a user does inside an open editor: the environment commits nothing meanwhile.</summary>
-        private static readonly HashSet<string> s_editorInputActions = new HashSet<string> { "rows", "select", "edit", "command", "sort", "drop", "dialog", "screenshot" };
+        /// <summary>What a user does inside an open editor, commands included: the environment commits nothing before it.</summary>
+        private static readonly HashSet<string> s_editorInputActions = new HashSet<string> { "rows", "select", "edit", "command", "sort", "drop", "dialog", "screenshot", "batch", "close-editors" };
         private static readonly Queue<string[]> s_dialogAnswers = new Queue<string[]>();
         private static Timer s_dialogTimer;
 
@@ -68,7 +68,9 @@ namespace PELTELOR.ElreVia.Host
         {
             foreach (IEditorView view in HostServices.Editors.Views)
             {
-                if (!view.Editor.GetObjectToRead().IsToModify)
+                IEditor editor = view.Editor;
+                if (!HostServices.ObjectManager.ExistsProject(editor.ProjectHandle) || !HostServices.ObjectManager.ExistsObject(editor.ProjectHandle, editor.ObjectGuid)
+                    || !editor.GetObjectToRead().IsToModify)
                     continue;
                 view.Editor.Save(true);
                 view.Editor.Reload();
@@ -95,6 +97,21 @@ namespace PELTELOR.ElreVia.Host
             IEditorView view = OpenEditorView(Primary.Handle, FindObject(args[0]));
             HostServices.Out("opened " + view.GetType().Name + " of " + args[0]);
             Rows(args);
+        }
+
+        /// <summary>close-editors: commits and closes the open editors.</summary>
+        [HostAction("close-editors")]
+        void CloseEditors(string[] args)
+        {
+            foreach (IEditorView view in HostServices.Editors.Views.ToList())
+            {
+                if (HostServices.ObjectManager.ExistsProject(view.Editor.ProjectHandle))
+                    view.Editor.Save(true);
+                HostServices.Editors.Views.Remove(view);
+                (view.Control.FindForm() ?? view.Control).Dispose();
+            }
+            HostServices.Editors.ActiveView = null;
+            HostServices.Out("closed the editors");
         }
 
         /// <summary>select ROW...: selects the rows (none: clears the selection) and focuses the first.</summary>
@@ -212,6 +229,8 @@ namespace PELTELOR.ElreVia.Host
                         ((Button)(stWord == "ok" ? form.AcceptButton : form.CancelButton)).PerformClick();
                     else if (stWord.EndsWith("()"))
                         form.GetType().GetMethod(stWord.Substring(0, stWord.Length - 2)).Invoke(form, null);
+                    else if (stWord == "texts")
+                        PrintTexts(form);
                     else if (stWord.StartsWith("screenshot="))
                         Screenshot(stWord.Substring(nEquals + 1));
                     else
@@ -222,6 +241,19 @@ namespace PELTELOR.ElreVia.Host
             {
                 HostServices.Report("dialog", ex);
                 form.DialogResult = DialogResult.Cancel;
+            }
+        }
+
+        /// <summary>The texts the dialog shows: its labels, and its check and radio buttons with their state.</summary>
+        private static void PrintTexts(Control parent)
+        {
+            foreach (Control control in parent.Controls)
+            {
+                if (control is CheckBox || control is RadioButton)
+                    HostServices.Out("  " + control.Name + ": " + control.Text + ((control as CheckBox)?.Checked ?? ((RadioButton)control).Checked ? " (checked)" : "") + (control.Enabled ? "" : " (disabled)"));
+                else if (control is Label && control.Text.Length > 0)
+                    HostServices.Out("  " + control.Name + ": " + control.Text);
+                PrintTexts(control);
             }
         }
 

@@ -95,18 +95,20 @@ namespace PELTELOR.ElreVia.Host
         {
             public readonly List<IUndoableAction> Actions = new List<IUndoableAction>();
             public string Description { get { return string.Empty; } }
+            // A compound reports what its actions report: the last result that is not null.
             public object Undo()
             {
-                object result = true;
+                object result = null;
                 for (int i = Actions.Count - 1; i >= 0; i--)
                     result = Actions[i].Undo() ?? result;
-                return true;
+                return result;
             }
             public object Redo()
             {
+                object result = null;
                 foreach (IUndoableAction action in Actions)
-                    action.Redo();
-                return true;
+                    result = action.Redo() ?? result;
+                return result;
             }
             public bool Merge(IUndoableAction action) { return false; }
         }

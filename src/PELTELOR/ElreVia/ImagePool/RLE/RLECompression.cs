@@ -78,6 +78,8 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
     private readonly System.Collections.Generic.Dictionary<int, int> _colorVal2PaletteIndex =
       new System.Collections.Generic.Dictionary<int, int>();
     private readonly int[] _Pal = new int[ENTRIES];
+    // The palette entries the nearest-colour search may choose: all, or the explicit colours given.
+    private readonly int _nPalEntries = ENTRIES;
     
     /// <summary>
     /// When memStream is not null, the output goes there and the stream is left open for the
@@ -98,8 +100,9 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
       _bDithering = bDithering;
       
       // index counts every item, duplicates included. A repeated colour still takes a palette
-      // slot, but lookups keep its first index. Items past the 256th are not stored in _Pal, so
-      // the nearest-colour search can never choose them.
+      // slot, but lookups keep its first index. Items past the 256th are not stored in _Pal, and
+      // the unused slots after the last item stay black, so the nearest-colour search looks at
+      // the stored items only.
       if (optExplicitlySupportedTargetColors != null)
       {
         int index = 0;
@@ -118,6 +121,7 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
           }
           ++index;
         }
+        _nPalEntries = Math.Min(index, ENTRIES);
       }
       else
       {
@@ -586,7 +590,7 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
       int sqDist = int.MaxValue;
 
       // loop through entries until we find a zero distance
-      for (int i = 0; i < ENTRIES && sqDist > 0; i++)
+      for (int i = 0; i < _nPalEntries && sqDist > 0; i++)
       {
         // get the palette color
         Color p = Color.FromArgb(_Pal[i]);

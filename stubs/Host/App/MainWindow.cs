@@ -158,9 +158,10 @@ namespace PELTELOR.ElreVia.Host
             view.Editor.SetObject(project.Handle, guid);
             var page = new TabPage(Selected) { Tag = view };
             view.Control.Dock = DockStyle.Fill;
-            page.Controls.Add(view.Control);
+            // The page is shown (and sized) before the editor goes in: the editor sizes its columns when it loads.
             _editors.TabPages.Add(page);
             _editors.SelectedTab = page;
+            page.Controls.Add(view.Control);
             view.Editor.Reload();
             HostServices.Editors.Views.Add(view);
             HostServices.Editors.ActiveView = view;

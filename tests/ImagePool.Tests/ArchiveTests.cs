@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -9,21 +8,10 @@ namespace ImagePool.Tests
     /// <summary>The images category of the project archive, through archive-save and archive-extract.</summary>
     public class ArchiveTests
     {
-        internal static byte[] Png(Color color)
-        {
-            using (var bitmap = new Bitmap(2, 2))
-            using (var stream = new MemoryStream())
-            {
-                bitmap.SetPixel(0, 0, color);
-                bitmap.Save(stream, ImageFormat.Png);
-                return stream.ToArray();
-            }
-        }
-
         /// <summary>A file in a folder beside the test's project folder.</summary>
         private static string Outside(TestHost host, string stName)
         {
-            return Path.GetFullPath(host.File("../" + Path.GetFileName(host.Folder) + "-ext/" + stName, Png(Color.Red)));
+            return Path.GetFullPath(host.File("../" + Path.GetFileName(host.Folder) + "-ext/" + stName, Pools.Png(Color.Red)));
         }
 
         [Fact]
@@ -32,9 +20,9 @@ namespace ImagePool.Tests
             var host = new TestHost();
             string stAbsolute = Outside(host, "5% a.png");
             string stGone = Outside(host, "gone.png");
-            host.File("sub/linked.png", Png(Color.Blue));
-            host.File("emb.png", Png(Color.Green));
-            host.File("frozen.png", Png(Color.White));
+            host.File("sub/linked.png", Pools.Png(Color.Blue));
+            host.File("emb.png", Pools.Png(Color.Green));
+            host.File("frozen.png", Pools.Png(Color.White));
             host.Run("new", "add ImagePool Pool1", "add-image Pool1 Linked sub/linked.png", "add-image Pool1 Emb emb.png embed",
                 "add-image Pool1 Frozen frozen.png freeze", "add-image Pool1 Gone \"" + stGone + "\"", "add-image Pool1 Abs \"" + stAbsolute + "\"");
             File.Delete(stGone);
@@ -55,8 +43,8 @@ namespace ImagePool.Tests
         {
             var host = new TestHost();
             string stAbsolute = Outside(host, "abs.png");
-            host.File("sub/linked.png", Png(Color.Blue));
-            host.File("../out.png", Png(Color.Blue));
+            host.File("sub/linked.png", Pools.Png(Color.Blue));
+            host.File("../out.png", Pools.Png(Color.Blue));
             string stZip = Path.Combine(host.Folder, "a.zip");
             host.Run("new", "add ImagePool Pool1", "add-image Pool1 Linked sub/linked.png", "add-image Pool1 Abs " + stAbsolute,
                 "add-image Pool1 Out ../out.png", "archive-save " + stZip);

@@ -8,21 +8,15 @@ using PELTELOR.ElreVia.Controls.Controls;
 using PELTELOR.ElreVia.Core;
 using PELTELOR.ElreVia.Core.External;
 using Xunit;
-using Model = PELTELOR.ElreVia.ComponentModel.ComponentModel;
 
 namespace ImagePool.Tests
 {
     /// <summary>The image pool editor as the host opens it (editor factory, SetObject, in a window), driven by the host's editor actions.</summary>
     public class EditorTests
     {
-        internal static IEngine Engine
-        {
-            get { return (IEngine)Model.Singleton.GetService(typeof(IEngine3)); }
-        }
-
         internal static TreeTableView Table
         {
-            get { return ((Control)Engine.Frame.ActiveView).Controls.OfType<TreeTableView>().Single(); }
+            get { return ((Control)SvgTests.Engine.Frame.ActiveView).Controls.OfType<TreeTableView>().Single(); }
         }
 
         internal static string Png(TestHost host, string stName, int nWidth, int nHeight, Color color)
@@ -182,9 +176,9 @@ namespace ImagePool.Tests
             var host = new TestHost();
             string stPath = Png(host, "chg.png", 16, 16, Color.Red);
             host.Run("close-editors", "new", "add ImagePool Pool1", "open-editor Pool1", "dialog ReferenceMode=Link ok", "edit 0 1 ...", "drop " + stPath);
-            IProject project = Engine.Projects.PrimaryProject;
+            IProject project = SvgTests.Engine.Projects.PrimaryProject;
             string stFileId = Regex.Match(host.Run("list"), @"\w+\|chg\.png").Value;
-            IFileReference reference = Engine.FileReferenceManager.GetExternalFile(stFileId, project.Handle, false);
+            IFileReference reference = SvgTests.Engine.FileReferenceManager.GetExternalFile(stFileId, project.Handle, false);
             Assert.False(reference.Embedded);
             reference.AutoUpdateMode = AutoUpdateMode.Ask;
             Png(host, "chg.png", 30, 30, Color.Blue);

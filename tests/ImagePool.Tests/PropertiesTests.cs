@@ -17,14 +17,9 @@ namespace ImagePool.Tests
             return output.Split('\n').Last(l => l.StartsWith("  " + stName)).Trim();
         }
 
-        private static Guid Pool(string stName)
-        {
-            return Actions.FindObject(stName);
-        }
-
         private static ImagePoolPropertiesObject Stored(string stName)
         {
-            var mo = HostServices.ObjectManager.GetObjectToRead(Actions.Primary.Handle, Pool(stName));
+            var mo = HostServices.ObjectManager.GetObjectToRead(Actions.Primary.Handle, Actions.FindObject(stName));
             return (ImagePoolPropertiesObject)mo.GetProperty(ImagePoolPropertiesObject.TypeGuid);
         }
 
@@ -36,7 +31,7 @@ namespace ImagePool.Tests
             Assert.EndsWith(": off", Control(output, "_cbDownloadOnlyUsedImages"));
             Assert.EndsWith(": off", Control(output, "_cbInternalUsage"));
 
-            var mo = HostServices.ObjectManager.GetObjectToModify(Actions.Primary.Handle, Pool("P"));
+            var mo = HostServices.ObjectManager.GetObjectToModify(Actions.Primary.Handle, Actions.FindObject("P"));
             mo.AddProperty(new ImagePoolPropertiesObject { DownloadByVisu = false, DownloadOnlyUsedImages = true });
             HostServices.ObjectManager.SetObject(mo, true);
             output = _host.Run("properties P", "close");
@@ -76,7 +71,7 @@ namespace ImagePool.Tests
         public void SavingWithoutDownloadByVisuRemovesTheLanguageModel()
         {
             _host.Run("new", "add ImagePool P", "build");
-            var key = Tuple.Create(Actions.Primary.Handle, Pool("P"));
+            var key = Tuple.Create(Actions.Primary.Handle, Actions.FindObject("P"));
 
             _host.Run("properties P check _cbInternalUsage");
             Assert.True(HostServices.LanguageModels.Models.ContainsKey(key));

@@ -16,7 +16,7 @@ namespace ImagePool.Tests
         {
             var host = new TestHost();
             foreach (string stName in new[] { "e1", "e2", "e3", "l" })
-                host.File(stName + ".png", ArchiveTests.Png(Color.Red));
+                host.File(stName + ".png", Pools.Png(Color.Red));
             string output = host.Run("new", "add ImagePool Pool1", "add-image Pool1 E1 e1.png embed", "add-image Pool1 E2 e2.png freeze",
                 "add-image Pool1 L l.png", "add ImagePool Pool2", "add-image Pool2 E3 e3.png embed");
             _e1 = Regex.Match(output, @"\w+\|e1.png").Value;

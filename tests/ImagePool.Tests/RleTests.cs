@@ -87,7 +87,7 @@ namespace ImagePool.Tests
             {
                 output = RunCompressing(host, "dialog FilePath=" + stPng + " CreateAndLoadImagesMemory() texts ok", "edit 0 1", "list",
                     "dialog FilePath=" + stRed + " cancel", "edit 0 1", "list");
-                reference = EditorTests.Engine.FileReferenceManager.GetExternalFile(Regex.Match(output, @"\w+\|logoRLE\.bmp").Value, EditorTests.Engine.Projects.PrimaryProject.Handle, false);
+                reference = SvgTests.Engine.FileReferenceManager.GetExternalFile(Regex.Match(output, @"\w+\|logoRLE\.bmp").Value, SvgTests.Engine.Projects.PrimaryProject.Handle, false);
                 Assert.Equal(AutoUpdateMode.Never, reference.AutoUpdateMode);
             }
             finally

@@ -4,10 +4,10 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
-using PELTELOR.ElreVia.ComponentModel;
 using PELTELOR.ElreVia.Core;
 using PELTELOR.ElreVia.Core.External;
 using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.Host;
 using PELTELOR.ElreVia.ImagePool;
 using Xunit;
 
@@ -20,8 +20,8 @@ namespace ImagePool.Tests
         const string Tiny = "<svg xmlns=\"http://www.w3.org/2000/svg\"\n version=\"1.2\" baseProfile=\"tiny\" width=\"8\" height=\"8\"/>";
         const string Full = "<svg xmlns=\"http://www.w3.org/2000/svg\" alt=\"a>b\" baseProfile=\"full\" width=\"8\" height=\"8\"/>";
 
-        internal static IObjectManager8 ObjectMgr => (IObjectManager8)ComponentModel.Singleton.GetService(typeof(IObjectManager8));
-        internal static IEngine3 Engine => (IEngine3)ComponentModel.Singleton.GetService(typeof(IEngine3));
+        internal static IObjectManager8 ObjectMgr => HostServices.ObjectManager;
+        internal static IEngine3 Engine => HostServices.Engine;
         internal static int Project => Engine.Projects.PrimaryProject.Handle;
 
         internal static Guid Find(string stName)

@@ -60,11 +60,5 @@ namespace PELTELOR.ElreVia.Controls.Controls
 
     public class TreeTableViewEventArgs : EventArgs
     {
-        public TreeTableViewEventArgs(TreeTableViewNode node)
-        {
-            Node = node;
-        }
-
-        public TreeTableViewNode Node { get; private set; }
     }
 }

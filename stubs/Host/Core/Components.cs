@@ -153,12 +153,6 @@ namespace PELTELOR.ElreVia.ComponentModel
             _services[type] = factory;
         }
 
-        public object GetService(Type type)
-        {
-            Func<object> factory;
-            return _services.TryGetValue(type, out factory) ? factory() : null;
-        }
-
         public void InjectDependencies(object target, Type type)
         {
             foreach (PropertyInfo property in type.GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))

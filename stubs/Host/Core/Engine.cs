@@ -11,7 +11,7 @@ using PELTELOR.ElreVia.Core.Views;
 namespace PELTELOR.ElreVia.Core
 {
     [Flags]
-    public enum ProjectAttributes { None = 0, Primary = 1, Library = 2 }
+    public enum ProjectAttributes { None = 0, Primary = 1 }
 
     public delegate void ProjectEventHandler(IProject project);
     public delegate void ProjectSwitchedEventHandler(IProject oldProject, IProject newProject);

@@ -31,7 +31,6 @@ namespace PELTELOR.ElreVia.Core.External
         bool Frozen { get; }
         AutoUpdateMode AutoUpdateMode { get; set; }
         string RelativePath { get; }
-        long Length { get; }
         void Freeze();
         string GetAbsolutePath(bool bResolve);
         byte[] GetPhysicalData();
@@ -345,11 +344,6 @@ namespace PELTELOR.ElreVia.Host
                     return stCandidate;
             }
             return null;
-        }
-
-        public long Length
-        {
-            get { return GetPhysicalData()?.Length ?? 0; }
         }
 
         /// <summary>The embedded data when embedded, else the linked file's bytes (null when it does not resolve).</summary>

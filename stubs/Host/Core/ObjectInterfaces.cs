@@ -161,7 +161,7 @@ namespace PELTELOR.ElreVia.Core.Objects
         event EventHandler<SVNodesPastingEventArgs> SVNodesPastingInterception;
     }
 
-    public enum PSChangeAction { Add, Delete, Rename, Move }
+    public enum PSChangeAction { Add, Delete }
 
     public interface IPSNode
     {
@@ -234,8 +234,6 @@ namespace PELTELOR.ElreVia.Core.Objects
     public interface IManagedObject : IObject
     {
         bool AcceptsTopLevel(int nProjectHandle);
-        bool AcceptsParentObject(IObject parentObject);
-        bool AcceptsChildObject(Type childObjectType);
         int CheckRelationships(IObject parentObject, IObject[] childObjects);
     }
 }

@@ -27,7 +27,7 @@ namespace PELTELOR.ElreVia.Core.Options
         string[] DefaultDirectories { get; }
     }
 
-    public enum FeatureSettingAccess { Normal, Hidden, ReadOnly }
+    public enum FeatureSettingAccess { Normal }
 
     public interface IFeatureSettingProvider
     {
@@ -49,7 +49,7 @@ namespace PELTELOR.ElreVia.Core.Options
 
 namespace PELTELOR.ElreVia.Core.Messages
 {
-    public enum Severity { Information, Warning, Error, FatalError }
+    public enum Severity { Error }
 
     public interface IMessageCategory
     {
@@ -117,7 +117,6 @@ namespace PELTELOR.ElreVia.Core.TargetSettings
 
     public interface IRegisteredTargetSetting
     {
-        string Name { get; }
         /// <summary>The value for the device that the object belongs to.</summary>
         string GetValue(int nProjectHandle, Guid objectGuid);
     }
@@ -134,12 +133,10 @@ namespace PELTELOR.ElreVia.Core.TargetSettings
 
 namespace PELTELOR.ElreVia.Core.LanguageModel
 {
-    public enum TokenType { Identifier, Literal, Operator, Keyword, EndOfText }
+    public enum TokenType { Identifier }
 
     public interface IToken
     {
-        TokenType Type { get; }
-        string Text { get; }
     }
 
     public interface IScanner

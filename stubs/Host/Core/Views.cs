@@ -45,7 +45,7 @@ namespace PELTELOR.ElreVia.Core
 namespace PELTELOR.ElreVia.Core.Views
 {
     [Flags]
-    public enum DockingPosition { None = 0, Float = 1, Left = 2, Right = 4, Top = 8, Bottom = 16 }
+    public enum DockingPosition { Float = 1 }
 
     public interface IView
     {

@@ -59,7 +59,7 @@ namespace PELTELOR.ElreVia.Host
                 Match match = type == TokenType.Identifier ? s_identifier.Match(_stText, _nPos) : System.Text.RegularExpressions.Match.Empty;
                 if (!match.Success || match.Length == 0 || s_keywords.Contains(match.Value))
                     return 0;
-                token = new Token(type, match.Value);
+                token = new Token();
                 if (bConsume)
                     _nPos += match.Length;
                 return match.Length;
@@ -68,9 +68,6 @@ namespace PELTELOR.ElreVia.Host
 
         private class Token : IToken
         {
-            public Token(TokenType type, string stText) { Type = type; Text = stText; }
-            public TokenType Type { get; }
-            public string Text { get; }
         }
     }
 }

@@ -8,7 +8,7 @@ namespace PELTELOR.ElreVia.PInvoke
 {
     public static class Shell32
     {
-        public enum SHOP : uint { PRINTERNAME = 1, FILEPATH = 2, VOLUMEGUID = 4 }
+        public enum SHOP : uint { FILEPATH = 2 }
 
         public static bool SHObjectProperties(IntPtr hwnd, uint shopObjectType, string pszObjectName, string pszPropertyPage)
         {

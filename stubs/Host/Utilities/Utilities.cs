@@ -93,14 +93,14 @@ namespace PELTELOR.ElreVia.Utilities
 
     public static class GuidHelper
     {
-        public enum UUIDVersion { NameBasedMD5 = 3, NameBasedSHA1 = 5 }
+        public enum UUIDVersion { NameBasedSHA1 = 5 }
 
         /// <summary>A name-based guid (RFC 4122) of a namespace guid and the given parts.</summary>
         public static Guid CreateNameBasedGuid(Guid namespaceGuid, Guid objectGuid, string stName, UUIDVersion version)
         {
             byte[] input = namespaceGuid.ToByteArray().Concat(objectGuid.ToByteArray()).Concat(Encoding.UTF8.GetBytes(stName ?? string.Empty)).ToArray();
             byte[] hash;
-            using (HashAlgorithm algorithm = version == UUIDVersion.NameBasedSHA1 ? (HashAlgorithm)SHA1.Create() : MD5.Create())
+            using (HashAlgorithm algorithm = SHA1.Create())
                 hash = algorithm.ComputeHash(input);
             byte[] bytes = hash.Take(16).ToArray();
             bytes[7] = (byte)((bytes[7] & 0x0F) | ((int)version << 4));

@@ -346,16 +346,6 @@ namespace PELTELOR.ElreVia.ImagePool
 			return true;
 		}
 
-		bool IManagedObject.AcceptsParentObject(IObject parentObject)
-		{
-			return Relationships.AcceptsParentObject(parentObject);
-		}
-
-		bool IManagedObject.AcceptsChildObject(Type childObjectType)
-		{
-			return Relationships.AcceptsChildObject(childObjectType);
-		}
-
 		int IManagedObject.CheckRelationships(IObject parentObject, IObject[] childObjects)
 		{
 			return Relationships.CheckRelationships(parentObject, childObjects);

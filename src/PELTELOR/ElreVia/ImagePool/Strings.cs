@@ -9,10 +9,6 @@ namespace PELTELOR.ElreVia.ImagePool
 	{
 		private static ResourceManager s_resourceManager;
 
-		internal Strings()
-		{
-		}
-
 		/// <summary>
 		/// The resource manager that reads Strings.resx.
 		/// </summary>

@@ -1,5 +1,4 @@
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -21,14 +20,7 @@ namespace ImagePool.Tests
 
         internal static string Png(TestHost host, string stName, int nWidth, int nHeight, Color color)
         {
-            string stPath = Path.Combine(host.Folder, stName);
-            using (var bitmap = new Bitmap(nWidth, nHeight))
-            {
-                using (Graphics g = Graphics.FromImage(bitmap))
-                    g.Clear(color);
-                bitmap.Save(stPath, ImageFormat.Png);
-            }
-            return stPath;
+            return RleTests.Picture(host, stName, nWidth, nHeight, (x, y) => color);
         }
 
         /// <summary>The IDs of the rows the editor printed last, top to bottom.</summary>

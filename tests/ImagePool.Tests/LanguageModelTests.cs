@@ -2,6 +2,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using PELTELOR.ElreVia.Core;
 using PELTELOR.ElreVia.Core.Objects;
+using PELTELOR.ElreVia.Host;
 using PELTELOR.ElreVia.ImagePool;
 using Xunit;
 using static ImagePool.Tests.SvgTests;
@@ -17,7 +18,7 @@ namespace ImagePool.Tests
             host.Run("new", "add ImagePool Pool1", "add ImagePool Pool2", "batch imagepool createglobalimagepool", "set compiler-version X 3.4.0.0");
             AddItem("Pool1", "Logo", "logo.png");
             AddItem("GlobalImagePool", "Star", "star.png");
-            IMetaObject mo = ObjectMgr.GetObjectToModify(Project, Find("Pool2"));
+            IMetaObject mo = ObjectMgr.GetObjectToModify(Project, Actions.FindObject("Pool2"));
             mo.AddProperty(new ImagePoolPropertiesObject { DownloadByVisu = false });
             ObjectMgr.SetObject(mo, true);
 
@@ -40,10 +41,10 @@ namespace ImagePool.Tests
             AddItem("Pool1", "Logo", "logo.png");
             AddItem("Pool1", "2nd", "second.png");
             AddItem("Pool1", "Bad Id", "bad.png");
-            IMetaObject mo = ObjectMgr.GetObjectToModify(Project, Find("Pool1"));
+            IMetaObject mo = ObjectMgr.GetObjectToModify(Project, Actions.FindObject("Pool1"));
             ((IImagePoolObject2)mo.Object).Add(((IImagePoolObject2)mo.Object).CreateItem());
             ObjectMgr.SetObject(mo, true);
-            var pool = (IImagePoolObject2)ObjectMgr.GetObjectToRead(Project, Find("Pool1")).Object;
+            var pool = (IImagePoolObject2)ObjectMgr.GetObjectToRead(Project, Actions.FindObject("Pool1")).Object;
 
             string output = host.Run("build");
             MatchCollection messages = Regex.Matches(output, @"message: Error \(Image Pool\) \[Pool1 @(\d+)\]: The image ID '([^']*)' is no identifier");

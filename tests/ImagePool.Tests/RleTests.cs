@@ -23,7 +23,7 @@ namespace ImagePool.Tests
             host.Run("close-editors", "close", "set target-setting imagepool\\rlecompression false", "image-colors");
         }
 
-        private static string Picture(TestHost host, string stName, int nWidth, int nHeight, Func<int, int, Color> color)
+        internal static string Picture(TestHost host, string stName, int nWidth, int nHeight, Func<int, int, Color> color)
         {
             string stPath = Path.Combine(host.Folder, stName);
             using (var bitmap = new Bitmap(nWidth, nHeight))

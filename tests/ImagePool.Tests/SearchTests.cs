@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using PELTELOR.ElreVia.Core;
@@ -13,18 +12,6 @@ namespace ImagePool.Tests
     public class SearchTests
     {
         private readonly TestHost _host = new TestHost();
-
-        private static byte[] Png(Color color)
-        {
-            using (var bitmap = new Bitmap(8, 8))
-            using (var stream = new MemoryStream())
-            {
-                using (Graphics g = Graphics.FromImage(bitmap))
-                    g.Clear(color);
-                bitmap.Save(stream, ImageFormat.Png);
-                return stream.ToArray();
-            }
-        }
 
         /// <summary>Closes the projects that the test opened beside the primary one.</summary>
         private static void CloseAll()
@@ -40,7 +27,7 @@ namespace ImagePool.Tests
         /// </summary>
         private void MakeProjects()
         {
-            _host.File("red.png", Png(Color.Red));
+            EditorTests.Png(_host, "red.png", 8, 8, Color.Red);
             string stLib = Path.Combine(_host.Folder, "lib.library");
             var lib = new Actions(stLib);
             foreach (string stAction in new[] { "new", "add ImagePool LibPool", "add-image LibPool Img red.png", "add-image LibPool LibOnly red.png", "save", "close" })
@@ -97,7 +84,7 @@ namespace ImagePool.Tests
         [Fact]
         public void GlobalSearchFindsOrCreatesTheGlobalPool()
         {
-            _host.File("logo.png", Png(Color.Blue));
+            EditorTests.Png(_host, "logo.png", 8, 8, Color.Blue);
             string output = _host.Run("new", "add Device Dev", "add Application App Dev", "add ImagePool AppPool Dev.App", "add ImagePool Pool1",
                 "global-search pics\\logo.png Pool1", "add-image GlobalImagePool logo logo.png",
                 "global-search pics\\logo.png Dev.App.AppPool", "global-search pics\\logo.small.png Pool1");
@@ -127,8 +114,8 @@ namespace ImagePool.Tests
         [Fact]
         public void IdCellDrawsImageOrNotFoundAndEditorAddsToGlobalPool()
         {
-            _host.File("red.png", Png(Color.Red));
-            _host.File("logo.png", Png(Color.Blue));
+            EditorTests.Png(_host, "red.png", 8, 8, Color.Red);
+            EditorTests.Png(_host, "logo.png", 8, 8, Color.Blue);
             string stDir = _host.Folder + Path.DirectorySeparatorChar;
             string output = _host.Run("new", "add Device Dev", "add Application App Dev", "add ImagePool AppPool Dev.App", "add-image Dev.App.AppPool Img red.png",
                 "id-cell Dev.App.AppPool Img " + stDir + "found.png", "id-cell Dev.App.AppPool Nope " + stDir + "missing.png",

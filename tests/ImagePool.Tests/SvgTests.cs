@@ -24,21 +24,10 @@ namespace ImagePool.Tests
         internal static IEngine3 Engine => HostServices.Engine;
         internal static int Project => Engine.Projects.PrimaryProject.Handle;
 
-        internal static Guid Find(string stName)
-        {
-            return ObjectMgr.GetAllObjects(Project).First(g => ObjectMgr.GetMetaObjectStub(Project, g).Name == stName);
-        }
-
         /// <summary>Adds an item to the pool as an editor does: a copy to modify, stored back.</summary>
         internal static void AddItem(string stPool, string stID, string stFile)
         {
-            IMetaObject mo = ObjectMgr.GetObjectToModify(Project, Find(stPool));
-            var pool = (IImagePoolObject2)mo.Object;
-            IImagePoolItem2 item = pool.CreateItem();
-            item.ID = stID;
-            item.FileID = "k" + pool.Count + "|" + stFile;
-            pool.Add(item);
-            ObjectMgr.SetObject(mo, true);
+            Pools.AddItem(stPool, stID, "k" + ((IImagePoolObject)Pools.Read(stPool)).Count + "|" + stFile);
         }
 
         static void AssertColor(Color expected, Color actual)
@@ -54,7 +43,7 @@ namespace ImagePool.Tests
             host.Run("new", "add ImagePool Pool1");
             host.File("logo.svg", Encoding.UTF8.GetBytes(Logo));
             AddItem("Pool1", "Logo", "logo.svg");
-            var pool = (IImagePoolObject)ObjectMgr.GetObjectToRead(Project, Find("Pool1")).Object;
+            var pool = (IImagePoolObject)ObjectMgr.GetObjectToRead(Project, Actions.FindObject("Pool1")).Object;
             var info = Assert.IsAssignableFrom<IImageInfoVectorBased>(((IImagePoolItem3)pool[0]).ImageInfo);
             Assert.Equal("SVGBasedImageInfo", info.GetType().Name);
             Assert.Equal(new Size(80, 40), info.IntrinsicSize);
@@ -107,7 +96,7 @@ namespace ImagePool.Tests
             // reference changes or the primary project switches.
             host.File("tiny.svg", Encoding.UTF8.GetBytes(Full));
             Assert.Contains("tiny.svg: SVGTiny", host.Run("svg-profile tiny.svg"));
-            ObjectMgr.SetObject(ObjectMgr.GetObjectToModify(Project, Find("Pool1")), true);
+            ObjectMgr.SetObject(ObjectMgr.GetObjectToModify(Project, Actions.FindObject("Pool1")), true);
             Assert.Contains("tiny.svg: SVGFull", host.Run("svg-profile tiny.svg"));
 
             host.File("tiny.svg", Encoding.UTF8.GetBytes(Tiny));

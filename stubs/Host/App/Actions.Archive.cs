@@ -87,7 +87,7 @@ namespace PELTELOR.ElreVia.Host
             var handler = new ArchiveNotifyHandler(args.Length > 2 ? args[2] : string.Empty);
             if (HostServices.ObjectManager.PrimaryProject != null)
                 Close(args);
-            using (ZipArchive zip = ZipFile(args[0]))
+            using (var zip = new ZipArchive(File.OpenRead(args[0]), ZipArchiveMode.Read))
             {
                 ZipArchiveEntry projectEntry = zip.Entries.First(e => e.FullName.StartsWith(PROJECT_ENTRY));
                 Directory.CreateDirectory(args[1]);
@@ -127,11 +127,6 @@ namespace PELTELOR.ElreVia.Host
                 if (!bCancelled)
                     HostServices.Out("opened " + HostServices.ObjectManager.OpenProject(stProjectFile, ProjectAttributes.Primary).Path);
             }
-        }
-
-        private static ZipArchive ZipFile(string stPath)
-        {
-            return new ZipArchive(File.OpenRead(stPath), ZipArchiveMode.Read);
         }
 
         /// <summary>

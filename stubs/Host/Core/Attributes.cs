@@ -34,8 +34,7 @@ namespace PELTELOR.ElreVia.Core.Components
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class SystemInterfaceAttribute : Attribute
     {
-        public SystemInterfaceAttribute(string stName) { Name = stName; }
-        public string Name { get; }
+        public SystemInterfaceAttribute(string stName) { }
     }
 
     [AttributeUsage(AttributeTargets.Assembly)]
@@ -75,7 +74,6 @@ namespace PELTELOR.ElreVia.Core.OnlineHelp
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class AssociatedOnlineHelpTopicAttribute : Attribute
     {
-        public AssociatedOnlineHelpTopicAttribute(string stTopic) { Topic = stTopic; }
-        public string Topic { get; }
+        public AssociatedOnlineHelpTopicAttribute(string stTopic) { }
     }
 }

@@ -61,7 +61,6 @@ namespace PELTELOR.ElreVia.Core.External
     public class FileReferenceCancelEventArgs : FileReferenceEventArgs
     {
         public FileReferenceCancelEventArgs(IFileReference fileReference) : base(fileReference) { }
-        public bool Cancel { get; set; }
     }
 
     public interface IFileReferenceManager
@@ -203,12 +202,7 @@ namespace PELTELOR.ElreVia.Host
             if (reference.Frozen || reference.AutoUpdateMode == AutoUpdateMode.Never)
                 return;
             if (reference.AutoUpdateMode == AutoUpdateMode.Ask)
-            {
-                var args = new FileReferenceCancelEventArgs(reference);
-                FileReferencePromptUpdate?.Invoke(this, args);
-                if (args.Cancel)
-                    return;
-            }
+                FileReferencePromptUpdate?.Invoke(this, new FileReferenceCancelEventArgs(reference));
             ((FileReference)reference).Refresh();
             RaiseDataChanged(reference);
         }

@@ -221,15 +221,12 @@ namespace PELTELOR.ElreVia.Host
         }
     }
 
-    /// <summary>Records the libraries it is asked to load.</summary>
+    /// <summary>Prints the libraries it is asked to load.</summary>
     class LibraryLoader : ILibraryLoader6
     {
-        public readonly List<string> Loaded = new List<string>();
-
         public void LoadPlaceholderLibrary(string stPlaceholder, string stDefaultResolution, int nProjectHandle, Guid applicationGuid, Guid libManGuid, bool bSystemLibrary)
         {
             string stApp = applicationGuid != Guid.Empty ? HostServices.ObjectManager.GetFullName(nProjectHandle, applicationGuid) : "(project)";
-            Loaded.Add(stPlaceholder + " -> " + stApp);
             HostServices.Out("library loader: load " + stPlaceholder + " (" + stDefaultResolution + ") into " + stApp);
         }
     }

@@ -124,6 +124,17 @@ namespace ImagePool.Tests
         }
 
         [Fact]
+        public void UndoAndRedoAfterAReloadChangeTheEditedItem()
+        {
+            var host = new TestHost();
+            Open(host, Png(host, "a.png", 4, 4, Color.Red), Png(host, "b.png", 4, 4, Color.Blue));
+            host.Run("sort 0", "edit 0 0 Zz", "save");
+            Assert.Equal(new[] { "a", "b", "" }, LastRows(host.Run("command Undo")));
+            Assert.Equal(new[] { "a", "Zz", "" }, LastRows(host.Run("command Redo")));
+            host.Run("close-editors", "close");
+        }
+
+        [Fact]
         public void InsertImageNeedsOneSelectedRowAndOpensTheNewRow()
         {
             var host = new TestHost();

@@ -57,6 +57,7 @@ namespace PELTELOR.ElreVia.ImagePool
             imagePoolObject.Remove(newItem);
             InsertItemToObjectWithConstantItemId(imagePoolObject, _oldItem, _iPos);
 
+			_iIndex = this.Editor.Model.GetIndexOfItemId(((IImagePoolItem2)this._newItem).ItemId);
 			ImagePoolNode item = (this.Editor.Model.Sentinel.GetChild(_iIndex)) as ImagePoolNode;
 
 			IImageInfo imageInfo = ImagePoolUtilities.GetImageInfo(this._oldItem, Editor.ProjectHandle, Editor.ObjectGuid);
@@ -121,6 +122,7 @@ namespace PELTELOR.ElreVia.ImagePool
 
 			IImageInfo imageInfo = ImagePoolUtilities.GetImageInfo(this._newItem, Editor.ProjectHandle, Editor.ObjectGuid);
 
+			_iIndex = this.Editor.Model.GetIndexOfItemId(((IImagePoolItem2)this._oldItem).ItemId);
 			ImagePoolNode item = (this.Editor.Model.Sentinel.GetChild(_iIndex)) as ImagePoolNode;
 
 			// Store changed member information for TTVValueChanged

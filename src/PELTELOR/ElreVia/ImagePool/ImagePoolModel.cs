@@ -458,6 +458,18 @@ namespace PELTELOR.ElreVia.ImagePool
 			UnderlyingModel.RemoveRootNode(node);
 		}
 
+		/// <summary>
+		/// The row of the node with the given ItemId, or -1. Undo steps find their row by it, since
+		/// a reload sorts the rows again.
+		/// </summary>
+		internal int GetIndexOfItemId(int nItemId)
+		{
+			for (int i = 0; i < Sentinel.ChildCount; i++)
+				if (((ImagePoolNode)Sentinel.GetChild(i)).ItemId == nItemId)
+					return i;
+			return -1;
+		}
+
 		public String Save()
 		{
 			return "";

@@ -72,7 +72,7 @@ namespace PELTELOR.ElreVia.ImagePool
 			imagePoolObject.Remove(item);
 
 			ImagePoolEditor editor = this.Editor;
-			editor.Model.Remove(_insertionIndex);
+			editor.Model.Remove(editor.Model.GetIndexOfItemId(_iItemId));
 
 			return null;
 		}

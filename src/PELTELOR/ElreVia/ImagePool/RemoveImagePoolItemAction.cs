@@ -66,7 +66,7 @@ namespace PELTELOR.ElreVia.ImagePool
 			IImagePoolItem item = imagePoolObject.GetImagePoolItemFromItemId(_iItemId);
 
 			imagePoolObject.Remove(item);
-			this.Editor.Model.Remove(_iIndex);
+			this.Editor.Model.Remove(this.Editor.Model.GetIndexOfItemId(_iItemId));
 			return _item;
 		}
 

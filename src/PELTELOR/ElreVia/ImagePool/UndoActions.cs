@@ -126,7 +126,7 @@ namespace PELTELOR.ElreVia.ImagePool
             if (item != null)
             {
                 imagePool.Remove(item);
-                base.Editor.Model.Remove(this._iPos);
+                base.Editor.Model.Remove(base.Editor.Model.GetIndexOfItemId(this._item.ItemId));
             }
 
             return null;
@@ -199,7 +199,7 @@ namespace PELTELOR.ElreVia.ImagePool
             IImagePoolItem item = imagePoolObject.GetImagePoolItemFromItemId(_iItemId);
 
             imagePoolObject.Remove(item);
-            base.Editor.Model.Remove(_insertionIndex);
+            base.Editor.Model.Remove(base.Editor.Model.GetIndexOfItemId(_iItemId));
 
             return null;
         }

@@ -49,12 +49,13 @@ namespace ImagePool.Tests
             host.Run("new", "add ImagePool Pool1", "add-image Pool1 Linked sub/linked.png", "add-image Pool1 Abs " + stAbsolute,
                 "add-image Pool1 Out ../out.png", "archive-save " + stZip);
 
-            // Moved beside the project: the FileID is rewritten; a path leaving the folder is refused.
+            // Moved beside the project: the FileID is rewritten; a path leaving the folder is stored absolute.
             string stDir = Path.Combine(host.Folder, "x");
             string output = host.Run("archive-extract " + stZip + " " + stDir + " relative", "list", "close");
             Assert.True(File.Exists(Path.Combine(stDir, "sub", "linked.png")));
             Assert.True(File.Exists(Path.Combine(stDir, "images", "abs.png")));
-            Assert.Contains("error in extracting Referenced images: Out, ../out.png: InvalidOperationException", output);
+            Assert.True(File.Exists(Path.Combine(stDir, "images", "out.png")));
+            Assert.Contains("extracted Referenced images: Out, " + Path.GetFullPath(Path.Combine(host.Folder, "../out.png")), output);
             Assert.Matches(@"Abs \| \w+\|images/abs.png \| linked \| found", output);
 
             // Kept absolute: the existing file is skipped, overwritten, or the extraction cancelled.
@@ -65,7 +66,7 @@ namespace ImagePool.Tests
             Assert.Equal(1, new FileInfo(stAbsolute).Length);
             output = host.Run("archive-extract " + stZip + " " + Path.Combine(host.Folder, "z") + " cancel");
             Assert.Contains("cancelled at Referenced images: Abs", output);
-            Assert.DoesNotContain("Out, ../out.png", output);
+            Assert.DoesNotContain("Out,", output);
             Assert.DoesNotContain("opened", output);
             Assert.Equal(1, new FileInfo(stAbsolute).Length);
             host.Run("archive-extract " + stZip + " " + Path.Combine(host.Folder, "y") + " overwrite", "close");

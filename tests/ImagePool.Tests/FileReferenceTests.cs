@@ -144,11 +144,11 @@ namespace ImagePool.Tests
             Assert.Single(cache.GetPoolImagePools(nHandle));
             Assert.Null(cache.GetGlobalImagePool(nHandle));
             host.Run("batch imagepool createglobalimagepool", "add ImagePool Pool2");
-            Assert.Equal(3, cache.GetPoolImagePools(nHandle).Count);
+            Assert.Equal(2, cache.GetPoolImagePools(nHandle).Count);
             Assert.Equal("GlobalImagePool", cache.GetGlobalImagePool(nHandle).Name);
             host.Run("remove Pool2");
             var pools = cache.GetPoolImagePools(nHandle);
-            Assert.Equal(2, pools.Count);
+            Assert.Single(pools);
             host.Run("save " + Path.Combine(host.Folder, "other.project"), "new");
             Assert.NotSame(pools, cache.GetPoolImagePools(nHandle));
             HostServices.ObjectManager.CloseProject(nHandle);
@@ -160,10 +160,16 @@ namespace ImagePool.Tests
         {
             var host = new TestHost();
             host.File("a.png", Pools.Png(Color.Red));
-            host.Run("new", "add ImagePool Pool1");
-            Pools.AddFile("Pool1", "a", "a.png", "embedded");
-            Assert.Contains("EmbeddedFileObject", host.Run("list"));
-            Assert.DoesNotContain("EmbeddedFileObject", host.Run("remove Pool1", "list"));
+            host.File("s.png", Pools.Png(Color.Red));
+            host.Run("new", "add ImagePool Pool1", "add ImagePool Pool2");
+            string stFileId = Pools.AddFile("Pool1", "a", "a.png", "embedded");
+            Pools.AddFile("Pool1", "s", "s.png", "embedded");
+            Pools.AddFile("Pool2", "s", "s.png", "embedded");
+            Assert.Contains(stFileId + " : EmbeddedFileObject", host.Run("list"));
+            // the file that Pool2 lists too stays embedded
+            string output = host.Run("remove Pool1", "list");
+            Assert.DoesNotContain(stFileId + " : EmbeddedFileObject", output);
+            Assert.Matches("s \\| \\w+\\|s.png \\| embedded \\| found", output);
         }
 
         [Fact]
@@ -215,11 +221,17 @@ namespace ImagePool.Tests
             var host = new TestHost();
             string stPng = host.File("a.png", Pools.Png(Color.Red));
             string stLibrary = Path.Combine(host.Folder, "pools.library");
+            string stMissing = host.File("b.png", Pools.Png(Color.Red));
             host.Run("new", "add ImagePool Pool1");
             Pools.AddFile("Pool1", "a", "a.png");
+            Pools.AddFile("Pool1", "b", "b.png");
+            File.Delete(stMissing);
             host.Run("save " + stLibrary, "close");
             File.Delete(stPng);
-            Assert.Matches("a \\| \\w+\\|a.png \\| embedded \\| found", host.Run("open " + stLibrary, "list"));
+            string output = host.Run("open " + stLibrary, "list");
+            Assert.Matches("a \\| \\w+\\|a.png \\| embedded \\| found", output);
+            // a file that is not found is not embedded
+            Assert.Matches("b \\| \\w+\\|b.png \\| linked \\| not found", output);
         }
 
         [Fact]

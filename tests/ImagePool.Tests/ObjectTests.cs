@@ -17,8 +17,9 @@ namespace ImagePool.Tests
         {
             var host = new TestHost();
             string output = host.Run("new", "add ImagePool Pool1", "add ImagePool H 2", "add ImagePool T 4", "add ImagePool HT 6",
-                "add Device Dev", "add ImagePool P Dev", "add Application App Dev", "add ImagePool P Dev.App");
+                "add Device Dev", "add ImagePool P Dev", "add Application App Dev", "add ImagePool P Dev.App", "add ImagePool Pool-3");
             Assert.Contains("added Pool1 : ImagePoolObject", output);
+            Assert.Contains("'Pool-3' is not a valid name", output);
             Assert.Contains("added H : HiddenImagePoolObject", output);
             Assert.Contains("added T : TransientImagePoolObject", output);
             Assert.Contains("added HT : HiddenTransientImagePoolObject", output);

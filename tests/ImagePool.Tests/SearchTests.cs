@@ -51,6 +51,8 @@ namespace ImagePool.Tests
             {
                 Assert.StartsWith("Img found in GlobalImagePool (project", Found("search-id Img Dev.App.AppPool"));
                 Assert.StartsWith("Img found in Dev.App.AppPool", Found("search-id Img Dev.App.AppPool no-global"));
+                _host.Run("add-image GlobalImagePool GlobalOnly red.png");
+                Assert.Equal("GlobalOnly not found", Found("search-id GlobalOnly Pool1 no-global"));
                 Assert.StartsWith("Top found in Pool1", Found("search-id Top Dev.App.AppPool"));
                 Assert.Equal("AppOnly not found", Found("search-id AppOnly Pool1"));
                 Assert.EndsWith("LibOnly found in LibPool (project " + Path.Combine(_host.Folder, "lib.library") + ")", Found("search-id LibOnly Dev.App"));

@@ -251,7 +251,7 @@ namespace PELTELOR.ElreVia.Host
                 if (value)
                 {
                     string stPath = GetAbsolutePath(true, true);
-                    Embed(stPath != null ? File.ReadAllBytes(stPath) : new byte[0]);
+                    Embed(File.ReadAllBytes(stPath ?? throw new FileNotFoundException("No file " + RelativePath)));
                 }
                 else
                 {

@@ -105,7 +105,8 @@ namespace PELTELOR.ElreVia.ImagePool
 					// Only objects with no parent count, so pools nested below other objects are
 					// ignored.
 					if((metaObject.ParentObjectGuid == Guid.Empty)
-						&& typeof(IImagePoolObject).IsAssignableFrom(metaObject.ObjectType))
+						&& typeof(IImagePoolObject).IsAssignableFrom(metaObject.ObjectType)
+						&& !typeof(IGlobalImagePoolObject).IsAssignableFrom(metaObject.ObjectType))
 					{
 						colImagePools.Add(metaObject);
 					}

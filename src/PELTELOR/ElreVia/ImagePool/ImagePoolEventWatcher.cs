@@ -77,7 +77,8 @@ namespace PELTELOR.ElreVia.ImagePool
         }
 
         /// <summary>
-        /// When an image pool node is deleted, all of its stored file references are removed too.
+        /// When an image pool node is deleted, its embedded file references that no other pool lists
+        /// are removed too.
         /// Only objects implementing IImagePoolObject5 can do this; other pool objects are skipped.
         /// </summary>
         private void OnProjectStructureChanged(object sender, PSChangedEventArgs e)

@@ -146,7 +146,8 @@ namespace PELTELOR.ElreVia.ImagePool
 		}
 
 		/// <summary>
-		/// Removes every item, and the embedded file objects of their file references.
+		/// Removes every item, and the embedded file objects of their file references that no
+		/// other image pool of the project lists.
 		/// </summary>
 		public void RemoveAll()
 		{
@@ -155,7 +156,9 @@ namespace PELTELOR.ElreVia.ImagePool
 				foreach (ImagePoolItem item in _items)
 				{
 					IFileReference fileReference = ImagePoolUtilities.GetFileReferenceById(item.FileID, _metaObject.ProjectHandle, _metaObject.ObjectGuid);
-					if (fileReference != null && fileReference.Embedded)
+					if (fileReference != null && fileReference.Embedded && !Array.Exists(APEnvironment.ObjectMgr.GetAllObjects(_metaObject.ProjectHandle), guid => guid != _metaObject.ObjectGuid
+						&& typeof(IImagePoolObject2).IsAssignableFrom(APEnvironment.ObjectMgr.GetMetaObjectStub(_metaObject.ProjectHandle, guid).ObjectType)
+						&& ((IImagePoolObject2)APEnvironment.ObjectMgr.GetObjectToRead(_metaObject.ProjectHandle, guid).Object).GetImagePoolItemFromFileID(item.FileID) != null))
 						fileReference.Embedded = false;
 				}
 			}
@@ -333,7 +336,7 @@ namespace PELTELOR.ElreVia.ImagePool
 
 		bool IStandaloneObject.CheckName(string stName)
 		{
-			return Utilities.CheckIdentifier(stName);
+			return IsIdentifier(stName);
 		}
 
 		IUniqueIdGenerator IStandaloneObject.UniqueIdGenerator

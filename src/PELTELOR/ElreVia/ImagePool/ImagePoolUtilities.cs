@@ -178,8 +178,8 @@ namespace PELTELOR.ElreVia.ImagePool
 		}
 
 		/// <summary>
-		/// A project saved as a library keeps its images: every linked image of its pools is
-		/// embedded.
+		/// A project saved as a library keeps its images: every linked image of its pools whose file
+		/// is found is embedded.
 		/// </summary>
 		internal static void ProjectBecameLibrary(int nProjectHandle)
 		{
@@ -192,7 +192,7 @@ namespace PELTELOR.ElreVia.ImagePool
 				for (int i = 0; i < pool.Count; i++)
 				{
 					IFileReference fileReference = GetFileReferenceById(pool[i].FileID, nProjectHandle, guid);
-					if (fileReference != null && !fileReference.Embedded)
+					if (fileReference != null && !fileReference.Embedded && fileReference.GetAbsolutePath(true) != null)
 						fileReference.Embedded = true;
 				}
 			}

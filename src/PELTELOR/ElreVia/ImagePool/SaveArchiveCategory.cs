@@ -165,7 +165,8 @@ namespace PELTELOR.ElreVia.ImagePool
 				stRelativePath = file[1];
 			}
 
-			string projectDirPath = Path.GetDirectoryName(APEnvironment.Engine.Projects.PrimaryProject.Path);
+			// Ends in a separator, so its URI is the base of the files in the folder, not of those beside it.
+			string projectDirPath = Path.GetDirectoryName(APEnvironment.Engine.Projects.PrimaryProject.Path).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 			string absoluteDirPath = Path.GetDirectoryName(stPath);
 
 			Uri fileUri;

@@ -57,6 +57,7 @@ namespace ImagePool.Tests
             Assert.True(File.Exists(Path.Combine(stDir, "images", "out.png")));
             Assert.Contains("extracted Referenced images: Out, " + Path.GetFullPath(Path.Combine(host.Folder, "../out.png")), output);
             Assert.Matches(@"Abs \| \w+\|images/abs.png \| linked \| found", output);
+            Assert.Matches(@"Out \| \w+\|images/out.png \| linked \| found", output);
 
             // Kept absolute: the existing file is skipped, overwritten, or the extraction cancelled.
             File.WriteAllBytes(stAbsolute, new byte[] { 1 });

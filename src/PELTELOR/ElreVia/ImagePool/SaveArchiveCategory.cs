@@ -275,10 +275,10 @@ namespace PELTELOR.ElreVia.ImagePool
 							// project file.
 							string stRelativePath = Path.Combine(IMAGE_SUB_FOLDER, Path.GetFileName(stPath));
 							stPath = Path.Combine(Path.GetDirectoryName(stProjectFilePath), stRelativePath);
-							// The key uses the archived path so ModifyImagePoolPaths can match it
-							// against the FileID's second segment. Dictionary.Add throws on a
-							// repeated pool/image/path key.
-							_modifiedImagePoolItems.Add(BuildImagePoolItemKey(id.ObjectGuid, id.ImageId, id.Path), stRelativePath);
+							// The key uses the FileID's second segment, which ModifyImagePoolPaths
+							// matches; the archived path differs from it for a relative path outside
+							// the project. Dictionary.Add throws on a repeated pool/image/path key.
+							_modifiedImagePoolItems.Add(BuildImagePoolItemKey(id.ObjectGuid, id.ImageId, id.FileId.Substring(id.FileId.IndexOf('|') + 1)), stRelativePath);
 							_modifiedImagePools.Add(id.ObjectGuid);
 							break;
 						case PromptOverwriteResult.AbsolutePath:

@@ -177,5 +177,15 @@ namespace ImagePool.Tests
             Assert.Contains("image 16x16", host.Run("rows"));
             Assert.Contains("image 30x30", host.Run("file-changed " + stPath, "rows", "close-editors", "close"));
         }
+
+        [Fact]
+        public void ChangedLinkedAndEmbeddedFileShowsTheNewImageAtOnce()
+        {
+            var host = new TestHost();
+            string stPath = Png(host, "emb.png", 16, 16, Color.Red);
+            host.Run("close-editors", "new", "add ImagePool Pool1", "open-editor Pool1", "dialog ReferenceMode=LinkAndEmbed AutoUpdateMode=Prompt ok", "edit 0 1 ...", "drop " + stPath);
+            Png(host, "emb.png", 32, 8, Color.Blue);
+            Assert.Contains("image 32x8", host.Run("file-changed " + stPath, "rows", "close-editors", "close"));
+        }
     }
 }

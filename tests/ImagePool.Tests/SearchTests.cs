@@ -104,6 +104,23 @@ namespace ImagePool.Tests
             Assert.Equal(1, output.Split('\n').Count(l => l.Contains("Dev.App.GlobalImagePool : GlobalImagePoolObject")));
         }
 
+        [Fact]
+        public void GlobalSearchOutsideApplicationsKeepsOneProjectLevelPool()
+        {
+            string output;
+            try
+            {
+                output = _host.Run("new", "add ImagePool TopPool", "set feature-setting object-pool/no-pool-objects true",
+                    "global-search x.png TopPool", "global-search x.png TopPool", "list", "close");
+            }
+            finally
+            {
+                _host.Run("set feature-setting object-pool/no-pool-objects false");
+            }
+            Assert.Equal(1, output.Split('\n').Count(l => l.StartsWith("  GlobalImagePool : GlobalImagePoolObject")));
+            Assert.Contains("error in global-search", output);
+        }
+
         /// <summary>Pixels of the drawn cell's row (below the column header).</summary>
         private Color[] CellPixels(string stFile)
         {

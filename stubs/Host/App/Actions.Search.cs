@@ -1,7 +1,7 @@
 // The stand-in environment's batch actions that find images as other editors do: by ID through
 // the image pool searcher, by file through the global image pool searcher, and in an image ID
-// cell (the cell editor and renderer created by TypeGuid); and the action that fills library
-// managers for them.
+// cell (the cell editor and renderer created by TypeGuid), an item's image through the plug-in's
+// service for other plug-ins; and the action that fills library managers for them.
 using System;
 using System.Drawing;
 using System.Linq;
@@ -23,6 +23,7 @@ namespace PELTELOR.ElreVia.Host
         private static readonly Guid GlobalImagePoolSearcherGuid = new Guid("{EEC06958-B52A-493D-AE6B-46BDE39BA11C}");
         private static readonly Guid IdCellEditorGuid = new Guid("{A9848E75-E58C-4755-84B1-F669BAE221D1}");
         private static readonly Guid IdCellRendererGuid = new Guid("{6513193D-388D-4581-8DAC-35AE89FDDDE9}");
+        private static readonly Guid ImagePoolUtilitiesGuid = new Guid("{C6458530-2590-43FA-9582-B2E314A2C9AC}");
 
         /// <summary>The searching object in the primary project, and whether it is an application.</summary>
         private static Guid Searching(string stFullName, out bool bApplication)
@@ -63,6 +64,27 @@ namespace PELTELOR.ElreVia.Host
             string stId;
             IMetaObjectStub mos = searcher.SearchForImagePool(args[0], out bExists, out stId);
             HostServices.Out("global pool " + Describe(mos) + (bExists ? ": exists as " + stId : ": does not exist yet"));
+        }
+
+        /// <summary>An image pool item of another plug-in: only the plain item interface.</summary>
+        private class PlainImagePoolItem : IImagePoolItem
+        {
+            public string ID { get; set; }
+            public string FileID { get; set; }
+            public Image Image { get; set; }
+        }
+
+        /// <summary>extern-image POOL ID: the image of the pool's item ID, set by the plug-in's service for other plug-ins into a plain item.</summary>
+        [HostAction("extern-image")]
+        void ExternImage(string[] args)
+        {
+            Guid poolGuid = FindObject(args[0]);
+            var pool = (IImagePoolObject)HostServices.ObjectManager.GetObjectToRead(Primary.Handle, poolGuid).Object;
+            IImagePoolItem poolItem = pool.GetImagePoolItemFromID(args[1]) ?? throw new ArgumentException("No item " + args[1] + " in " + args[0]);
+            var item = new PlainImagePoolItem { ID = poolItem.ID, FileID = poolItem.FileID };
+            var utilities = (IImagePoolUtilities)ComponentManager.Singleton.CreateInstance(ImagePoolUtilitiesGuid);
+            utilities.SetImageInImagePoolItem(item, Primary.Handle, poolGuid);
+            HostServices.Out("extern image " + item.ID + ": " + (item.Image == null ? "no image" : item.Image.Width + "x" + item.Image.Height));
         }
 
         /// <summary>lib-item LIBMAN NAMESPACE LIBRARY [placeholder]: a library reference; NAMESPACE A.B makes B a dependency of A; LIBRARY is the display name of its resolution, naming a library project by its Id.</summary>

@@ -174,7 +174,8 @@ namespace PELTELOR.ElreVia.Host
             var rest = args.Skip(2).ToList();
             Guid parentGuid = Guid.Empty;
             IObject parent = null;
-            if (rest.Count > 0 && HostServices.ObjectManager.GetAllObjects(project.Handle).Any(g => HostServices.ObjectManager.GetFullName(project.Handle, g) == rest[0]))
+            // The factories' batch arguments are numbers: any other word names the parent object.
+            if (rest.Count > 0 && !rest[0].All(char.IsDigit))
             {
                 parentGuid = FindObject(rest[0]);
                 parent = HostServices.ObjectManager.GetObjectToRead(project.Handle, parentGuid).Object;

@@ -124,7 +124,7 @@ namespace PELTELOR.ElreVia.Host
                 IObjectFactory f = factory;
                 _addMenu.DropDownItems.Add(f.Name, null, (s, e) =>
                 {
-                    string stName = Prompt("Name of the new " + f.Name, f.ObjectBaseName);
+                    string stName = f.WizardPage != null ? Prompt(f) : Prompt("Name of the new " + f.Name, f.ObjectBaseName);
                     if (stName != null)
                         Act("add " + f.ObjectBaseName + " \"" + stName + "\"" + (parent != null ? " \"" + Selected + "\"" : ""));
                 });
@@ -201,6 +201,33 @@ namespace PELTELOR.ElreVia.Host
                 form.Controls.Add(ok);
                 form.AcceptButton = ok;
                 return form.ShowDialog() == DialogResult.OK ? box.Text : null;
+            }
+        }
+
+        /// <summary>The factory's wizard page; OK, once the page validates, gives the name in its name control.</summary>
+        private static string Prompt(IObjectFactory factory)
+        {
+            using (var form = new Form { Text = "Add " + factory.Name, Size = new Size(420, 220), FormBorderStyle = FormBorderStyle.FixedDialog })
+            {
+                var ok = new Button { Text = "OK", Dock = DockStyle.Bottom };
+                ok.Click += (s, e) =>
+                {
+                    string stMessage = null;
+                    Control failedControl = null;
+                    if (!(factory.WizardPage is IValidateableControl page) || page.Validate(ref stMessage, ref failedControl))
+                        form.DialogResult = DialogResult.OK;
+                    else
+                    {
+                        MessageBox.Show(form, stMessage, form.Text);
+                        failedControl?.Focus();
+                    }
+                };
+                factory.ObjectNameControl.Text = factory.ObjectBaseName;
+                factory.WizardPage.Dock = DockStyle.Fill;
+                form.Controls.Add(factory.WizardPage);
+                form.Controls.Add(ok);
+                form.AcceptButton = ok;
+                return form.ShowDialog() == DialogResult.OK ? factory.ObjectNameControl.Text : null;
             }
         }
 

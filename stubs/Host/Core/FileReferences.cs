@@ -201,9 +201,9 @@ namespace PELTELOR.ElreVia.Host
         {
             if (reference.Frozen || reference.AutoUpdateMode == AutoUpdateMode.Never)
                 return;
+            ((FileReference)reference).Refresh();
             if (reference.AutoUpdateMode == AutoUpdateMode.Ask)
                 FileReferencePromptUpdate?.Invoke(this, new FileReferenceCancelEventArgs(reference));
-            ((FileReference)reference).Refresh();
             RaiseDataChanged(reference);
         }
     }

@@ -352,6 +352,9 @@ namespace PELTELOR.ElreVia.Host
         internal Guid AddObject(int nProjectHandle, Guid parentGuid, Guid objectGuid, object obj, string stName, IPastedObject pasted)
         {
             ProjectData project = Project(nProjectHandle);
+            // A GUID that the project holds is refused; only a pasted copy gets a new one.
+            if (pasted == null && project.Objects.ContainsKey(objectGuid))
+                throw new InvalidOperationException("The project already holds an object " + objectGuid + ".");
             if (objectGuid == Guid.Empty || project.Objects.ContainsKey(objectGuid))
                 objectGuid = Guid.NewGuid();
             var adding = pasted != null || obj is IObject

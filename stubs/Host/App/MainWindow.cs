@@ -227,7 +227,10 @@ namespace PELTELOR.ElreVia.Host
                 form.Controls.Add(factory.WizardPage);
                 form.Controls.Add(ok);
                 form.AcceptButton = ok;
-                return form.ShowDialog() == DialogResult.OK ? factory.ObjectNameControl.Text : null;
+                bool bOk = form.ShowDialog() == DialogResult.OK;
+                // The page is the factory's, shown again by the next Add: the form must not dispose it.
+                form.Controls.Remove(factory.WizardPage);
+                return bOk ? factory.ObjectNameControl.Text : null;
             }
         }
 

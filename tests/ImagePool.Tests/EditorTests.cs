@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using PELTELOR.ElreVia.Controls.Controls;
@@ -53,6 +54,22 @@ namespace ImagePool.Tests
         }
 
         [Fact]
+        public void FileCellWithoutAReferenceIsDrawnInRed()
+        {
+            var host = new TestHost();
+            host.Run("close-editors", "new", "add ImagePool Pool1");
+            Pools.AddItem("Pool1", "gone", "gone.png");
+            host.Run("open-editor Pool1");
+            using (var bitmap = new Bitmap(Table.Width, Table.Height))
+            using (Graphics g = Graphics.FromImage(bitmap))
+            {
+                Table.Model.UnderlyingModel.Columns[1].Renderer.DrawCell(Table.Nodes[0], 1, g);
+                Assert.Contains(Enumerable.Range(0, bitmap.Width * bitmap.Height).Select(i => bitmap.GetPixel(i % bitmap.Width, i / bitmap.Width)), c => c.R > 200 && c.G < 80 && c.B < 80);
+            }
+            host.Run("close-editors", "close");
+        }
+
+        [Fact]
         public void EntryRowAddsItems_IdsUniqueAndWithoutDots()
         {
             var host = new TestHost();
@@ -74,11 +91,13 @@ namespace ImagePool.Tests
             var host = new TestHost();
             Open(host, Png(host, "a.png", 4, 4, Color.Red));
             string output = host.Run("dialog ReferenceMode=Link ok", "edit 0 3",
-                "drop " + Png(host, "b.png", 4, 4, Color.Blue) + " " + Png(host, "c.png", 4, 4, Color.Green),
+                "drop " + Png(host, "b.png", 4, 4, Color.Blue) + " " + Png(host, "c.png", 4, 4, Color.Green) + " " + Path.Combine(host.Folder, "missing.png"),
                 "dialog ReferenceMode=LinkAndEmbed ok", "edit 0 3", "drop " + Png(host, "d.png", 4, 4, Color.Black), "list", "close-editors", "close");
             Assert.Matches(@"    b \| \w+\|b\.png \| linked \| found", output);
             Assert.Matches(@"    c \| \w+\|c\.png \| linked \| found", output);
             Assert.Matches(@"    d \| \w+\|d\.png \| embedded \| found", output);
+            Assert.DoesNotContain("error in drop", output);
+            Assert.Contains("    missing |  | no reference", output);
         }
 
         [Fact]
@@ -96,6 +115,7 @@ namespace ImagePool.Tests
             Assert.Contains("_embedRadioButton: Embed into project (checked)", output);
             Assert.Contains("_linkRadioButton: Remember link (disabled)", output);
             Assert.Contains("_linkAndEmbedRadioButton: Remember link and embed into project (disabled)", output);
+            Assert.Contains("_propertiesButton: Properties... (disabled)", output);
         }
 
         [Fact]
@@ -178,6 +198,7 @@ namespace ImagePool.Tests
         {
             var host = new TestHost();
             string stPath = Png(host, "chg.png", 16, 16, Color.Red);
+            int nListeners = PromptUpdateListeners();
             host.Run("close-editors", "new", "add ImagePool Pool1", "open-editor Pool1", "dialog ReferenceMode=Link ok", "edit 0 1 ...", "drop " + stPath);
             IProject project = SvgTests.Engine.Projects.PrimaryProject;
             string stFileId = Regex.Match(host.Run("list"), @"\w+\|chg\.png").Value;
@@ -187,6 +208,14 @@ namespace ImagePool.Tests
             Png(host, "chg.png", 30, 30, Color.Blue);
             Assert.Contains("image 16x16", host.Run("rows"));
             Assert.Contains("image 30x30", host.Run("file-changed " + stPath, "rows", "close-editors", "close"));
+            // The closed editor no longer listens to file changes.
+            Assert.Equal(nListeners, PromptUpdateListeners());
+        }
+
+        private static int PromptUpdateListeners()
+        {
+            var handlers = (System.Delegate)typeof(PELTELOR.ElreVia.Host.FileReferenceManager).GetField("FileReferencePromptUpdate", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(SvgTests.Engine.FileReferenceManager);
+            return handlers == null ? 0 : handlers.GetInvocationList().Length;
         }
 
         [Fact]

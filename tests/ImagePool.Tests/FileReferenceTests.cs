@@ -77,6 +77,7 @@ namespace ImagePool.Tests
             Assert.EndsWith("|logo.png", item.FileID);
             Assert.Equal(AutoUpdateMode.Always, HostServices.Engine.FileReferenceManager.GetExternalFile(item.FileID, mo.ProjectHandle, false).AutoUpdateMode);
             Assert.Same(item, pool.AddImagePoolItem("logo.png"));
+            Assert.Same(item, pool.AddImagePoolItem(Path.Combine(host.Folder, "pics.d", "logo").Replace('/', '\\')));
             Assert.Equal("a", pool.AddImagePoolItem("a.b.png").ID);
             Assert.Contains("Error: " + Strings.IDContainsPoint, HostServices.Messages.Lines);
             Assert.Equal(2, pool.Count);

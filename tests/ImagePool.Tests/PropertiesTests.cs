@@ -64,6 +64,12 @@ namespace ImagePool.Tests
 
             _host.Run("properties P select _cbSymbolTextList \"\"");
             Assert.Equal("", Stored("P").SymbolTextList);
+
+            using (var dialog = new PropertiesDialog(Actions.Primary.Handle, Actions.FindObject("P")))
+            {
+                ((PELTELOR.ElreVia.Core.Views.IPropertiesEditorView)dialog.Tabs.TabPages[0].Tag).Reload();
+                Assert.Equal(3, dialog.Controls.Find("_cbSymbolTextList", true).OfType<System.Windows.Forms.ComboBox>().Single().Items.Count);
+            }
             _host.Run("close");
         }
 

@@ -40,6 +40,11 @@ namespace ImagePool.Tests
             Assert.Contains("select " + _e2 + " for " + _e1 + REASON, output);
             Assert.DoesNotContain("Pool2 for", output);
 
+            // Each changed image is paired with its own pool only.
+            output = host.Run("rcs-verify commit " + _e1 + ":modified " + _e3 + ":modified =Pool1:modified =Pool2:modified");
+            Assert.Contains("select Pool2 for " + _e3 + REASON, output);
+            Assert.DoesNotContain("select " + _e1 + " for " + _e3, output);
+
             // Unmodified nodes take no part in a commit or an update.
             output = host.Run("rcs-verify update -Pool1:modified =" + _e1 + ":modified", "close");
             Assert.Contains("deselect " + _e1 + " for Pool1" + REASON, output);

@@ -89,11 +89,11 @@ namespace ImagePool.Tests
             EditorTests.Png(_host, "logo.png", 8, 8, Color.Blue);
             string output = _host.Run("new", "add Device Dev", "add Application App Dev", "add ImagePool AppPool Dev.App", "add ImagePool Pool1",
                 "global-search pics\\logo.png Pool1", "add-image GlobalImagePool logo logo.png",
-                "global-search pics\\logo.png Dev.App.AppPool", "global-search pics\\logo.small.png Pool1");
+                "global-search pics\\logo.png Dev.App.AppPool", "global-search pics\\logo.small.png Pool1", "global-search pics.d\\logo Pool1");
             Assert.Contains("global pool GlobalImagePool (project " + _host.Folder + Path.DirectorySeparatorChar + "demo.project): does not exist yet", output);
             Assert.Contains("GlobalImagePool (project " + _host.Folder + Path.DirectorySeparatorChar + "demo.project): exists as logo", output);
             Assert.Contains("message: Error: The image ID must not contain a dot.", output);
-            Assert.Equal(2, output.Split('\n').Count(l => l.EndsWith(": exists as logo")));
+            Assert.Equal(3, output.Split('\n').Count(l => l.EndsWith(": exists as logo")));
             try
             {
                 output = _host.Run("set feature-setting object-pool/no-pool-objects true", "global-search pics\\logo.png Dev.App.AppPool", "global-search x.png Dev.App", "list", "close");
@@ -110,17 +110,19 @@ namespace ImagePool.Tests
         public void GlobalSearchOutsideApplicationsKeepsOneProjectLevelPool()
         {
             string output;
+            EditorTests.Png(_host, "x.png", 8, 8, Color.Blue);
             try
             {
                 output = _host.Run("new", "add ImagePool TopPool", "set feature-setting object-pool/no-pool-objects true",
-                    "global-search x.png TopPool", "global-search x.png TopPool", "list", "close");
+                    "global-search x.png TopPool", "global-search x.png TopPool", "add-image GlobalImagePool x x.png", "global-search x.png TopPool", "list", "close");
             }
             finally
             {
                 _host.Run("set feature-setting object-pool/no-pool-objects false");
             }
             Assert.Equal(1, output.Split('\n').Count(l => l.StartsWith("  GlobalImagePool : GlobalImagePoolObject")));
-            Assert.Contains("error in global-search", output);
+            Assert.DoesNotContain("error in global-search", output);
+            Assert.Contains("global pool GlobalImagePool (project " + Path.Combine(_host.Folder, "demo.project") + "): exists as x", output);
         }
 
         /// <summary>Pixels of the drawn cell's row (below the column header).</summary>

@@ -244,15 +244,15 @@ namespace PELTELOR.ElreVia.Host
             }
         }
 
-        /// <summary>The texts the dialog shows: its labels, and its check and radio buttons with their state.</summary>
+        /// <summary>The texts the dialog shows: its labels and buttons, and its check and radio buttons with their state.</summary>
         private static void PrintTexts(Control parent)
         {
             foreach (Control control in parent.Controls)
             {
                 if (control is CheckBox || control is RadioButton)
                     HostServices.Out("  " + control.Name + ": " + control.Text + ((control as CheckBox)?.Checked ?? ((RadioButton)control).Checked ? " (checked)" : "") + (control.Enabled ? "" : " (disabled)"));
-                else if (control is Label && control.Text.Length > 0)
-                    HostServices.Out("  " + control.Name + ": " + control.Text);
+                else if ((control is Label || control is Button) && control.Text.Length > 0)
+                    HostServices.Out("  " + control.Name + ": " + control.Text + (control.Enabled ? "" : " (disabled)"));
                 PrintTexts(control);
             }
         }

@@ -241,6 +241,7 @@ namespace PELTELOR.ElreVia.AlarmConfigurationEditors
 
 				stText = GetTruncatedText(stText, iWidth, view.Font);
 				g.DrawString(stText, view.Font, solidBrush, rect.Left + imageSize.Width, rect.Top);
+				solidBrush.Dispose();
 
                 if(bNotFound)
                 {

@@ -410,6 +410,7 @@ namespace PELTELOR.ElreVia.ImagePool
 			this.Controls.Add(this._cancelButton);
 			this.Controls.Add(this._okButton);
 			this.Controls.Add(this._browseFilePathButton);
+			this.Controls.Add(this._propertiesButton);
 			this.Controls.Add(this._filePathTextBox);
 			this.Controls.Add(this._filePathLabel);
 			this.Controls.Add(this._modeGroupBox);

@@ -84,12 +84,12 @@ namespace PELTELOR.ElreVia.ImagePool
                 IFileReference fileRef = ImagePoolUtilities.GetFileReferenceById(stText, _nOwningProjectHandle, _owningObjectGuid);
                 if (fileRef != null)
                 {
-                    // A resolvable ID is shown as its relative path; an unresolved non-empty value
-                    // is drawn as-is but in red.
+                    // A resolvable ID is shown as its relative path; an unresolved value is drawn
+                    // in red, as its path part or, without a bar, as-is.
                     stText = fileRef.RelativePath;
                     bInRepository = true;
                 }
-                else if (stText.Length > 0)
+                else if (stText.IndexOf('|') >= 0)
                 {
                     //Show relative Path (ImagePool or File Link)
                     stText = stText.Split(new Char[] {'|'})[1];

@@ -276,6 +276,8 @@ namespace PELTELOR.ElreVia.ImagePool
             int beginIndex = stImageFileName.LastIndexOf("\\");
             int endIndex = stImageFileName.LastIndexOf(".");
             string ID = String.Empty;            
+            if (endIndex < beginIndex) // a dot only in the folder: the whole file name
+                endIndex = stImageFileName.Length;
 
             if (beginIndex >= 0 && endIndex >= 0)
                 ID = stImageFileName.Substring(beginIndex + 1, endIndex - beginIndex - 1);
@@ -322,6 +324,7 @@ namespace PELTELOR.ElreVia.ImagePool
                     PELTELOR.ElreVia.Controls.Common.FileDialogHelper.StoreState(dlg, sessionGuid);
                     fileReference = (IFileReference)ImagePoolUtilities.GetFileReferenceByPath(dlg.FileName, MetaObject.ProjectHandle, MetaObject.ObjectGuid);
                 }
+                dlg.Dispose();
             }
             if (fileReference != null) {
                 // The image is referenced rather than embedded, and it is set to always update

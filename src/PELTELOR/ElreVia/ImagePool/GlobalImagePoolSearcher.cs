@@ -160,9 +160,9 @@ namespace PELTELOR.ElreVia.ImagePool
                     if (ImagePoolUtilities.GetNoPoolObjectsProjectSpecific(_iSearchingProjectHandle, true))
                     {
                         // In application-specific mode only the global pools directly under the
-                        // searching application are kept; with no application found, the list
-                        // stays empty.
-                        if (_appGuid != Guid.Empty && mosSub.ParentObjectGuid == _appGuid)
+                        // searching application are kept; with no application found, the
+                        // project-level ones, where CreateGlobalImagePool puts the pool then.
+                        if (mosSub.ParentObjectGuid == _appGuid)
                         {
                             globalImagePools.Add(mosSub);
                         }
@@ -221,6 +221,8 @@ namespace PELTELOR.ElreVia.ImagePool
 
             int nPathDelim = stFileName.LastIndexOf("\\");
             int nSuffixDelim = stFileName.LastIndexOf(".");
+            if (nSuffixDelim < nPathDelim) // a dot only in the folder: the whole file name
+                nSuffixDelim = stFileName.Length;
 
             string stIdSegment = string.Empty;
             if (nPathDelim >= 0 && nSuffixDelim >= 0)

@@ -53,9 +53,9 @@ namespace PELTELOR.ElreVia.ImagePool
         private static readonly Guid GUID_EDITDELETE = new Guid("{C5AAECF0-F55A-4864-871E-4584D1CCC9AF}");
         private static readonly Guid GUID_EDITSELECTALL = new Guid("{1C36CA5E-E26D-4edc-9AB7-C7D87690C328}");
         /// <summary>
-        /// Shared by every editor instance because it is static.
+        /// The row this editor changed or inserted last.
         /// </summary>
-        private static int s_iLastChangedIndex = -1;
+        private int _iLastChangedIndex = -1;
 
         /// <summary>
         /// Each editor has its own undo manager, so undo history is per open editor.
@@ -90,6 +90,8 @@ namespace PELTELOR.ElreVia.ImagePool
             {
                 components.Dispose();
             }
+            if (disposing)
+                APEnvironment.Engine.FileReferenceManager.FileReferencePromptUpdate -= OnFileReferencePromptUpdate;
             base.Dispose(disposing);
         }
 
@@ -399,16 +401,15 @@ namespace PELTELOR.ElreVia.ImagePool
                 }
                 int nChildIndex = args.ChildIndex;
                 bool bInsert = false;
-                // s_iLastChangedIndex is static and shared by every open editor. For an insert it
-                // advances from whatever row was touched last, in any editor.
+                // For an insert _iLastChangedIndex advances from the row this editor touched last.
                 if (nChildIndex < 0)
                 {
                     bInsert = true;
-                    s_iLastChangedIndex++;
+                    _iLastChangedIndex++;
                 }
                 else
                 {
-                    s_iLastChangedIndex = nChildIndex;
+                    _iLastChangedIndex = nChildIndex;
                 }
                 IImagePoolItem item = CurrentImagePool.GetImagePoolItem(nItemIndex);
                 if (item.ID.Equals(childNode.ID) && item.FileID.Equals(childNode.FileID))
@@ -465,20 +466,20 @@ namespace PELTELOR.ElreVia.ImagePool
                 {
                     // CreateItem is called only to obtain a fresh ItemId for the inserted item.
                     IImagePoolItem2 createdItem = (CurrentImagePool as IImagePoolObject2).CreateItem();
-                    IUndoableAction insertAction = new InsertImagePoolItemAction(this, newItem.ID, newItem.FileID, createdItem.ItemId, s_iLastChangedIndex, false);
+                    IUndoableAction insertAction = new InsertImagePoolItemAction(this, newItem.ID, newItem.FileID, createdItem.ItemId, _iLastChangedIndex, false);
                     IUndoableAction[] insertActions = new IUndoableAction[1];
                     insertActions[0] = insertAction;
                     PerformUndoActions(insertActions, true);
                     if (imageInfo != null)
                     {
-                        // After the insert, the row at s_iLastChangedIndex is refreshed with the
+                        // After the insert, the row at _iLastChangedIndex is refreshed with the
                         // loaded image and the view is told about the change.
-                        TreeTableViewNode viewNode = _treeTableView.GetNodeAtRow(s_iLastChangedIndex);
+                        TreeTableViewNode viewNode = _treeTableView.GetNodeAtRow(_iLastChangedIndex);
                         ImagePoolNode insertedNode = _treeTableView.GetModelNode(viewNode) as ImagePoolNode;
                         if (insertedNode != null)
                         {
                             insertedNode.UpdateFromItem(newItem, imageInfo.Image);
-                            Model.RaiseTTVValueChanged(new TreeTableModelEventArgs(insertedNode, s_iLastChangedIndex, insertedNode));
+                            Model.RaiseTTVValueChanged(new TreeTableModelEventArgs(insertedNode, _iLastChangedIndex, insertedNode));
                         }
                     }
                 }
@@ -1430,12 +1431,12 @@ namespace PELTELOR.ElreVia.ImagePool
                             }
                         }
                         fileReference.AutoUpdateMode = OptionHelper.LastAutoUpdateMode;
+                        item.FileID = fileReference.FileId;
                     }
-                    item.FileID = fileReference.FileId;
                     // The new item goes in at index Count - 1. The same index is then used to find
                     // its row in the view and show the image.
-                    s_iLastChangedIndex = pool2.Count - 1;
-                    IUndoableAction action = new InsertImagePoolItemAction(this, item.ID, item.FileID, item.ItemId, s_iLastChangedIndex, false);
+                    _iLastChangedIndex = pool2.Count - 1;
+                    IUndoableAction action = new InsertImagePoolItemAction(this, item.ID, item.FileID, item.ItemId, _iLastChangedIndex, false);
                     IUndoableAction[] actions = new IUndoableAction[1];
                     actions[0] = action;
                     PerformUndoActions(actions, true);
@@ -1446,12 +1447,12 @@ namespace PELTELOR.ElreVia.ImagePool
                     }
                     if (imageInfo != null)
                     {
-                        TreeTableViewNode viewNode = _treeTableView.GetNodeAtRow(s_iLastChangedIndex);
+                        TreeTableViewNode viewNode = _treeTableView.GetNodeAtRow(_iLastChangedIndex);
                         ImagePoolNode poolNode = _treeTableView.GetModelNode(viewNode) as ImagePoolNode;
                         if (poolNode != null)
                         {
                             poolNode.UpdateFromItem(item, imageInfo.Image);
-                            Model.RaiseTTVValueChanged(new TreeTableModelEventArgs(poolNode, s_iLastChangedIndex, poolNode));
+                            Model.RaiseTTVValueChanged(new TreeTableModelEventArgs(poolNode, _iLastChangedIndex, poolNode));
                         }
                     }
                 }

@@ -125,9 +125,7 @@ namespace PELTELOR.ElreVia.ImagePool
 		/// </summary>
 		public static Guid TypeGuid
 		{
-			// This reads the attribute of ImagePoolEditorFactory, not of this class, so it returns
-			// that factory's GUID.
-			get { return ((TypeGuidAttribute)(typeof(ImagePoolEditorFactory).GetCustomAttributes(typeof(TypeGuidAttribute), false)[0])).Guid; }
+			get { return ((TypeGuidAttribute)(typeof(GlobalImagePoolEditorFactory).GetCustomAttributes(typeof(TypeGuidAttribute), false)[0])).Guid; }
 		}
 	}
 }

@@ -61,6 +61,7 @@ namespace PELTELOR.ElreVia.ImagePool
 
             if (APEnvironment.ObjectMgr is not null)
             {
+                APEnvironment.ObjectMgr.GetProjectStructure(newProject.Handle).Changed -= OnProjectStructureChanged;
                 APEnvironment.ObjectMgr.GetProjectStructure(newProject.Handle).Changed += OnProjectStructureChanged;
             }
 
@@ -274,7 +275,7 @@ namespace PELTELOR.ElreVia.ImagePool
         /// </summary>
         private class ProjectPathHelper
         {
-            private readonly string _oldPath;
+            private string _oldPath;
             private readonly int _projectHandle;
             private readonly System.Runtime.InteropServices.GCHandle _handle;
 
@@ -309,8 +310,8 @@ namespace PELTELOR.ElreVia.ImagePool
             {
                 Debug.Assert(project != null, "project != null");
 
-                // Compared against the path captured at construction, so only a change from
-                // non-library to library triggers ProjectBecameLibrary.
+                // Compared against the last path seen, so only a change from non-library to
+                // library triggers ProjectBecameLibrary.
                 if (project.Path != this._oldPath)
                 {
                     if (IsLibrary(project.Path) && !IsLibrary(this._oldPath))
@@ -318,6 +319,7 @@ namespace PELTELOR.ElreVia.ImagePool
                         // project was embedded - create shadow storage for all FileReference objects
                         ImagePoolUtilities.ProjectBecameLibrary(project.Handle);
                     }
+                    this._oldPath = project.Path;
                 }
             }
 

@@ -172,6 +172,7 @@ namespace PELTELOR.ElreVia.ImagePool
 						
 						//draw text
 						g.DrawString(stText, pView.Font, brush, fullBounds.Left + imageSize.Width, fullBounds.Top);
+						brush.Dispose();
 						
 						if (bIsInvalid)
 						{

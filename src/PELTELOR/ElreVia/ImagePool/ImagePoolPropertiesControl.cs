@@ -106,6 +106,7 @@ namespace PELTELOR.ElreVia.ImagePool
 					}
 				}
 
+				_cbSymbolTextList.Items.Clear();
 				_cbSymbolTextList.Items.AddRange (allTextListNames.ToArray());
 				if (property != null)
 				{

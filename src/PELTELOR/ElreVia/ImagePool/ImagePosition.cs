@@ -25,7 +25,7 @@ namespace PELTELOR.ElreVia.ImagePool
 		public int ItemId
 		{ 
 			// Example: PositionId 0x00030002 gives ItemId 3 and Column 2.
-			get { return (int)(_lPositionId & IDMASK) >> 16; }
+			get { return (int)((_lPositionId & IDMASK) >> 16); }
 			// Setters only OR bits in and never clear them, so a field should be set once on a
 			// position whose bits there are zero.
 			set { _lPositionId |= (value & COLUMNMASK) << 16; } 

@@ -44,9 +44,8 @@ namespace PELTELOR.ElreVia.ImagePool
 				int nWidth = (image.Width * r.Height) / image.Height;
 				try
 				{
-				    // The thumbnail is not disposed after drawing.
-				    Image thumbNail = image.GetThumbnailImage(nWidth, r.Height, null, IntPtr.Zero);
-				    g.DrawImage(thumbNail, r.X, r.Y, thumbNail.Width, thumbNail.Height);
+				    using (Image thumbNail = image.GetThumbnailImage(nWidth, r.Height, null, IntPtr.Zero))
+				        g.DrawImage(thumbNail, r.X, r.Y, thumbNail.Width, thumbNail.Height);
 				}
 				catch(Exception)
 				{

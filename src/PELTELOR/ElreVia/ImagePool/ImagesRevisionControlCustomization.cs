@@ -69,8 +69,8 @@ namespace PELTELOR.ElreVia.ImagePool
 
     public void VerifySelection(IRcsSelectionVerificationArgs args)
     {
-      // The fields carry state between the recursive walks of one pass, so they are reset before
-      // every verification to keep results of an earlier call out.
+      // The fields carry state through the recursive walk for one changed embedded file; they are
+      // reset before each such walk and before every verification.
       _ImagePool = null;
       _ListPossibleImageNodes = null;
       if (args.Action == RcsSelectionVerificationAction.VerifyCommit || args.Action == RcsSelectionVerificationAction.VerifyUpdate)
@@ -160,6 +160,8 @@ namespace PELTELOR.ElreVia.ImagePool
                 var obj = (changeNodeData.Object ?? changeNodeData.BaseObject);
                 if (obj is IEmbeddedFileObject)
                 {
+                  _ImagePool = null;
+                  _ListPossibleImageNodes = null;
                   necessaryChanges.AddRange(CollectNecessaryImagePoolObjectAndPossibleOtherImages(changeSetNode, args.VirtualProject.RootNode));
                 }
               }

@@ -125,6 +125,7 @@ namespace PELTELOR.ElreVia.ImagePool
 					modelNode.SetValue(nodeIndexCellData.ColumnIndex, fileReference.FileId);
 				}
 			}
+			rleCompressionDialog.Dispose();
 
 			return null;
 		}

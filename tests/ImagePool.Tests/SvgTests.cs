@@ -80,6 +80,41 @@ namespace ImagePool.Tests
         }
 
         [Fact]
+        public void TwoThreadsRenderDifferentSvgsAtOnce()
+        {
+            var host = new TestHost();
+            string stRed = host.File("red.svg", Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"40\" height=\"30\"><rect width=\"40\" height=\"30\" fill=\"#ff0000\"/></svg>"));
+            string stBlue = host.File("blue.svg", Encoding.UTF8.GetBytes("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"30\" height=\"40\"><rect width=\"30\" height=\"40\" fill=\"#0000ff\"/></svg>"));
+            var service = new PELTELOR.ElreVia.ImagePool.SVG.VectorbasedConversionService();
+            var failures = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            Action<string, Size, Color> render = (stFile, size, color) =>
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    try
+                    {
+                        using (var image = (Bitmap)service.RenderVectorImageIntrinsicSize(stFile))
+                        {
+                            Color center = image.GetPixel(image.Width / 2, image.Height / 2), corner = image.GetPixel(image.Width - 1, image.Height - 1);
+                            if (image.Size != size || center.ToArgb() != color.ToArgb() || corner.ToArgb() != color.ToArgb())
+                                failures.Enqueue(Path.GetFileName(stFile) + ": " + image.Size + " " + center + " " + corner);
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        failures.Enqueue(Path.GetFileName(stFile) + ": " + e.Message);
+                    }
+                }
+            };
+            var threads = new[] { new System.Threading.Thread(() => render(stRed, new Size(40, 30), Color.Red)), new System.Threading.Thread(() => render(stBlue, new Size(30, 40), Color.Blue)) };
+            foreach (var thread in threads)
+                thread.Start();
+            foreach (var thread in threads)
+                thread.Join();
+            Assert.Empty(failures);
+        }
+
+        [Fact]
         public void ProfileCacheTellsProfilesAndForgetsOnChanges()
         {
             var host = new TestHost();

@@ -93,32 +93,37 @@ namespace PELTELOR.ElreVia.ImagePool.SVG
             if (_disposed)
                 throw new ObjectDisposedException(GetType().Name);
             Size sz = _preparedSize;
-            // The renderer's process id is passed through. If the shared bitmap has to grow, the
-            // new size is sent only to the helper that owns this renderer, and a mismatch throws.
-            s_proxy.AssureImageSize(sz, _svg.ProcessId);
-            Rectangle rect = new Rectangle(Point.Empty, sz);
-            // The shared bitmap is reset before rendering. This runs before
-            // RendererRenderToSharedImage so pixels left from an earlier, possibly larger render
-            // do not appear in this one.
-            s_proxy.ClearNativeBitmap();
-            Bitmap result = new Bitmap(sz.Width, sz.Height, PixelFormat.Format32bppArgb);
-            s_proxy.RendererRenderToSharedImage(_svg);
-            using (Bitmap nativeBmp = s_proxy.CreateNativeBitmap())
+            // All instances share one bitmap, so its growth, clearing, rendering and copy run under
+            // the proxy's lock as one step.
+            lock (s_proxy._lock)
             {
-                using (Graphics g = Graphics.FromImage(result))
+                // The renderer's process id is passed through. If the shared bitmap has to grow, the
+                // new size is sent only to the helper that owns this renderer, and a mismatch throws.
+                s_proxy.AssureImageSize(sz, _svg.ProcessId);
+                Rectangle rect = new Rectangle(Point.Empty, sz);
+                // The shared bitmap is reset before rendering. This runs before
+                // RendererRenderToSharedImage so pixels left from an earlier, possibly larger render
+                // do not appear in this one.
+                s_proxy.ClearNativeBitmap();
+                s_proxy.RendererRenderToSharedImage(_svg);
+                Bitmap result = new Bitmap(sz.Width, sz.Height, PixelFormat.Format32bppArgb);
+                using (Bitmap nativeBmp = s_proxy.CreateNativeBitmap())
                 {
-                    // SourceCopy copies alpha as it is instead of blending onto the result's empty
-                    // background.
-                    g.CompositingMode = CompositingMode.SourceCopy;
-                    g.CompositingQuality = CompositingQuality.HighSpeed;
-                    g.SmoothingMode = SmoothingMode.HighSpeed;
-                    // The shared bitmap never shrinks, so it can be larger than the prepared size.
-                    // Only the sz rectangle is copied: with a 500x500 section and a 200x100
-                    // prepared size, 200x100 pixels are copied.
-                    g.DrawImage(nativeBmp, rect, rect, GraphicsUnit.Pixel);
+                    using (Graphics g = Graphics.FromImage(result))
+                    {
+                        // SourceCopy copies alpha as it is instead of blending onto the result's empty
+                        // background.
+                        g.CompositingMode = CompositingMode.SourceCopy;
+                        g.CompositingQuality = CompositingQuality.HighSpeed;
+                        g.SmoothingMode = SmoothingMode.HighSpeed;
+                        // The shared bitmap never shrinks, so it can be larger than the prepared size.
+                        // Only the sz rectangle is copied: with a 500x500 section and a 200x100
+                        // prepared size, 200x100 pixels are copied.
+                        g.DrawImage(nativeBmp, rect, rect, GraphicsUnit.Pixel);
+                    }
                 }
+                return result;
             }
-            return result;
         }
 
         ~SVGRendererByProxyWrapper()
@@ -176,7 +181,7 @@ namespace PELTELOR.ElreVia.ImagePool.SVG
             /// followed by a request for 800x300 becomes 800x500.
             /// </summary>
             private Size _currentImageSize = new Size(500, 500);
-            private readonly object _lock = new object();
+            internal readonly object _lock = new object();
             private bool _shutdown;
 
             internal SVGProxy()
@@ -230,13 +235,13 @@ namespace PELTELOR.ElreVia.ImagePool.SVG
 
             internal void RendererCreate(string fileName, out SVGProxyRendererInstance renderer)
             {
-                // UndefinedProcessId accepts whichever helper is running and starts one if none
-                // is.
-                AssureProcess(UndefinedProcessId);
                 ulong locRenderer = 0;
                 int locProcessId = UndefinedProcessId;
                 ProcCall(() =>
                 {
+                    // UndefinedProcessId accepts whichever helper is running and starts one if none
+                    // is.
+                    AssureProcess(UndefinedProcessId);
                     // The process id is read inside the lock, so the new instance is bound to the
                     // helper that issued the handle.
                     locProcessId = _connection.ProcessId;
@@ -392,7 +397,7 @@ namespace PELTELOR.ElreVia.ImagePool.SVG
                     }
                     catch
                     {
-                        if (_connection.Exited)
+                        if (_connection != null && _connection.Exited)
                         {
                             _connection = null;
                         }

@@ -79,7 +79,9 @@ namespace PELTELOR.ElreVia.ImagePool.SVG
 			
 			internal void Dispose()
 			{
-				PInvokeSVGRenderer.SVGRendererDestroy(_toDispose);
+				// The native library may have been shut down since this call was posted.
+				if (! SVGInitialization.Singleton.SVGRendererIsShutdown)
+					PInvokeSVGRenderer.SVGRendererDestroy(_toDispose);
 			}
 		}
 

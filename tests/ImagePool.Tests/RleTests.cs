@@ -105,6 +105,48 @@ namespace ImagePool.Tests
         }
 
         [Fact]
+        public void RleNameDropsAnExtensionOfAnyLength()
+        {
+            var host = new TestHost();
+            string stJpeg = Path.Combine(host.Folder, "photo.jpeg");
+            using (Image image = Image.FromFile(Picture(host, "pic.png", 6, 4, (x, y) => Color.FromArgb(x * 40, y * 60, 90))))
+                image.Save(stJpeg, ImageFormat.Jpeg);
+            string output;
+            try
+            {
+                output = RunCompressing(host, "dialog FilePath=" + stJpeg + " ok", "edit 0 1", "list");
+            }
+            finally
+            {
+                End(host);
+            }
+            Assert.Matches(@"    photoRLE \| \w+\|photoRLE\.bmp \| linked \| found", output);
+            ReadRle8(Path.Combine(host.Folder, "photoRLE.bmp"), 6, 4, out _);
+        }
+
+        [Fact]
+        public void AFailedWriteOfTheRleFileIsReportedAndCancels()
+        {
+            var host = new TestHost();
+            string stPng = Picture(host, "locked.png", 4, 4, (x, y) => Color.Red);
+            string stRle = host.File("lockedRLE.bmp", new byte[] { 1, 2, 3 });
+            string output;
+            using (new FileStream(stRle, FileMode.Open, FileAccess.Read, FileShare.None))
+            {
+                try
+                {
+                    output = RunCompressing(host, "dialog FilePath=" + stPng + " ok", "edit 0 1", "list");
+                }
+                finally
+                {
+                    End(host);
+                }
+            }
+            Assert.Matches(@"message: Error: .*lockedRLE\.bmp", output);
+            Assert.DoesNotContain("lockedRLE |", output);
+        }
+
+        [Fact]
         public void RleBmpHoldsNearestPaletteColours_RestrictedAndDithered()
         {
             var host = new TestHost();

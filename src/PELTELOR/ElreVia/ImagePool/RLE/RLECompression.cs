@@ -179,7 +179,10 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
     {
       Image image = Image.FromFile(_stBitmapPath);
       if (!(image is Bitmap))
+      {
+        image.Dispose();
         return 0;
+      }
       Bitmap bitmap = image as Bitmap;
 
       // Width and height must be set before ConvertTo256Color, which sizes its buffer from them.
@@ -274,14 +277,13 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
 
         //file is BMP
         //replace it with .bmp
-        string filenameOut = _stBitmapPath.Remove(_stBitmapPath.Length - 4);
-        // The last four characters are assumed to be a dot and a three-letter extension. Example:
-        // "logo.png" becomes "logoRLE.bmp".
+        string filenameOut = _stBitmapPath.Remove(_stBitmapPath.Length - Path.GetExtension(_stBitmapPath).Length);
+        // The extension is dropped, whatever its length. Example: "logo.png" becomes "logoRLE.bmp".
         filenameOut += "RLE.bmp";           // Generate Filename for the new Bitmap                            
         if (_memStream != null)
           outStream = _memStream;
         else
-          outStream = new AuthFileStream(filenameOut, FileMode.OpenOrCreate);
+          outStream = new AuthFileStream(filenameOut, FileMode.Create);
         if (outStream != null)
         {
           // Only byte arrays are written, so the encoding has no effect.
@@ -345,8 +347,7 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
       }
       catch (Exception)
       {
-        // Exceptions are swallowed here. The caller only sees the byte count reached before the
-        // failure.
+        // The streams are closed and the error goes on to the caller.
         if (outFile != null)
         {
           outFile.Close();
@@ -355,6 +356,7 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
         {
           outStream.Close();
         }
+        throw;
       }
       // Returns 0 when the file is not a Bitmap, otherwise the number of bytes written.
       return bytesWritten;

@@ -90,10 +90,9 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
 					else
 					{
 						_stOriginalFilePath = _stFilePath;
-						// This drops the last four characters, meant as the dot and a three-letter
-						// extension. For example, "logo.png" becomes "logo" and then
-						// "logoRLE.bmp".
-						stTemp				= _stFilePath.Remove(_stFilePath.Length-4);
+						// This drops the extension, whatever its length. For example, "logo.png"
+						// becomes "logo" and then "logoRLE.bmp".
+						stTemp				= _stFilePath.Remove(_stFilePath.Length-Path.GetExtension(_stFilePath).Length);
 						_stRLEFilePath		= stTemp + "RLE.bmp";
 					}
 				}
@@ -186,7 +185,11 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
 					// The returned value is shown as the RLE size. The labels are blanked unless
 					// it is above zero.
 					lFileSize				= rleCompress.CreateRLEBitmapFile();
-					_pbRLEImage.Image		= Image.FromStream(mstreamRLE);
+					// The preview is a copy, as an image from a stream needs the stream for its whole life.
+					using (Image imageRLE = Image.FromStream(mstreamRLE))
+					{
+						_pbRLEImage.Image	= new Bitmap(imageRLE);
+					}
 					mstreamRLE.Close();
 				}
 				else		//bNoExceptionInFirstPart == false
@@ -219,8 +222,8 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
 		}
 
 		/// <summary>
-		/// Writes the RLE file through the constructor that takes no stream. Errors are swallowed,
-		/// so a failed write gives no message.
+		/// Writes the RLE file through the constructor that takes no stream. When an original file
+		/// is there but the RLE file cannot be made, the error is shown and the dialog is cancelled.
 		/// </summary>
 		public void CreateRLEImageToFile()
 		{
@@ -232,7 +235,14 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
 																 _optExplicitlySupportedColors);
 				rleCompress.CreateRLEBitmapFile();
 			}
-			catch (Exception) {}
+			catch (Exception ex)
+			{
+				if (File.Exists(_stOriginalFilePath))
+				{
+					APEnvironment.Engine.MessageService.Error(ex.Message);
+					DialogResult = DialogResult.Cancel;
+				}
+			}
 			
 		}
 

@@ -85,8 +85,7 @@ namespace PELTELOR.ElreVia.AlarmConfigurationEditors
                         {
                             try
                             {
-								IGlobalImagePoolObject object2 = (IGlobalImagePoolObject)globalPool.Object;
-								object2.AddImagePoolItem(value);
+								((IGlobalImagePoolObject)globalPool.Object).AddImagePoolItem(value);
                             }
                             finally
                             {
@@ -296,8 +295,7 @@ namespace PELTELOR.ElreVia.AlarmConfigurationEditors
 
 		private string GetTruncatedText(string stText, int iColWidth, Font font)
 		{
-			Size size = TextRenderer.MeasureText(stText, font);
-			int iTextWidth = size.Width;
+			int iTextWidth = TextRenderer.MeasureText(stText, font).Width;
             // Text that already fits is returned unchanged, without an ellipsis.
             if(iTextWidth > iColWidth)
             {

@@ -510,7 +510,7 @@ namespace PELTELOR.ElreVia.ImagePool
             }
             catch (Exception betaEx)
             {
-				((PELTELOR.ElreVia.Core.IEngine)APEnvironment.Engine).MessageService.Error(betaEx.Message);
+				APEnvironment.Engine.MessageService.Error(betaEx.Message);
             }
 			finally
 			{

@@ -58,12 +58,11 @@ namespace PELTELOR.ElreVia.ImagePool
 			
 			Button btn = new Button();
 			
-			string s = "...";
 			// The button is about three characters of the view font wide, and the text box fills
 			// the rest of the cell.
 			int w = (int)(view.Font.SizeInPoints * 3);
 			btn.FlatStyle = FlatStyle.Standard;
-			btn.Text = s;
+			btn.Text = "...";
 			btn.Size = new Size(w, bounds.Height);
 			btn.Location = new Point(bounds.Width - w, 0);
 			btn.Font = view.Font;
@@ -96,8 +95,7 @@ namespace PELTELOR.ElreVia.ImagePool
 				{
 					//if te image is not embedded we still have to find the relative path from the filereference
 					string[] arr = stFileName.Split('|');
-					int nLength = arr.Length;
-					if (nLength == 2)
+					if (arr.Length == 2)
 						tb.Text = arr[1];
 				}
 			}

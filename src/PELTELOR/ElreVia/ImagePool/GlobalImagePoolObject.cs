@@ -300,7 +300,7 @@ namespace PELTELOR.ElreVia.ImagePool
             // Id already in pool?
             if (ContainsID(ID, out iPositionInPool))
                 return GetImagePoolItem(iPositionInPool);
-            fileReference = (IFileReference)ImagePoolUtilities.GetFileReferenceByPath(stImageFileName, MetaObject.ProjectHandle, MetaObject.ObjectGuid);
+            fileReference = ImagePoolUtilities.GetFileReferenceByPath(stImageFileName, MetaObject.ProjectHandle, MetaObject.ObjectGuid);
             // The user is asked for a file when the path has no image extension or cannot be
             // turned into a file reference.
             if (fileReference == null || !ImagePoolUtilities.HasImageExtension(stImageFileName)) {
@@ -322,7 +322,7 @@ namespace PELTELOR.ElreVia.ImagePool
                 if (APEnvironment.Engine.Projects.PrimaryProject != null
                     && dlg.ShowDialog() == DialogResult.OK) {
                     PELTELOR.ElreVia.Controls.Common.FileDialogHelper.StoreState(dlg, sessionGuid);
-                    fileReference = (IFileReference)ImagePoolUtilities.GetFileReferenceByPath(dlg.FileName, MetaObject.ProjectHandle, MetaObject.ObjectGuid);
+                    fileReference = ImagePoolUtilities.GetFileReferenceByPath(dlg.FileName, MetaObject.ProjectHandle, MetaObject.ObjectGuid);
                 }
                 dlg.Dispose();
             }

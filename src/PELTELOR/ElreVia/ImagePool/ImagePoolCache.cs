@@ -101,7 +101,7 @@ namespace PELTELOR.ElreVia.ImagePool
 				Guid[] ids = APEnvironment.ObjectMgr.GetAllObjects(nProjectHandle);
 				foreach(Guid id in ids)
 				{
-					IMetaObjectStub metaObject = (IMetaObjectStub)APEnvironment.ObjectMgr.GetMetaObjectStub(nProjectHandle, id);
+					IMetaObjectStub metaObject = APEnvironment.ObjectMgr.GetMetaObjectStub(nProjectHandle, id);
 					// Only objects with no parent count, so pools nested below other objects are
 					// ignored.
 					if((metaObject.ParentObjectGuid == Guid.Empty)
@@ -124,7 +124,7 @@ namespace PELTELOR.ElreVia.ImagePool
 				{
 					foreach(Guid id in ids)
 					{
-						IMetaObjectStub metaObject = (IMetaObjectStub)APEnvironment.ObjectMgr.GetMetaObjectStub(nProjectHandle, id);
+						IMetaObjectStub metaObject = APEnvironment.ObjectMgr.GetMetaObjectStub(nProjectHandle, id);
 						if((metaObject.ParentObjectGuid == Guid.Empty)
 							&& typeof(IGlobalImagePoolObject).IsAssignableFrom(metaObject.ObjectType))
 						{

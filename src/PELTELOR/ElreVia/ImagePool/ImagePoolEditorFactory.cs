@@ -47,7 +47,7 @@ namespace PELTELOR.ElreVia.ImagePool
 
 		public Icon LargeIcon
 		{
-			get { return ((IEngine)APEnvironment.Engine).ResourceManager.GetIcon(this.GetType(), "PELTELOR.ElreVia.ImagePool.Resources.ImagePoolLarge.ico"); }
+			get { return APEnvironment.Engine.ResourceManager.GetIcon(this.GetType(), "PELTELOR.ElreVia.ImagePool.Resources.ImagePoolLarge.ico"); }
 		}
 
 		public string Description
@@ -62,7 +62,7 @@ namespace PELTELOR.ElreVia.ImagePool
 
 		public Icon SmallIcon
 		{
-			get { return ((IEngine)APEnvironment.Engine).ResourceManager.GetIcon(this.GetType(), "PELTELOR.ElreVia.ImagePool.Resources.ImagePoolSmall.ico"); }
+			get { return APEnvironment.Engine.ResourceManager.GetIcon(this.GetType(), "PELTELOR.ElreVia.ImagePool.Resources.ImagePoolSmall.ico"); }
 		}
 
 		/// <summary>
@@ -102,7 +102,7 @@ namespace PELTELOR.ElreVia.ImagePool
 
 		public Icon LargeIcon
 		{
-			get { return ((IEngine)APEnvironment.Engine).ResourceManager.GetIcon(this.GetType(), "PELTELOR.ElreVia.ImagePool.Resources.GlobalImagePoolLarge.ico"); }
+			get { return APEnvironment.Engine.ResourceManager.GetIcon(this.GetType(), "PELTELOR.ElreVia.ImagePool.Resources.GlobalImagePoolLarge.ico"); }
 		}
 
 		public string Description
@@ -117,7 +117,7 @@ namespace PELTELOR.ElreVia.ImagePool
 
 		public Icon SmallIcon
 		{
-			get { return ((IEngine)APEnvironment.Engine).ResourceManager.GetIcon(this.GetType(), "PELTELOR.ElreVia.ImagePool.Resources.GlobalImagePoolSmall.ico"); }
+			get { return APEnvironment.Engine.ResourceManager.GetIcon(this.GetType(), "PELTELOR.ElreVia.ImagePool.Resources.GlobalImagePoolSmall.ico"); }
 		}
 
 		/// <summary>

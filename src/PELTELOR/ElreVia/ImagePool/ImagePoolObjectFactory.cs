@@ -32,11 +32,11 @@ namespace PELTELOR.ElreVia.ImagePool
 		}
 		public Icon SmallIcon
 		{
-			get { return ((IEngine)APEnvironment.Engine).ResourceManager.GetIcon(GetType(), "PELTELOR.ElreVia.ImagePool.Resources.ImagePoolSmall.ico"); }
+			get { return APEnvironment.Engine.ResourceManager.GetIcon(GetType(), "PELTELOR.ElreVia.ImagePool.Resources.ImagePoolSmall.ico"); }
 		}
 		public Icon LargeIcon
 		{
-			get { return ((IEngine)APEnvironment.Engine).ResourceManager.GetIcon(GetType(), "PELTELOR.ElreVia.ImagePool.Resources.ImagePoolLarge.ico"); }
+			get { return APEnvironment.Engine.ResourceManager.GetIcon(GetType(), "PELTELOR.ElreVia.ImagePool.Resources.ImagePoolLarge.ico"); }
 		}
 		public Control WizardPage
 		{

@@ -68,8 +68,6 @@ namespace PELTELOR.ElreVia.ImagePool
             bool bRightAligned = (view.Columns[nColumnIndex].TextAlign == HorizontalAlignment.Right);
             Rectangle editableArea = node.GetBounds(nColumnIndex, CellBoundsPortion.Editable);
 
-			Button button = new Button();
-
 			RLECompressionDialog rleCompressionDialog = new RLECompressionDialog();
             if (!String.IsNullOrEmpty(_stImageFilter))
             {

@@ -270,10 +270,10 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
         // 0x4D42 is the little-endian 'BM' signature.
         fhdr.bfType = 0x4D42; //formating to meet the .bmp format specification
         // Example: 14 + 40 + 256 × 4 = 1078, plus the RLE size. bfOffBits below is the same 1078.
-        fhdr.bfSize = SIZE_FHDR + (int) bhdr.biSize + (int) bhdr.biClrUsed*4 + (int) bhdr.biSizeImage;
+        fhdr.bfSize = SIZE_FHDR + bhdr.biSize + bhdr.biClrUsed*4 + bhdr.biSizeImage;
         fhdr.bfReserved1 = 0; 
         fhdr.bfReserved2 = 0;
-        fhdr.bfOffBits = (int) SIZE_FHDR + (int) bhdr.biSize + (int) bhdr.biClrUsed*4;
+        fhdr.bfOffBits = SIZE_FHDR + bhdr.biSize + bhdr.biClrUsed*4;
 
         //file is BMP
         //replace it with .bmp
@@ -311,7 +311,7 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
           bytesWritten += SIZE_BHDR;
 
           // Write the color values
-          show = new byte[ (int) (ENTRIES * 4L) ];
+          show = new byte[ ENTRIES * 4 ];
           for (int z = 0; z < ENTRIES; z++)
           {
             // On little-endian machines the bytes come out blue, green, red, alpha, which is
@@ -562,18 +562,17 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
         if (actbit %4 != 0)
         {
           // Skips the padding bytes. Example: width 10 gives actbit 10, which becomes 12.
-          uint bb = 4 - actbit % 4;
-          actbit += bb;
+          actbit += 4 - actbit % 4;
         }
 
         // End of line arrived, so we set the two bytes for new line
         pRLEBits[i++] = 0;
-        pRLEBits[i++] = (byte) 0;
+        pRLEBits[i++] = 0;
       }
 
       // We done all bits, so we can set the two bytes for end of file
-      pRLEBits[i++] = (byte) 0;
-      pRLEBits[i++] = (byte) 1;
+      pRLEBits[i++] = 0;
+      pRLEBits[i++] = 1;
 
       // We set the new size of the image
       uiRLESize = i;
@@ -910,7 +909,7 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
             else if ((bb + (0.0625 * lErrB)) < 0)
               pb = 0;
             else
-              pb = (byte) (bb + +(0.0625 * lErrB));
+              pb = (byte) (bb + (0.0625 * lErrB));
 
             //Create the temp color
             ltempPixel = Color.FromArgb(0xff, pr, pg, pb);

@@ -56,7 +56,7 @@ namespace PELTELOR.ElreVia.ImagePool.SVG
 		
 		public void OnAllSystemInstancesAvailable()
 		{
-            ((IEngine)APEnvironment.Engine).Exiting += OnEngineExiting;
+            APEnvironment.Engine.Exiting += OnEngineExiting;
 		}
 		
 		public static SVGInitialization Singleton

@@ -188,7 +188,7 @@ namespace PELTELOR.ElreVia.ImagePool.SVG
 
 					Disposer disposer = new Disposer(_svgWrapper);
 
-					s_invoker.InvokeInPrimaryThread(new Action(disposer.Dispose));
+					s_invoker.InvokeInPrimaryThread(disposer.Dispose);
 				}
 				
 				_svgWrapper =  IntPtr.Zero;

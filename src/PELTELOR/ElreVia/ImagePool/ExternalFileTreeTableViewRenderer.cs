@@ -182,11 +182,11 @@ namespace PELTELOR.ElreVia.ImagePool
                 {
                     IMetaObjectStub imos = APEnvironment.ObjectMgr.GetMetaObjectStub(_nOwningProjectHandle, _owningObjectGuid);
 
-                    // Inside a library, column 3 is drawn bold red unless the link is a frozen
+                    // Inside a library, the link type column is drawn bold red unless the link is a frozen
                     // embed, except for the object named "__VisualizationStyle".
                     if (imos != null 
                         && ImagePoolUtilities.IsInLibrary(_nOwningProjectHandle) 
-                        && nColumnIndex == 3 
+                        && nColumnIndex == ImagePoolNode.COLUMNINDEX_LINK_TYPE 
                         && !String.Equals(stText, Strings.Link_Embed)
                         && imos.Name != "__VisualizationStyle")
                     {

@@ -99,7 +99,7 @@ namespace PELTELOR.ElreVia.ImagePool
 
 			// File names arrive as "fileId|path": a text with no bar or with two bars is refused,
 			// and so is an empty path.
-			if (nColumnIndex == 1)
+			if (nColumnIndex == COLUMNINDEX_EXTERNALFILEOBJECT)
 			{
 				string stFileName = value as string;
 
@@ -170,13 +170,13 @@ namespace PELTELOR.ElreVia.ImagePool
 		{
 			switch (nColumnIndex)
 			{
-				case 0:
+				case COLUMNINDEX_ID:
 					return( true );
-				case 1:
+				case COLUMNINDEX_EXTERNALFILEOBJECT:
 					return (true);
-				case 2:
+				case COLUMNINDEX_IMAGE:
 					return (false);
-				case 3:
+				case COLUMNINDEX_LINK_TYPE:
 					return (true);
 				default:
 					throw( new ArgumentOutOfRangeException( "nColumnIndex" ) );
@@ -223,7 +223,7 @@ namespace PELTELOR.ElreVia.ImagePool
 
             // The tooltip shows only for the link type column, inside a library, for a file that
             // is not both embedded and frozen.
-            if (nColumnIndex == 3 && _model.IsInLibrary() && fileRef != null)
+            if (nColumnIndex == COLUMNINDEX_LINK_TYPE && _model.IsInLibrary() && fileRef != null)
                 if (!fileRef.Embedded || !fileRef.Frozen)
                     return Strings.ImageLinkInLibrary_Tooltip;
 
@@ -495,8 +495,8 @@ namespace PELTELOR.ElreVia.ImagePool
 						fileEditView = new RLECompressionTreeTableViewEditor(_nOwningProjectHandle, _owningObjectGuid);
 					else
 						fileEditView = new ExternalFileTreeTableViewEditor(imagePoolEditor, _nOwningProjectHandle, _owningObjectGuid, false);
-                    UnderlyingModel.RemoveColumn(1);
-					UnderlyingModel.InsertColumn (1, Strings.File_Name, HorizontalAlignment.Left, 
+                    UnderlyingModel.RemoveColumn(ImagePoolNode.COLUMNINDEX_EXTERNALFILEOBJECT);
+					UnderlyingModel.InsertColumn (ImagePoolNode.COLUMNINDEX_EXTERNALFILEOBJECT, Strings.File_Name, HorizontalAlignment.Left, 
 						new ExternalFileTreeTableViewRenderer(false, _nOwningProjectHandle, _owningObjectGuid, false), 
 						fileEditView, true);
 					ITreeTableViewEditor fileLinkViewEdit = new ExternalFileTreeTableViewEditor(imagePoolEditor, _nOwningProjectHandle,

@@ -19,8 +19,7 @@ namespace PELTELOR.ElreVia.ImagePool
 		public const Boolean DownloadOnlyUsedImagesDefault = false;
 
 		/// <summary>
-		/// Default for DownloadByVisu; the field below states true directly, so the two must be
-		/// kept equal by hand.
+		/// Specifies the default value for the DownloadByVisu property.
 		/// </summary>
 		public const Boolean DownloadByVisuDefault = true;
 
@@ -99,8 +98,8 @@ namespace PELTELOR.ElreVia.ImagePool
 		[DefaultSerialization("DownloadByVisu")]
 		[DefaultDuplication(DuplicationMethod.Reference)]
 		[StorageVersion("3.5.14.0")]
-		[StorageDefaultValue(true)]
-		private bool _downloadByVisu = true;
+		[StorageDefaultValue(DownloadByVisuDefault)]
+		private bool _downloadByVisu = DownloadByVisuDefault;
 
 		public bool DownloadByVisu
 		{

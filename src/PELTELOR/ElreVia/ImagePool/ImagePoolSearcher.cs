@@ -203,7 +203,7 @@ namespace PELTELOR.ElreVia.ImagePool
                 }
 
                 // recheck with namespace semantic
-                if (APEnvironment.CompilerVersionMgr.CompilerVersionGreaterEq(3, 4, 1, 0))
+                if (CompilerVersions.GE_V34_1)
                 {
                     return FindImagePoolByNamespacePath(stPath);
                 }
@@ -334,7 +334,7 @@ namespace PELTELOR.ElreVia.ImagePool
                 if (typeof(ILibManObject).IsAssignableFrom(mos.ObjectType))
                 {
                     if (mos.ParentObjectGuid == Guid.Empty ||
-                        (APEnvironment.CompilerVersionMgr.CompilerVersionGreaterEq(3, 4, 1, 0) && _bApplicationGuid &&
+                        (CompilerVersions.GE_V34_1 && _bApplicationGuid &&
                             mos.ParentObjectGuid == _mosSearchingObject.ObjectGuid))
                     {
                         var mo = APEnvironment.ObjectMgr.GetObjectToRead(APEnvironment.Engine.Projects.PrimaryProject.Handle, guid);
@@ -417,7 +417,7 @@ namespace PELTELOR.ElreVia.ImagePool
 
         private IImagePoolObject FindImagePoolInProjectObsolete(int nProjectHandle, List<string> lstPath)
         {
-            if (!APEnvironment.CompilerVersionMgr.CompilerVersionGreaterEq(3, 4, 1, 0)) // for compatibility, but there shouldn't be any globalimagepool in the project
+            if (!CompilerVersions.GE_V34_1) // for compatibility, but there shouldn't be any globalimagepool in the project
             {
                 ICollection<IMetaObjectStub> mosPools = GetPoolImagePools(nProjectHandle);
                 var ipo = FindByName(mosPools, lstPath[0].ToString());
@@ -509,13 +509,13 @@ namespace PELTELOR.ElreVia.ImagePool
                             var mosGlobal = GetGlobalImagePool(project.Handle);
                             if (null != mosGlobal)
                             {
-                                if (_iSearchingProjectHandle == project.Handle && APEnvironment.CompilerVersionMgr.CompilerVersionGreaterEq(3, 4, 1, 0))
+                                if (_iSearchingProjectHandle == project.Handle && CompilerVersions.GE_V34_1)
                                     resIps.Insert(0, mosGlobal);
                                 else
                                     resIps.Add(mosGlobal);
                             }
                         }
-                        if (_iSearchingProjectHandle == project.Handle && APEnvironment.CompilerVersionMgr.CompilerVersionGreaterEq(3, 4, 1, 0))
+                        if (_iSearchingProjectHandle == project.Handle && CompilerVersions.GE_V34_1)
                         {
                             // Inserted after the global pool above, so the pool-level pools end up
                             // in front of it at index 0.

@@ -22,14 +22,14 @@ namespace PELTELOR.ElreVia.ImagePool
 			ILibraryIdentifiers result;
 
 			// for backward compatibility, do not change this logic
-			if (!APEnvironment.CompilerVersionMgr.CompilerVersionGreaterEq(3, 3, 1, 20))
+			if (!CompilerVersions.GE_V33_1_20)
 			{
 				result = new PublishSymbolsLibraryIdentifiers();
 			}
 			else
 			{
 
-				result = new NamespacePrefixedLibraryIdentifiers("VisuElems.");
+				result = new NamespacePrefixedLibraryIdentifiers(NamespaceConstants.BitmapPoolPrefix);
 			}
 			// The first call only records the result. Later calls raise the event only when the
 			// result differs from the previous one. The field is updated before raising, so

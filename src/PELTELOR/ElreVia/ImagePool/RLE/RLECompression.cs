@@ -110,14 +110,14 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
         {
           // The cast keeps the 32-bit pattern, so keys compare equal to the values
           // FindNearestColorInPalette returns from _Pal.
-          int color2 = (int) color;
-          if (!_colorVal2PaletteIndex.ContainsKey(color2))
+          int colorValue = (int) color;
+          if (!_colorVal2PaletteIndex.ContainsKey(colorValue))
           {
-            _colorVal2PaletteIndex.Add(color2, index);
+            _colorVal2PaletteIndex.Add(colorValue, index);
           }
           if (index < ENTRIES)
           {
-            _Pal[index] = color2;
+            _Pal[index] = colorValue;
           }
           ++index;
         }
@@ -202,7 +202,7 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
       // A positive biHeight means bottom-up storage, so the last source row goes first.
       for (int z = _biHeight - 1; z >= 0; --z)
       {
-        int bladdm = 0;
+        int nRowBytes = 0;
 
         //search for the 256 colors
         for (j = 0; j < _biWidth; ++j)
@@ -213,15 +213,15 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
           Trace.Assert(_colorVal2PaletteIndex.TryGetValue(bit, out farbNrObj), "_colorVal2PaletteIndex.TryGetValue(pixel, out iObj)");
           // The array holds palette indices, not colours.
           PixelArray[i++] = (byte)farbNrObj;
-          ++bladdm;
+          ++nRowBytes;
         }
 
         // Padding bytes get index 0. CompressInRLE8 jumps over them, so they never reach the
         // output.
-        while (bladdm%4 != 0) // Filling of size multiple of 4 
+        while (nRowBytes%4 != 0) // Filling of size multiple of 4 
         {
           PixelArray[i++] = 0;
-          ++bladdm;
+          ++nRowBytes;
         }
       } // End of  Preparing the PixelArray
 
@@ -293,9 +293,9 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
           // The unmanaged buffer is larger than 14 bytes so StructureToPtr has room for the padded
           // marshalled size. Only the first 14 bytes are copied out.
           Marshal.StructureToPtr(fhdr, ptr, false);
-          byte[] show = new byte[SIZE_FHDR + 4];
-          Marshal.Copy(ptr, show, 0, SIZE_FHDR);
-          outFile.Write(show, 0, SIZE_FHDR);
+          byte[] buffer = new byte[SIZE_FHDR + 4];
+          Marshal.Copy(ptr, buffer, 0, SIZE_FHDR);
+          outFile.Write(buffer, 0, SIZE_FHDR);
           if (ptr != IntPtr.Zero)
             Marshal.FreeHGlobal(ptr);
           bytesWritten += SIZE_FHDR;
@@ -303,15 +303,15 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
           //  Write the BitmapInfoHeader
           ptr = Marshal.AllocHGlobal(SIZE_BHDR);
           Marshal.StructureToPtr(bhdr, ptr, false);
-          show = new byte[SIZE_BHDR];
-          Marshal.Copy(ptr, show, 0, SIZE_BHDR);
-          outFile.Write(show, 0, SIZE_BHDR);
+          buffer = new byte[SIZE_BHDR];
+          Marshal.Copy(ptr, buffer, 0, SIZE_BHDR);
+          outFile.Write(buffer, 0, SIZE_BHDR);
           if (ptr != IntPtr.Zero)
             Marshal.FreeHGlobal(ptr);
           bytesWritten += SIZE_BHDR;
 
           // Write the color values
-          show = new byte[ ENTRIES * 4 ];
+          buffer = new byte[ ENTRIES * 4 ];
           for (int z = 0; z < ENTRIES; z++)
           {
             // On little-endian machines the bytes come out blue, green, red, alpha, which is
@@ -321,15 +321,15 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
             {
               if (k == 3)
               {
-                show[z*4 + k] = 0;
+                buffer[z*4 + k] = 0;
               }
               else
               {
-                show[z * 4 + k] = bytes[k];
+                buffer[z * 4 + k] = bytes[k];
               }
             }
           }
-          outFile.Write(show, 0, ENTRIES * 4);
+          outFile.Write(buffer, 0, ENTRIES * 4);
           bytesWritten += ENTRIES * 4;
 
           // Write the compressed image

@@ -527,7 +527,7 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
 			// With no image, base painting is skipped too, so Paint handlers are not raised.
 			if (Image == null)	return;
 
-			SmoothingMode	calMode	= pe.Graphics.SmoothingMode;
+			SmoothingMode	smoothMode	= pe.Graphics.SmoothingMode;
 			InterpolationMode intMode = pe.Graphics.InterpolationMode;
 
 			pe.Graphics.InterpolationMode	= InterpolationMode.NearestNeighbor;
@@ -535,7 +535,7 @@ namespace PELTELOR.ElreVia.ImagePool.RLE
 
 			base.OnPaint(pe);
 
-			pe.Graphics.SmoothingMode		= calMode;
+			pe.Graphics.SmoothingMode		= smoothMode;
 			pe.Graphics.InterpolationMode	= intMode;
 		}
 	}

@@ -37,7 +37,7 @@ namespace PELTELOR.ElreVia.ImagePool
 		private string _stImageFilter;
 		private bool _bShowOnlyLinkType;
 		private ErrorProvider _errorProvider;
-		private bool _bEnableOnlyEmdedRadioButton;
+		private bool _bEnableOnlyEmbedRadioButton;
 
 		public ExternalFileDialog()
 		{
@@ -80,10 +80,10 @@ namespace PELTELOR.ElreVia.ImagePool
 
 		public bool IsInLibrary
 		{
-			get { return _bEnableOnlyEmdedRadioButton; }
+			get { return _bEnableOnlyEmbedRadioButton; }
 			set 
 			{ 
-				_bEnableOnlyEmdedRadioButton = value;
+				_bEnableOnlyEmbedRadioButton = value;
 				_linkRadioButton.Enabled = !value;
 				_linkAndEmbedRadioButton.Enabled = !value;
 				// Link options are disabled but stay checked if they already were. The error marks
@@ -204,25 +204,25 @@ namespace PELTELOR.ElreVia.ImagePool
 
 		public bool Validate(ref string stMessage, ref Control failedControl)
 		{
-			System.IO.Stream memStreamFilePath = null;
+			System.IO.Stream fileStream = null;
 
 			try
 			{
 				// The file is opened only to prove it can be read. On success the ref arguments
 				// stay untouched; on failure they get the exception message and the path box.
-				memStreamFilePath = AuthFile.OpenRead(_filePathTextBox.Text);
+				fileStream = AuthFile.OpenRead(_filePathTextBox.Text);
 				return true;
 			}
-			catch(Exception betaEx)
+			catch(Exception ex)
 			{
-				stMessage = betaEx.Message;
+				stMessage = ex.Message;
 				failedControl = _filePathTextBox;
 				return false;
 			}
 			finally
 			{
-				if(memStreamFilePath != null)
-					memStreamFilePath.Close();
+				if(fileStream != null)
+					fileStream.Close();
 			}
 		}
 
@@ -465,15 +465,15 @@ namespace PELTELOR.ElreVia.ImagePool
 				{
 					if(_openFileDialog.FileNames.Length > 1)
 					{
-						string stFilter = String.Empty;
+						string stFileNames = String.Empty;
 
 						foreach(string stFileName in _openFileDialog.FileNames)
-							stFilter += stFileName +"|";
+							stFileNames += stFileName +"|";
 
 						// Several picked files are stored as one text joined by '|', e.g. "a.png"
 						// and "b.png" become "a.png|b.png"; this removes the trailing separator.
-						stFilter = stFilter.Remove(stFilter.Length-1);
-							_filePathTextBox.Text = stFilter;
+						stFileNames = stFileNames.Remove(stFileNames.Length-1);
+							_filePathTextBox.Text = stFileNames;
 					}
 					else
 						_filePathTextBox.Text = _openFileDialog.FileName;
@@ -493,12 +493,12 @@ namespace PELTELOR.ElreVia.ImagePool
 
 		private void OnPropertiesButtonClick(object sender, EventArgs e)
 		{
-			System.IO.Stream memStreamFilePath = null;
+			System.IO.Stream fileStream = null;
 	
             try
             {
                 // Prüft, ob der Benutzer das Recht hat auf die Datei zuzugreifen
-                memStreamFilePath = AuthFile.OpenRead(_filePathTextBox.Text);
+                fileStream = AuthFile.OpenRead(_filePathTextBox.Text);
 	
                 // Errors from the access check or the properties call are shown through the
                 // message service.
@@ -508,14 +508,14 @@ namespace PELTELOR.ElreVia.ImagePool
 					_filePathTextBox.Text, 
 					null );
             }
-            catch (Exception betaEx)
+            catch (Exception ex)
             {
-				APEnvironment.Engine.MessageService.Error(betaEx.Message);
+				APEnvironment.Engine.MessageService.Error(ex.Message);
             }
 			finally
 			{
-				if(memStreamFilePath != null)
-					memStreamFilePath.Close();
+				if(fileStream != null)
+					fileStream.Close();
 			}
 		}
 

@@ -189,10 +189,10 @@ namespace PELTELOR.ElreVia.ImagePool
 						{
 							// Link leaves the file linked, Link and embed embeds it, Embed embeds and freezes it.
 							bool bFrozen = dlg.Frozen;
-							bool bEmbedd = dlg.Embedded;
+							bool bEmbedded = dlg.Embedded;
 							// Create a new ChangeImagePoolItemLinkTypeAction ...
 							IUndoableAction changeImageLinkTypeAction = new ChangeImagePoolItemLinkTypeAction(
-								_editor, data.Node.Index, file, bFrozen, bEmbedd);
+								_editor, data.Node.Index, file, bFrozen, bEmbedded);
 							// ... perform it with the help of the editor
 							_editor.PerformUndoActions(new IUndoableAction[1]{changeImageLinkTypeAction}, true);
 							

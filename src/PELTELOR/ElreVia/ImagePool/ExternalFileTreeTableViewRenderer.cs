@@ -116,29 +116,29 @@ namespace PELTELOR.ElreVia.ImagePool
                     // normal color so drawing never aborts.
                     try
                     {
-                        string tmp = string.Empty;
+                        string stPath = string.Empty;
                         if (fileRef.Embedded)
                         {
                             // Embedded files show only the name after the last backslash; a
                             // backslash at index 0 is kept because of the > 0 check.
-                            int indexOlast = stText.LastIndexOf('\\');
-                            if(indexOlast > 0) {
-                                stText = stText.Substring(indexOlast + 1);
+                            int nLastBackslash = stText.LastIndexOf('\\');
+                            if(nLastBackslash > 0) {
+                                stText = stText.Substring(nLastBackslash + 1);
                             }
-                            tmp = stText;
+                            stPath = stText;
                         }
                         else if(fileRef is IFileReference2) 
                         {
-                            tmp = ((IFileReference2)fileRef).GetAbsolutePath(true,true);
+                            stPath = ((IFileReference2)fileRef).GetAbsolutePath(true,true);
                         }
                         else
                         {
-                            tmp = fileRef.GetAbsolutePath(true);
+                            stPath = fileRef.GetAbsolutePath(true);
                         }
 
                         // Red also flags a reference that resolves but has no absolute path or no
                         // image extension.
-                        if (String.IsNullOrEmpty(tmp) || (!ImagePoolUtilities.HasImageExtension(tmp)))
+                        if (String.IsNullOrEmpty(stPath) || (!ImagePoolUtilities.HasImageExtension(stPath)))
                         {
                             textColor = Color.Red;
                         }

@@ -14,7 +14,7 @@ namespace PELTELOR.ElreVia.ImagePool
     /// </summary>
     internal class FileReferenceCache
 	{
-        private readonly LDictionary<int, LDictionary<Guid, LDictionary<string, IFileReference>>> s_Dict = new LDictionary<int, LDictionary<Guid, LDictionary<string, IFileReference>>>();
+        private readonly LDictionary<int, LDictionary<Guid, LDictionary<string, IFileReference>>> _dict = new LDictionary<int, LDictionary<Guid, LDictionary<string, IFileReference>>>();
 
         internal FileReferenceCache()
         {
@@ -24,7 +24,7 @@ namespace PELTELOR.ElreVia.ImagePool
         private void ObjectMgr_ProjectClosed(object sender, ProjectClosedEventArgs e)
         {
             LDictionary<Guid, LDictionary<string, IFileReference>> dict;
-            if ( s_Dict.TryGetValue(e.ProjectHandle, out dict))
+            if ( _dict.TryGetValue(e.ProjectHandle, out dict))
             {
                 foreach (var guidAndFileRef in dict)
                 {
@@ -35,7 +35,7 @@ namespace PELTELOR.ElreVia.ImagePool
                         pathAndFileRef.Value.Release(guidAndFileRef.Key);
                     }
                 }
-                s_Dict.Remove(e.ProjectHandle);
+                _dict.Remove(e.ProjectHandle);
             }
         }
 
@@ -51,7 +51,7 @@ namespace PELTELOR.ElreVia.ImagePool
             LDictionary<Guid, LDictionary<string, IFileReference>> dict;
             LDictionary<string, IFileReference> dictRef;
             IFileReference fr;
-            if (s_Dict.TryGetValue(nProjectHandle, out dict))
+            if (_dict.TryGetValue(nProjectHandle, out dict))
             {
                 if (dict.TryGetValue(guid, out dictRef))
                 {
@@ -69,10 +69,10 @@ namespace PELTELOR.ElreVia.ImagePool
         {
             Debug.Assert(reference != null, "Null IFileReference in Set");
             LDictionary<Guid, LDictionary<string, IFileReference>> dict;
-            if (!s_Dict.TryGetValue(nProjectHandle, out dict))
+            if (!_dict.TryGetValue(nProjectHandle, out dict))
             {
                 dict = new LDictionary<Guid, LDictionary<string, IFileReference>>();
-                s_Dict[nProjectHandle] = dict;
+                _dict[nProjectHandle] = dict;
             }
 
             LDictionary<string, IFileReference> dictRef;
@@ -102,7 +102,7 @@ namespace PELTELOR.ElreVia.ImagePool
                 projektHandle = ((IFileReference3)fr).OwningProjectHandle;
             }
             LDictionary<string, IFileReference> dictRef;
-            if (s_Dict.TryGetValue(projektHandle, out dict))
+            if (_dict.TryGetValue(projektHandle, out dict))
             {
                 if (dict.TryGetValue(guid, out dictRef))
                 {
@@ -119,9 +119,9 @@ namespace PELTELOR.ElreVia.ImagePool
                         }
                     }
 
-                    foreach (string guidToRemove in entriesToRemove)
+                    foreach (string stIdToRemove in entriesToRemove)
                     {
-                        dictRef.Remove(guidToRemove);
+                        dictRef.Remove(stIdToRemove);
                     }
                 }
             }

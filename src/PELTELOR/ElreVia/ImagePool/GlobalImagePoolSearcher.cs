@@ -36,7 +36,7 @@ namespace PELTELOR.ElreVia.ImagePool
         }
         #endregion Constructors
 
-        #region ISearchForImageId Members
+        #region IGlobalImagePoolSearcher Members
 
         /// <summary>
         /// Initializes the searching.
@@ -176,14 +176,14 @@ namespace PELTELOR.ElreVia.ImagePool
             return globalImagePools;
         }
 
-        #endregion ISearchForImageId Members
+        #endregion IGlobalImagePoolSearcher Members
 
         #region Private Methods
 
         private IMetaObjectStub CreateGlobalImagePool()
         {
             IObject obj = APEnvironment.CreateGlobalImagePoolObject();
-            Guid idGlobalImagePoolOnProjectLevel = Guid.NewGuid();
+            Guid idNewGlobalImagePool = Guid.NewGuid();
 
             Guid idParentObjectAddAt = _appGuid;
             // A project-level pool always gets the fixed key GUID_GLOBALIMAGEPOOLOBJECT, so only
@@ -191,11 +191,11 @@ namespace PELTELOR.ElreVia.ImagePool
             if (_appGuid == Guid.Empty || !ImagePoolUtilities.GetNoPoolObjectsProjectSpecific(_iSearchingProjectHandle, true))
             {
                 idParentObjectAddAt = Guid.Empty;
-                idGlobalImagePoolOnProjectLevel = GUID_GLOBALIMAGEPOOLOBJECT;
+                idNewGlobalImagePool = GUID_GLOBALIMAGEPOOLOBJECT;
             }
 
             Guid idGlobalImagePoolObject = APEnvironment.ObjectMgr.AddObject(
-                _iSearchingProjectHandle, idParentObjectAddAt, idGlobalImagePoolOnProjectLevel, obj, "GlobalImagePool", -1);
+                _iSearchingProjectHandle, idParentObjectAddAt, idNewGlobalImagePool, obj, "GlobalImagePool", -1);
             return APEnvironment.ObjectMgr.GetMetaObjectStub(_iSearchingProjectHandle, idGlobalImagePoolObject);
         }
 

@@ -299,14 +299,14 @@ namespace PELTELOR.ElreVia.ImagePool
         /// <summary>
         /// Adds the empty item at index max(Count - 1, 0) as its own undo step.
         /// </summary>
-        private void CreateEmptyLine(IImagePoolObject2 obj2)
+        private void CreateEmptyLine(IImagePoolObject2 pool2)
         {
-            if (obj2 == null)
+            if (pool2 == null)
             {
                 return;
             }
-            IImagePoolItem2 item = obj2.CreateItem();
-            int nIndex = Math.Max(obj2.Count - 1, 0);
+            IImagePoolItem2 item = pool2.CreateItem();
+            int nIndex = Math.Max(pool2.Count - 1, 0);
             IUndoableAction action = new AddImagePoolItemAction(this, item, nIndex);
             IUndoableAction[] actions = new IUndoableAction[1];
             actions[0] = action;

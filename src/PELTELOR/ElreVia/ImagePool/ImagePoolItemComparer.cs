@@ -34,17 +34,17 @@ namespace PELTELOR.ElreVia.ImagePool
 				if (".svg" == _stFileSuffix &&
 					CompilerVersions.GE_V35_9)
 				{
-					string stSVGSugbstring = string.Empty;
+					string stSVGSubstring = string.Empty;
 					try
 					{
 						// SVG files are split by profile, so "a.svg" gives ".svgTiny" or
 						// ".svgFull". If deriving the profile throws, the suffix stays ".svg".
-						stSVGSugbstring = (Rendering.SVGProfileType.SVGTiny == SVGFileInfoCache.Singleton.DeriveSVGProfileType (_fileReference)) ? "Tiny" : "Full";
+						stSVGSubstring = (Rendering.SVGProfileType.SVGTiny == SVGFileInfoCache.Singleton.DeriveSVGProfileType (_fileReference)) ? "Tiny" : "Full";
 					}
 					catch
 					{
 					}
-					_stFileSuffix = _stFileSuffix + stSVGSugbstring;
+					_stFileSuffix = _stFileSuffix + stSVGSubstring;
 				}
 			}
 		}

@@ -72,11 +72,11 @@ namespace PELTELOR.ElreVia.ImagePool
 				{
 					// An ID found in no reachable collection is looked up in a global collection;
 					// the link flag and collection name returned here are not used.
-					IGlobalImagePoolSearcher imagePoolSearcher2 = APEnvironment.CreateGlobalImagePoolSearcher();
-					imagePoolSearcher2.Initialize(_iSearchingProject, _gdSearchingObject, _bApplicationGuid);
+					IGlobalImagePoolSearcher globalImagePoolSearcher = APEnvironment.CreateGlobalImagePoolSearcher();
+					globalImagePoolSearcher.Initialize(_iSearchingProject, _gdSearchingObject, _bApplicationGuid);
 					bool bIsLinkedImageItem;
 					string stGlobalImagePool;
-					IMetaObjectStub globalImagePool = imagePoolSearcher2.SearchForImagePool(returnValue, out bIsLinkedImageItem, out stGlobalImagePool);
+					IMetaObjectStub globalImagePool = globalImagePoolSearcher.SearchForImagePool(returnValue, out bIsLinkedImageItem, out stGlobalImagePool);
 					if (globalImagePool != null)
 					{
 						IMetaObject mo = null;

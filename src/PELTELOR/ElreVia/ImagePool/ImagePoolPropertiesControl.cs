@@ -84,13 +84,13 @@ namespace PELTELOR.ElreVia.ImagePool
 				
 				int iSelectedIndex = 0;
 				// Text list names come from the primary project, not from ProjectHandle.
-				Guid[] allDUTs = APEnvironment.ObjectMgr.GetAllObjects(APEnvironment.Engine.Projects.PrimaryProject.Handle);
+				Guid[] allObjectGuids = APEnvironment.ObjectMgr.GetAllObjects(APEnvironment.Engine.Projects.PrimaryProject.Handle);
 				List<string> allTextListNames = new List<string>();
 				// The empty entry at index 0 means no symbol text list. It stays selected when no
 				// name matches. With stored "TL2" and lists TL1 and TL2, the items are "", "TL1",
 				// "TL2" and index 2 is selected.
 				allTextListNames.Add (string.Empty);
-				foreach (Guid objectGuid in allDUTs)
+				foreach (Guid objectGuid in allObjectGuids)
 				{
 					IMetaObjectStub metaObjectStub = APEnvironment.ObjectMgr.GetMetaObjectStub(APEnvironment.Engine.Projects.PrimaryProject.Handle, objectGuid);
 					

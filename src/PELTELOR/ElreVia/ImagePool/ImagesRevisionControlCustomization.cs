@@ -207,8 +207,8 @@ namespace PELTELOR.ElreVia.ImagePool
 
           var causingObjectData = CausingImagePoolNode as IRcsVirtualObjectDataNode ?? CausingImagePoolNode.PartialObjectDataNode;
           var causeObj = (causingObjectData.Object ?? causingObjectData.BaseObject);
-          var i = causeObj as ImagePoolObject;
-          if (i == null)
+          var causingPool = causeObj as ImagePoolObject;
+          if (causingPool == null)
           {
             yield break;
           }
@@ -216,13 +216,13 @@ namespace PELTELOR.ElreVia.ImagePool
           int id;
           // A deleted file that the pool no longer lists is still paired with the pool; a file it
           // still lists is paired whether deleted or not.
-          if ((rootnodeToCheck.IsDeleted) && (!i.ContainsFileID(objectData.Name, out id)))
+          if ((rootnodeToCheck.IsDeleted) && (!causingPool.ContainsFileID(objectData.Name, out id)))
           {
             yield return new RequiredChange(objectData, CausingImagePoolNode);
           }
           else
           {
-            if (i.ContainsFileID(objectData.Name, out id))
+            if (causingPool.ContainsFileID(objectData.Name, out id))
             {
               yield return new RequiredChange(objectData, CausingImagePoolNode);
             }
@@ -262,8 +262,8 @@ namespace PELTELOR.ElreVia.ImagePool
           if (typeof(IImagePoolObject).IsAssignableFrom(changedObjectType))
           {
             var obj = (potentialNode.Object ?? potentialNode.BaseObject);
-            var i = obj as ImagePoolObject;
-            if (i == null)
+            var imagePool = obj as ImagePoolObject;
+            if (imagePool == null)
             {
               yield break;
             }
@@ -271,17 +271,17 @@ namespace PELTELOR.ElreVia.ImagePool
             int ID;
             // A deleted file that the pool no longer lists counts as matching every pool found,
             // since its former owner cannot be told from the current pool content.
-            if ((causingEmbeddedFileNode.IsDeleted) && (!i.ContainsFileID(causingEmbeddedFileNode.Name, out ID)))
+            if ((causingEmbeddedFileNode.IsDeleted) && (!imagePool.ContainsFileID(causingEmbeddedFileNode.Name, out ID)))
             {
               bImageDeleted = true;
             }
             // The non-short-circuit | evaluates ContainsFileID even when bImageDeleted is already
             // true.
-            if(i.ContainsFileID(causingEmbeddedFileNode.Name, out ID) | bImageDeleted)
+            if(imagePool.ContainsFileID(causingEmbeddedFileNode.Name, out ID) | bImageDeleted)
             {
               // Remembering the pool lets embedded files met later in the walk be tested against
               // it directly instead of being buffered.
-              _ImagePool = i;
+              _ImagePool = imagePool;
               // Embedded files seen before the pool was reached were buffered; they are tested
               // now, and the buffer is cleared so they are not reported twice.
               if (_ListPossibleImageNodes != null)

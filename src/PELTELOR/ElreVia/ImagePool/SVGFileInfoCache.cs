@@ -226,10 +226,10 @@ namespace PELTELOR.ElreVia.ImagePool
                     // after characters that are like "svg" ("svgx" is a commonly misused variant)
                     // we assume an SVG root Tag at this point, now get a complete rootTag string
                     LStringBuilder root = new LStringBuilder();
-                    int isEnd;
+                    int endIndex;
                     // Lines are accumulated until an unquoted '>' is found. After the first line,
                     // scanning starts at index 0. Reaching EOF first gives SVGUnknown.
-                    for ( bool quoted = false; !ContainsEndTag(st, startIndex , ref quoted, out isEnd); startIndex = 0)
+                    for ( bool quoted = false; !ContainsEndTag(st, startIndex , ref quoted, out endIndex); startIndex = 0)
                     {
                         root.Append(st.Substring(startIndex, st.Length - startIndex)); //Copy from startIndex to Length
                         st = sr.ReadLine();
@@ -238,7 +238,7 @@ namespace PELTELOR.ElreVia.ImagePool
                     }
 
                     // Appends up to and including the closing '>'.
-                    root.Append(st, startIndex, isEnd - startIndex + 1); //Append startIndex to endTag position
+                    root.Append(st, startIndex, endIndex - startIndex + 1); //Append startIndex to endTag position
                     return DeriveSVGProfileTypeFromRootTag(root.ToString());
                 }
             }

@@ -4,8 +4,8 @@ using System.Collections;
 namespace PELTELOR.ElreVia.ImagePool
 {
 	/// <summary>
-	/// Default pool order: empty nodes first as decided by IsEmptyNode, then numeric comparison
-	/// when both IDs qualify, else ordinal string order of ID.
+	/// Default pool order: empty nodes last as decided by IsEmptyNode, then numeric comparison
+	/// when both IDs qualify, else culture-sensitive string order of ID.
 	/// </summary>
 	internal class ImagePoolComparer : IComparer
 	{

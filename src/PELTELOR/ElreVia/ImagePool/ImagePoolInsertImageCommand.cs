@@ -22,9 +22,6 @@ namespace PELTELOR.ElreVia.ImagePool
     public class ImagePoolInsertImageCommand : IStandardCommand
     {
 		#region ICommand
-		/// <summary>
-		/// Inserts a new image at the selected row of the active image pool editor.
-		/// </summary>
 		public string[] CreateBatchArguments()
 		{
 			return new string[0];
@@ -79,6 +76,9 @@ namespace PELTELOR.ElreVia.ImagePool
 		{
 			get { return BATCH_COMMAND; }
 		}
+		/// <summary>
+		/// Inserts a new image at the selected row of the active image pool editor.
+		/// </summary>
 		public void ExecuteBatch(string[] arguments)
 		{
 			if(arguments == null)

@@ -49,8 +49,8 @@ namespace PELTELOR.ElreVia.ImagePool
 				}
 				catch(Exception)
 				{
-					// A zero width (very wide rows or tiny images) falls back to the image's own
-					// width when it fits the cell, then draws unscaled in width.
+					// A zero width (an image far taller than wide for the row height) falls back to the
+					// image's own width when it fits the cell, then draws unscaled in width.
 					if(nWidth == 0)
 					{
 						if(image.Width < r.Width)

@@ -56,7 +56,7 @@ namespace ImagePool.Tests
         }
     }
 
-    /// <summary>File references, images, caches and the event watcher (issue 4).</summary>
+    /// <summary>File references, images, caches and the event watcher.</summary>
     public class FileReferenceTests
     {
         private const string UserImagePath = "User\\{246001F4-279D-43AC-B241-948EB31120E1}\\GlobalVisuImageFilePath";

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace ImagePool.Tests
 {
-    /// <summary>Image pool objects: creation, the global pool, saving and opening (issue 3).</summary>
+    /// <summary>Image pool objects: creation, the global pool, saving and opening.</summary>
     public class ObjectTests
     {
         [Fact]

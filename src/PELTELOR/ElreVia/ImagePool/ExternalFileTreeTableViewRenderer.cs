@@ -182,8 +182,8 @@ namespace PELTELOR.ElreVia.ImagePool
                 {
                     IMetaObjectStub imos = APEnvironment.ObjectMgr.GetMetaObjectStub(_nOwningProjectHandle, _owningObjectGuid);
 
-                    // Inside a library, the link type column is drawn bold red unless the link is a frozen
-                    // embed, except for the object named "__VisualizationStyle".
+                    // Inside a library, the link type column is drawn bold red unless the link is a
+                    // frozen embed, except for the object named "__VisualizationStyle".
                     if (imos != null 
                         && ImagePoolUtilities.IsInLibrary(_nOwningProjectHandle) 
                         && nColumnIndex == ImagePoolNode.COLUMNINDEX_LINK_TYPE 
